@@ -2,7 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Threading;
-using Medical;
+using VELSATO.Interface;
 
 namespace VELSATO.Printer
 {

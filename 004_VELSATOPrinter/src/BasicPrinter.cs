@@ -113,6 +113,9 @@ namespace VELSATO.Printer
         #region Interface handling
 
         protected string strCommand = "";       // zu uebermittelnder build state string
+        protected readonly char ASCII_ESC = (char)0x1B;
+        protected const int TIMEOUT_DEFAULT = -1;   // DataToSend: use the timeout of the port
+        protected const int VAR_ANSWER_SIZE = -1;   // DataToSend: answer ends with CR
         private DataReceivedEventHandler aktHandler = null;
 
         protected BasicInterface _comPort = null;

@@ -173,7 +173,7 @@ namespace VELSATO.Printer
                 // Dithering
                 Imaging.Dither _dither = new Imaging.Dither();
                 Bitmap _bmpDither;
-                if (_bitmap.Dither != Imaging.Ditheringalgorithm.None)
+                if (_bitmap.Dither != Imaging.Ditheringalgorithm.Dither_None)
                     _bmpDither = _dither.Dithering(_bmpResize, _bitmap.Dither);
                 else
                     _bmpDither = _bmpResize.Clone(new Rectangle(0,0 , _bmpResize.Width, _bmpResize.Height), _bmpResize.PixelFormat);

@@ -1606,7 +1606,7 @@ namespace VELSATO.Printer
 
                 Dither dither = new Dither();
                 Bitmap tmpBitmap2;
-                if (bitmap.Dither != Ditheringalgorithm.NONE)
+                if (bitmap.Dither != Ditheringalgorithm.Dither_None)
                     tmpBitmap2 = dither.Dithering(tmpBitmap, bitmap.Dither);
                 else
                     tmpBitmap2 = tmpBitmap.Clone(new Rectangle(0, 0, tmpBitmap.Width, tmpBitmap.Height), tmpBitmap.PixelFormat);
@@ -1715,7 +1715,7 @@ namespace VELSATO.Printer
 
                 Dither dither = new Dither();
                 Bitmap tmpBitmap2;
-                if (bitmap.Dither != Ditheringalgorithm.NONE)
+                if (bitmap.Dither != Ditheringalgorithm.Dither_None)
                     tmpBitmap2 = dither.Dithering(tmpBitmap, bitmap.Dither);
                 else
                     tmpBitmap2 = tmpBitmap.Clone(new Rectangle(0, 0, tmpBitmap.Width, tmpBitmap.Height), tmpBitmap.PixelFormat);

@@ -6,8 +6,7 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.Drawing.Printing;
 using System.Runtime.InteropServices;
-using VELSATO.Core;
-using VELSATO.Core.Logging;
+using VELSATO.Interface;
 using VELSATO.Imaging;
 
 namespace VELSATO.Printer

@@ -5,9 +5,7 @@ using System.Runtime.InteropServices;
 using System.Drawing;
 using System.IO.Ports;
 
-using VELSATO.IF;
-using VELSATO.IF.CL;
-using VELSATO.Debug;
+using VELSATO.Interface;
 using VELSATO.Imaging;
 
 namespace VELSATO.Printer

@@ -6,6 +6,7 @@ using System.Xml;
 using System.Xml.Linq;
 using System.Xml.Schema;
 using System.IO;
+using VELSATO.Interface;
 
 namespace VELSATO.XML
 {

@@ -514,4 +514,11 @@ namespace VELSATO.Interface
         #endregion
 
         }
+
+    /// <summary>
+    /// A USB printer is reached through its virtual COM port.
+    /// </summary>
+    public class UsbInterface : SerialInterface
+        {
+        }
 }
