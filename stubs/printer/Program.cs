@@ -70,8 +70,8 @@ namespace PrinterStandIn
                 used = 0;
                 if (_In.Count == 0)
                     break;
-                if (_BootMode)
-                    used = BootCommand();
+                if (_BootMode || (_In[0] == 0x1B && _In.Count > 1 && _In[1] == (byte)'>'))
+                    used = BootCommand();   // ESC > < 1 starts the boot loader
                 else if (_In[0] == 0x02)
                     used = SmartFrame();
                 else if (_In[0] == 0x1B)
