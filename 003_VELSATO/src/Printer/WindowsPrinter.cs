@@ -127,7 +127,7 @@ namespace VELSATO.Printer
 			{
 				// Registry.GetValue returns null when the key itself is missing, which leaves
 				// ParentID null for the search below.
-				ParentID = (string)Registry.GetValue(InfoPath, "ParentIdPrefix", "");
+				ParentID = (string)Registry.GetValue(InfoPath, "ParentIdPrefix", null);
 				// open Key
 				string rk_path = @"SYSTEM\CurrentControlSet\Enum\USBPRINT";
 				RegistryKey baseKey = RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Default);
