@@ -712,7 +712,7 @@ namespace VELSATO.Printer
         }
 
         /// <summary>
-        /// Sends ESC '&gt;' '&lt;' '1' and accepts any answer of up to 9 bytes that contains
+        /// Sends ESC '&gt;' '&lt;' '1', reads the 14-byte answer and accepts it when it contains
         /// "DRALEFEN-UBOOT". After the retry limit it returns -1 and sets ErrorMessage.
         /// </summary>
         private int SendBootloaderStart()
@@ -733,14 +733,14 @@ namespace VELSATO.Printer
                     // flush Rx buffer
                     _printerDispatcher.Printer.FlushReceiveBuffer();
                     nRetval = _printerDispatcher.SendPrinterData(ref TxBuf, nLen, 0, false);
-                        nRetval = _printerDispatcher.ReadPrinterData(ref TxBuf, 9, ref nRxCnt);
+                        nRetval = _printerDispatcher.ReadPrinterData(ref TxBuf, 14, ref nRxCnt);
                 }
                 else
                 {
                     // flush Rx buffer
                     _Printer.FlushReceiveBuffer();
                     nRetval = _Printer.SendPrinterData(ref TxBuf, nLen, 0, false);
-                        nRetval = _Printer.ReadPrinterData(ref TxBuf, 9, ref nRxCnt);
+                        nRetval = _Printer.ReadPrinterData(ref TxBuf, 14, ref nRxCnt);
                 }
                 string sAnswer = StringUtils.ConvertDataToString(TxBuf, nRxCnt, false);
                 if ((nRetval == 0) && (sAnswer.Contains("DRALEFEN-UBOOT")))
