@@ -151,15 +151,14 @@ namespace VELSATO.XML
 
                                            // missing element count ...
                                            int idx = 0;
-                                           bool bfFound = true;
+                                           bool bfFound = false;
                                            // idx ends at the position of the failing element in
-                                           // the schema list; bfFound is true when the name is not
-                                           // in the list at all.
+                                           // the schema list
                                            foreach (String elemname in ElementNames)
                                            {
                                                if ((XName)elemname == sEle.Name)
                                                {
-                                                   bfFound = false;
+                                                   bfFound = true;
                                                    break;
                                                }
                                                else
@@ -436,6 +435,7 @@ namespace VELSATO.XML
                     strDatenfeldWerte = strDatenfeldWerte + strDaten[n];
                 }
             }
+            strDatenfeldNamen = String.Join(",", strDN).Replace('\u001B', ',');
             return iRC;
         }
         #endregion "XML Helper Functions"

@@ -98,7 +98,7 @@ namespace FileContainer
             int state = 0;
             try
             {
-                if (!File.Exists(filename))
+                if (!File.Exists(filename) || _CreatedOn == null)
                 {
                     _CreatedOn = DateTime.Now.ToShortDateString() + " - " + DateTime.Now.ToShortTimeString();
                     _ChangedOn = _CreatedOn;

@@ -14,8 +14,8 @@ namespace VELSATO
             List<RegistryKey> foundKey = new List<RegistryKey>();
             foreach (String subKeyName in regK.GetSubKeyNames())
             {
-                RegistryKey keyName = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Default).
-                    OpenSubKey(regK.ToString().Replace(@"HKEY_LOCAL_MACHINE\", "") + "\\" + subKeyName);
+                RegistryKey keyName = RegistryKey.OpenBaseKey(GetRegistryHive(regK), Microsoft.Win32.RegistryView.Default).
+                    OpenSubKey(regK.ToString().Replace(GetRegistryHiveReplacement(GetRegistryHive(regK)) + "\\", "") + "\\" + subKeyName);
 
                 Trace.WriteLine("subKeyNames: " + keyName.ToString());
 
