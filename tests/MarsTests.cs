@@ -60,7 +60,7 @@ namespace VELSATO.Tests
             }
             _mars.AddBitmap(10, 20, bmp, 100, 100, Ditheringalgorithm.Dither_None);
             _mars.AddText("HELLO", 30, 40, false, false, 2, 1, 3);
-            _mars.AddText("Card 2", 30, 80, true, false, 9, 1, 0);
+            _mars.AddText("Card 2", 30, 80, true, true, 9, 1, 0);
             _mars.AddPrintArea(56, 368, 50, 625);
             Assert.Equal(0, _mars.PrintCard());
 
@@ -76,6 +76,7 @@ namespace VELSATO.Tests
             Assert.Contains("area 0 56 368 50 625", job);
             Assert.Contains("text 0 1 30 40 2 1 3 HELLO", job);
             Assert.Contains("text 1 2 30 80 4 1 0 Card 2", job);
+            Assert.Contains("rotate 180", job);
             Assert.Contains("density 22", job);
             Assert.Contains("tph 2300 6", job);
             Assert.Contains("emode 0 1", job);
@@ -84,6 +85,56 @@ namespace VELSATO.Tests
             Assert.Equal(0, _mars.PrinterState(ref state));
             Assert.Equal(0, state);
             Assert.Equal(0, _mars.Close());
+        }
+
+        [Fact]
+        public void OffsetAndEnergyGiveOneUnsupportedCallsMinusFour()
+        {
+            OfferCard();
+            Assert.Equal(0, _mars.Open());
+            Assert.Equal(0, _mars.FeedCardFromFrontSlot());
+            Assert.Equal(1, _mars.SetMifareOffset(9));
+            Assert.Equal(1, _mars.SetPrintEnergy(-9));
+            Assert.Equal(0, _mars.PrintCard());
+            Assert.Contains("rf 19", File.ReadAllLines(Path.Combine(_dir, "card.txt")));
+
+            string version = "x";
+            string data = "";
+            byte[] bytes = new byte[1];
+            Assert.Equal(-4, _mars.GetFirmware(ref version));
+            Assert.Equal("", version);
+            Assert.Equal(-4, _mars.FeedCardFromHopper());
+            Assert.Equal(-4, _mars.ResetDirectionDetection());
+            Assert.Equal(-4, _mars.ReadDirectionDetection(ref data));
+            Assert.Equal(-4, _mars.PrinterReset3());
+            Assert.Equal(-4, _mars.PrinterReboot());
+            Assert.Equal(-4, _mars.SendPrinterData(ref bytes, 1));
+        }
+
+        [Fact]
+        public void RefusesWhenClosedOrWithoutCard()
+        {
+            byte state = 0;
+            Assert.Equal(-1, _mars.FeedCardFromFrontSlot());
+            Assert.Equal(9999, _mars.PrinterState(ref state));
+            Assert.Equal(9999, _mars.SetMifareOffset(0));
+            Assert.Equal(-2, _mars.Close());
+
+            Assert.Equal(0, _mars.Open());
+            Assert.Equal(-1, _mars.Open());
+            // no card offered: the unit times out (-13)
+            Assert.Equal(9987, _mars.FeedCardFromFrontSlot());
+            Assert.Equal(9897, _mars.MoveCardForward(10));
+            Assert.Equal(0, _mars.ExitCard());
+            Assert.Equal(-9, _mars.PrintCard());
+            Assert.False(File.Exists(Path.Combine(_dir, "card.txt")));
+        }
+
+        [Fact]
+        public void OpenFailsWithoutUnit()
+        {
+            Environment.SetEnvironmentVariable("MARS_STANDIN_DIR", null);
+            Assert.Equal(-1, _mars.Open());
         }
     }
 }
