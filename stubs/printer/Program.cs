@@ -9,8 +9,9 @@ using System.Threading;
 namespace PrinterStandIn
 {
     /// <summary>
-    /// Usage: PrinterStandIn.exe PORT [OUTPUT_DIR]. Prints "listening PORT" when ready (PORT 0 picks
-    /// a free one). One connection at a time; the printer's state lives for the whole run.
+    /// Usage: PrinterStandIn.exe PORT [OUTPUT_DIR [MODEL]]. Prints "listening PORT" when ready (PORT 0
+    /// picks a free one). MODEL is cxone (default) or easy. One connection at a time; the printer's
+    /// state lives for the whole run. Each printed card is written as OUTPUT_DIR/card-N.png and .txt.
     /// </summary>
     public static class Program
     {
@@ -22,6 +23,8 @@ namespace PrinterStandIn
             listener.Start();
             Console.WriteLine("listening " + ((IPEndPoint)listener.LocalEndpoint).Port);
             Device device = new Device(outDir);
+            if (args.Length > 2)
+                device.Model = args[2];
             while (true)
             {
                 TcpClient client = listener.AcceptTcpClient();
@@ -74,8 +77,8 @@ namespace PrinterStandIn
                     used = BootCommand();   // ESC > < 1 starts the boot loader
                 else if (_In[0] == 0x02)
                     used = SmartFrame();
-                else if (_In[0] == 0x1B)
-                    used = EscCommand();
+                else if (_In[0] == 0x1B || _In[0] == 0x1A || _In[0] == 0x0C)
+                    used = EscCommand();    // also the state query 0x1A and the form feed that prints
                 else
                     used = 1;   // a byte outside any command is dropped
                 if (used > 0)
