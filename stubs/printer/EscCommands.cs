@@ -546,7 +546,7 @@ namespace PrinterStandIn
 
         /// <summary>
         /// Form feed: the card is printed. Writes card-N.txt (what the job held) and card-N.png
-        /// (raster and texts), then prints "card N: PNG-PATH".
+        /// (raster and texts), then prints "printed card N: PNG-PATH".
         /// </summary>
         private void EndJob()
         {
@@ -563,7 +563,7 @@ namespace PrinterStandIn
             Render(name + ".png");
             foreach (string line in _Job)
                 Console.WriteLine("  " + line);
-            Console.WriteLine("card " + _JobNr + ": " + name + ".png");
+            Console.WriteLine("printed card " + _JobNr + ": " + name + ".png");
             _Job.Clear(); _Rows.Clear(); _Texts.Clear();
             _Area = null;
             _X = _Y = 0;

@@ -425,11 +425,31 @@ namespace VELSATO.Interface
 
         #endregion
 
+        private int _InReadTick = 0;
+
+        /// <summary>
+        /// Timer ticks overlap when one runs late (seen under Mono), and two ticks reading the same
+        /// reply into their own buffers garble it; a tick that finds another still running leaves.
+        /// </summary>
+        private void ReadCallbackFunc(object state)
+        {
+            if (Interlocked.Exchange(ref _InReadTick, 1) == 1)
+                return;
+            try
+            {
+                ReadTick(state);
+            }
+            finally
+            {
+                _InReadTick = 0;
+            }
+        }
+
         /// <summary>
         /// Runs every 5 ms on a thread-pool thread. It counts ticks toward the timeout and reads
         /// the stream one byte at a time into a local buffer.
         /// </summary>
-        private void ReadCallbackFunc(object state)
+        private void ReadTick(object state)
         {
             if(_IsOpen == false)
                 return;
