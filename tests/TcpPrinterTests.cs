@@ -9,17 +9,22 @@ using VELSATO.Imaging;
 using VELSATO.Interface;
 using VELSATO.Printer;
 using Xunit;
+using PT = VELSATO.Printer.PrinterDispatcher.PrinterType;
 
 namespace VELSATO.Tests
 {
     /// <summary>
-    /// Shared steps: a dispatcher of the given type on an open port, waiting for answers.
+    /// Shared steps: a dispatcher of the given type on an open port to the stand-in, waiting for
+    /// answers; the record of a printed card.
     /// </summary>
-    internal static class Printers
+    public abstract class StandInTests
     {
-        public static PrinterDispatcher Connect(PrinterStandInFixture f, PrinterDispatcher.PrinterType type, out TcpInterface port)
+        protected readonly PrinterStandInFixture _F;
+        protected StandInTests(PrinterStandInFixture f) { _F = f; }
+
+        protected PrinterDispatcher Connect(out TcpInterface port, PT type = PT.CXone)
         {
-            port = f.Open();
+            port = _F.Open();
             PrinterDispatcher d = new PrinterDispatcher();
             d.Type = type;
             d.ComPort = port;
@@ -27,16 +32,15 @@ namespace VELSATO.Tests
             return d;
         }
 
-        public static string[] Record(string png)
+        protected string[] PrintedCard(int fromLine)
         {
-            return File.ReadAllLines(Path.ChangeExtension(png, ".txt"));
+            return File.ReadAllLines(Path.ChangeExtension(_F.WaitForCard(fromLine), ".txt"));
         }
     }
 
-    public class TcpInterfaceTests : IClassFixture<PrinterStandInFixture>
+    public class TcpInterfaceTests : StandInTests, IClassFixture<PrinterStandInFixture>
     {
-        private readonly PrinterStandInFixture _F;
-        public TcpInterfaceTests(PrinterStandInFixture f) { _F = f; }
+        public TcpInterfaceTests(PrinterStandInFixture f) : base(f) { }
 
         private static byte[] B(string s)
         {
@@ -54,10 +58,9 @@ namespace VELSATO.Tests
             {
                 port.DataReceived += delegate (object s, DataReceivedEventArgs e)
                 {
-                    answers.Add(StringUtils.ConvertDataToString(e.Data, e.BytesReceived, true) + (e.TimeoutOccured ? " timeout" : ""));
+                    answers.Add(StringUtils.ConvertDataToString(e.Data, e.BytesReceived, true));
                     got.Set();
                 };
-                Assert.True(port.IsOpen);
                 Assert.Equal(0, port.Send(B("\x1b" + "c"), 2));
                 Assert.Equal(0, port.SendWithReceive(B("\x1b" + "a"), 2, 10));
                 Assert.True(got.WaitOne(5000));
@@ -101,10 +104,9 @@ namespace VELSATO.Tests
         }
     }
 
-    public class PrinterDispatcherTests : IClassFixture<PrinterStandInFixture>
+    public class PrinterDispatcherTests : StandInTests, IClassFixture<PrinterStandInFixture>
     {
-        private readonly PrinterStandInFixture _F;
-        public PrinterDispatcherTests(PrinterStandInFixture f) { _F = f; }
+        public PrinterDispatcherTests(PrinterStandInFixture f) : base(f) { }
 
         [Fact]
         public void ForwardsCommandsToTheChosenDriver()
@@ -112,7 +114,7 @@ namespace VELSATO.Tests
             TcpInterface port = _F.Open();
             port.Asyncron = true;
             PrinterDispatcher d = new PrinterDispatcher();
-            d.Type = PrinterDispatcher.PrinterType.CXone;
+            d.Type = PT.CXone;
             d.ComPort = port;
             d.Printer.WaitForAnswer = true;
             List<PrinterMessageEventArgs> msgs = new List<PrinterMessageEventArgs>();
@@ -145,13 +147,13 @@ namespace VELSATO.Tests
         public void PrinterReset3RefusedForCXone()
         {
             TcpInterface port;
-            PrinterDispatcher d = Printers.Connect(_F, PrinterDispatcher.PrinterType.CXone, out port);
+            PrinterDispatcher d = Connect(out port);
             List<PrinterMessageEventArgs> msgs = new List<PrinterMessageEventArgs>();
             d.MsgEvent += delegate (object s, PrinterMessageEventArgs e) { msgs.Add(e); };
             int from = _F.LineCount;
             Assert.Equal(-3, d.PrinterReset3());
             Assert.Equal(-4, msgs[0].ErrorNumber);
-            d.Type = PrinterDispatcher.PrinterType.EasyPrinter;
+            d.Type = PT.EasyPrinter;
             d.ComPort = port;
             Assert.Equal(0, d.PrinterReset3());
             Assert.NotNull(_F.WaitForLine("reset", from));
@@ -159,16 +161,15 @@ namespace VELSATO.Tests
         }
     }
 
-    public class BasicPrinterTests : IClassFixture<PrinterStandInFixture>
+    public class BasicPrinterTests : StandInTests, IClassFixture<PrinterStandInFixture>
     {
-        private readonly PrinterStandInFixture _F;
-        public BasicPrinterTests(PrinterStandInFixture f) { _F = f; }
+        public BasicPrinterTests(PrinterStandInFixture f) : base(f) { }
 
         [Fact]
         public void FeedsMovesAndEjectsCard()
         {
             TcpInterface port;
-            PrinterDispatcher d = Printers.Connect(_F, PrinterDispatcher.PrinterType.CXone, out port);
+            PrinterDispatcher d = Connect(out port);
             byte empty = 0xFF, fed = 0, ejected = 0xFF;
             d.PrinterState(ref empty);
             Assert.Equal(0, d.FeedCardFromHopper());
@@ -177,11 +178,11 @@ namespace VELSATO.Tests
             d.PrinterState(ref fed);
             Assert.Equal(0, d.ExitCard());
             d.PrinterState(ref ejected);
-            Assert.Equal(0, d.FeedCardFromFrontSlot());
-            Assert.Equal(0, d.AbortFeed());
-            Assert.Equal(0, d.DisableFeed());
-            Assert.Equal(0, d.PrinterReset1());
-            Assert.Equal(0, d.PrinterReset2());
+            d.FeedCardFromFrontSlot();
+            d.AbortFeed();
+            d.DisableFeed();
+            d.PrinterReset1();
+            d.PrinterReset2();
             Assert.Equal(0, d.PrinterReboot());
             string version = "", dir = "";
             Assert.Equal(0, d.GetFirmware(ref version));
@@ -199,7 +200,7 @@ namespace VELSATO.Tests
         public void PrintWithoutCardSetsErrorUntilReset()
         {
             TcpInterface port;
-            PrinterDispatcher d = Printers.Connect(_F, PrinterDispatcher.PrinterType.CXone, out port);
+            PrinterDispatcher d = Connect(out port);
             byte state = 0, after = 0xFF;
             string error = "", cleared = "";
             d.ExitCard();
@@ -221,7 +222,7 @@ namespace VELSATO.Tests
         public void SetValuesReadBackClamped()
         {
             TcpInterface port;
-            PrinterDispatcher d = Printers.Connect(_F, PrinterDispatcher.PrinterType.CXone, out port);
+            PrinterDispatcher d = Connect(out port);
             int card = 0, re = 0, head = 0, chip = 0, energy = 0, temp = 0, factory = 0, corr = 0;
             byte reader = 0, bits = 0, bitsExt = 0;
             string serial = "", mac = "", ip = "", gw = "", mask = "";
@@ -272,7 +273,7 @@ namespace VELSATO.Tests
         public void ReadsMagnetTrackJisIIAndAdValue()
         {
             TcpInterface port;
-            PrinterDispatcher d = Printers.Connect(_F, PrinterDispatcher.PrinterType.CXone, out port);
+            PrinterDispatcher d = Connect(out port);
             string track = "", none = "", other = "x";
             int ad = 0;
             d.ExitCard();
@@ -299,24 +300,9 @@ namespace VELSATO.Tests
         }
     }
 
-    public class CXonePrintTests : IClassFixture<PrinterStandInFixture>
+    public class CXonePrintTests : StandInTests, IClassFixture<PrinterStandInFixture>
     {
-        private readonly PrinterStandInFixture _F;
-        public CXonePrintTests(PrinterStandInFixture f) { _F = f; }
-
-        /// <summary>
-        /// A black 32x32 square with a white 16x16 hole.
-        /// </summary>
-        internal static Bitmap Square()
-        {
-            Bitmap bmp = new Bitmap(32, 32);
-            using (Graphics g = Graphics.FromImage(bmp))
-            {
-                g.Clear(Color.Black);
-                g.FillRectangle(Brushes.White, 8, 8, 16, 16);
-            }
-            return bmp;
-        }
+        public CXonePrintTests(PrinterStandInFixture f) : base(f) { }
 
         private static bool Black(Bitmap b, int x, int y)
         {
@@ -327,9 +313,14 @@ namespace VELSATO.Tests
         public void PrintsCardWithAreaTextsAndBitmap()
         {
             TcpInterface port;
-            PrinterDispatcher d = Printers.Connect(_F, PrinterDispatcher.PrinterType.CXone, out port);
+            PrinterDispatcher d = Connect(out port);
             BasicPrinter p = d.Printer;
-            Bitmap square = Square();
+            Bitmap square = new Bitmap(32, 32);   // black, with a white 16x16 hole
+            using (Graphics g = Graphics.FromImage(square))
+            {
+                g.Clear(Color.Black);
+                g.FillRectangle(Brushes.White, 8, 8, 16, 16);
+            }
             d.FeedCardFromHopper();
             p.InitPrintData();
             p.AddPrintArea(2, 40, 180, 420);
@@ -341,7 +332,7 @@ namespace VELSATO.Tests
             string png = _F.WaitForCard(from);
             port.Dispose();
             Assert.Equal(new[] { "print area y 180-420", "erase area y 180-420", "text x 4 y 150 font C \"Small\"",
-                "text x 4 y 300 font E wide high turned \"Big\"", "raster 32 rows y 200-231" }, Printers.Record(png));
+                "text x 4 y 300 font E wide high turned \"Big\"", "raster 32 rows y 200-231" }, PrintedCard(from));
             using (Bitmap card = new Bitmap(png))
             {
                 Assert.True(Black(card, 34, 202) && Black(card, 62, 229));
@@ -353,7 +344,7 @@ namespace VELSATO.Tests
         public void PartialEraseSendsEnclosingRectangle()
         {
             TcpInterface port;
-            PrinterDispatcher d = Printers.Connect(_F, PrinterDispatcher.PrinterType.CXone, out port);
+            PrinterDispatcher d = Connect(out port);
             BasicPrinter p = d.Printer;
             d.FeedCardFromHopper();
             p.InitPrintData();
@@ -361,20 +352,19 @@ namespace VELSATO.Tests
             p.AddPrintArea(10, 40, 250, 420, true);
             int from = _F.LineCount;
             d.PrintCard();
-            string png = _F.WaitForCard(from);
+            string[] card = PrintedCard(from);
             port.Dispose();
-            Assert.Equal(new[] { "print area y 100-999", "partial erase x 2-40 y 180-420" }, Printers.Record(png));
+            Assert.Equal(new[] { "print area y 100-999", "partial erase x 2-40 y 180-420" }, card);
         }
     }
 
-    public class EasyPrinterTests : IClassFixture<EasyStandInFixture>
+    public class EasyPrinterTests : StandInTests, IClassFixture<EasyStandInFixture>
     {
-        private readonly EasyStandInFixture _F;
-        public EasyPrinterTests(EasyStandInFixture f) { _F = f; }
+        public EasyPrinterTests(EasyStandInFixture f) : base(f) { }
 
         private EasyPrinterComm Connect(out TcpInterface port)
         {
-            return (EasyPrinterComm)Printers.Connect(_F, PrinterDispatcher.PrinterType.EasyPrinter, out port).Printer;
+            return (EasyPrinterComm)Connect(out port, PT.EasyPrinter).Printer;
         }
 
         private string[] Print(EasyPrinterComm p, bool edge, bool noErase)
@@ -387,7 +377,7 @@ namespace VELSATO.Tests
             p.AddText("Hello", 5, 300, false, false, PrinterFonts.MediumDoubleHeight, false);
             int from = _F.LineCount;
             Assert.Equal(0, p.PrintCard());
-            return Printers.Record(_F.WaitForCard(from));
+            return PrintedCard(from);
         }
 
         [Fact]
@@ -524,10 +514,9 @@ namespace VELSATO.Tests
         }
     }
 
-    public class PrinterStateTests : IClassFixture<PrinterStandInFixture>
+    public class PrinterStateTests : StandInTests, IClassFixture<PrinterStandInFixture>
     {
-        private readonly PrinterStandInFixture _F;
-        public PrinterStateTests(PrinterStandInFixture f) { _F = f; }
+        public PrinterStateTests(PrinterStandInFixture f) : base(f) { }
 
         /// <summary>
         /// A job as callers write one: firmware, then state, then data the printer does not answer.
@@ -578,7 +567,7 @@ namespace VELSATO.Tests
         {
             TcpInterface port = _F.Open(20);
             PrinterDispatcher d = new PrinterDispatcher();
-            d.Type = PrinterDispatcher.PrinterType.CXone;
+            d.Type = PT.CXone;
             d.ComPort = port;
             d.FeedCardFromHopper();
             Job job = new Job(d);

@@ -42,6 +42,7 @@ namespace PrinterStandIn
                     Console.WriteLine("connection: " + e.Message);
                 }
                 client.Close();
+                device.Disconnected();
                 Console.WriteLine("disconnected");
             }
         }
@@ -61,6 +62,15 @@ namespace PrinterStandIn
         public Device(string outDir)
         {
             _OutDir = outDir;
+        }
+
+        /// <summary>
+        /// What a closed connection left unfinished is dropped.
+        /// </summary>
+        public void Disconnected()
+        {
+            _In.Clear();
+            _Pending = "";
         }
 
         public void Receive(byte[] data, int count)
