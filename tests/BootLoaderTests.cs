@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -16,54 +15,34 @@ namespace VELSATO.Tests
     /// bytes to flash.bin in its output directory.
     /// </summary>
     [Collection("IntelHexFile")]
-    public class BootLoaderTests : IDisposable
+    public class BootLoaderTests : IClassFixture<EasyStandInFixture>, IDisposable
     {
-        private readonly string _Dir = Path.Combine(Path.GetTempPath(), "bootloader-" + Guid.NewGuid().ToString("N"));
-        private Process _StandIn;
-        private TcpInterface _Port = new TcpInterface();
+        private readonly PrinterStandInFixture _F;
+        private readonly string _Flash;
+        private TcpInterface _Port;
 
-        public BootLoaderTests()
+        public BootLoaderTests(EasyStandInFixture f)
         {
-            Directory.CreateDirectory(_Dir);
+            _F = f;
+            _Flash = Path.Combine(f.OutDir, "flash.bin");
+            File.Delete(_Flash);
+            File.Delete(Path.Combine(f.OutDir, "boot.txt"));
         }
 
         public void Dispose()
         {
-            _Port.ClosePort();
-            if (_StandIn != null)
-            {
-                _StandIn.Kill();
-                _StandIn.WaitForExit();
-                _StandIn.Dispose();
-            }
-            Directory.Delete(_Dir, true);
+            if (_Port != null)
+                _Port.ClosePort();
         }
 
         /// <summary>
-        /// Starts the stand-in printer (with boot.txt options if given) and opens the port to it.
+        /// Opens the port to the stand-in printer, with boot.txt options for its boot loader if given.
         /// </summary>
         private void Connect(string bootOptions)
         {
             if (bootOptions != null)
-                File.WriteAllText(Path.Combine(_Dir, "boot.txt"), bootOptions);
-            string root = AppDomain.CurrentDomain.BaseDirectory;
-            while (!Directory.Exists(Path.Combine(root, "stubs")))
-                root = Path.GetDirectoryName(root.TrimEnd(Path.DirectorySeparatorChar));
-            ProcessStartInfo psi = new ProcessStartInfo("mono",
-                "\"" + Path.Combine(root, "stubs", "printer", "bin", "Debug", "net48", "PrinterStandIn.exe") + "\" 0 \"" + _Dir + "\"");
-            psi.UseShellExecute = false;
-            psi.RedirectStandardOutput = true;
-            _StandIn = Process.Start(psi);
-            string line = _StandIn.StandardOutput.ReadLine();
-            Assert.StartsWith("listening ", line);
-            OpenPort(int.Parse(line.Substring(10)));
-        }
-
-        private void OpenPort(int port)
-        {
-            _Port.Port = "127.0.0.1";
-            _Port.TcpPort = port;
-            Assert.Equal(0, _Port.OpenPort());
+                File.WriteAllText(Path.Combine(_F.OutDir, "boot.txt"), bootOptions);
+            _Port = _F.Open();
         }
 
         private AVRBootLoaderTask DispatcherTask()
@@ -118,7 +97,7 @@ namespace VELSATO.Tests
             Connect(null);
             List<int> progress = Flash(DispatcherTask(), 101);
             Assert.Equal(new int[] { 0, 12, 25, 37, 50, 62, 75, 87, 100, 101 }, progress);
-            Assert.Equal(HexImage(), File.ReadAllBytes(Path.Combine(_Dir, "flash.bin")));
+            Assert.Equal(HexImage(), File.ReadAllBytes(_Flash));
         }
 
         [Fact]
@@ -131,7 +110,7 @@ namespace VELSATO.Tests
             task.Printer = printer;
             task.UseDispatcher = false;
             Flash(task, 101);
-            Assert.Equal(HexImage(), File.ReadAllBytes(Path.Combine(_Dir, "flash.bin")));
+            Assert.Equal(HexImage(), File.ReadAllBytes(_Flash));
         }
 
         [Fact]
@@ -139,7 +118,7 @@ namespace VELSATO.Tests
         {
             Connect("refuse 3\n");
             Flash(DispatcherTask(), 101);
-            Assert.Equal(HexImage(), File.ReadAllBytes(Path.Combine(_Dir, "flash.bin")));
+            Assert.Equal(HexImage(), File.ReadAllBytes(_Flash));
         }
 
         [Fact]
@@ -157,7 +136,7 @@ namespace VELSATO.Tests
             List<int> progress = Flash(task, 100);
             Assert.Equal(new int[] { 0, 12, 25, 100 }, progress);
             Assert.Contains("Bootloader cancelled by User!", info);
-            Assert.False(File.Exists(Path.Combine(_Dir, "flash.bin")));
+            Assert.False(File.Exists(_Flash));
         }
 
         [Fact]
@@ -173,7 +152,7 @@ namespace VELSATO.Tests
         public void ProgramRefusesMissingFile()
         {
             AVRBootLoaderTask task = new AVRBootLoaderTask();
-            Assert.Equal(-1, task.AvrBootloaderProgram(Path.Combine(_Dir, "missing.hex")));
+            Assert.Equal(-1, task.AvrBootloaderProgram(Path.Combine(_F.OutDir, "missing.hex")));
             Assert.Contains("missing.hex", task.ErrorMessage);
         }
 
@@ -184,8 +163,11 @@ namespace VELSATO.Tests
             silent.Start();
             try
             {
-                OpenPort(((IPEndPoint)silent.LocalEndpoint).Port);
+                _Port = new TcpInterface();
+                _Port.Port = "127.0.0.1";
+                _Port.TcpPort = ((IPEndPoint)silent.LocalEndpoint).Port;
                 _Port.Timeout = 10;
+                Assert.Equal(0, _Port.OpenPort());
                 AVRBootLoaderTask task = DispatcherTask();
                 string version = "x";
                 Assert.Equal(-1, task.CheckVersionOfRomLoader(ref version));
