@@ -4,6 +4,7 @@
  * Calls return 0 on success, else an error code below.
  * Build: gcc -shared -fPIC -o libdralefen-uapi.so uapi.c */
 #include <arpa/inet.h>
+#include <errno.h>
 #include <netinet/in.h>
 #include <sys/socket.h>
 #include <sys/time.h>
@@ -60,20 +61,34 @@ int SendData(int *session, const unsigned char *data, int len)
     ssize_t n;
     if (session == NULL || data == NULL || len < 0)
         return UAPI_ERR_PARAM;
-    for (; len > 0; data += n, len -= (int)n)
-        if ((n = send(*session, data, (size_t)len, MSG_NOSIGNAL)) <= 0)
+    while (len > 0)
+    {
+        n = send(*session, data, (size_t)len, MSG_NOSIGNAL);
+        if (n > 0)
+        {
+            data += n;
+            len -= (int)n;
+        }
+        else if (n == 0 || errno != EINTR)
             return UAPI_ERR_IO;
+    }
     return 0;
 }
 
-/* Reads at least minLen and at most maxLen bytes; *readLen is the number read. */
+/* Reads at least minLen and at most maxLen bytes; *readLen is the number read. A signal (Mono's
+ * garbage collector sends them) breaks a recv with a timeout even under SA_RESTART: read on. */
 int ReadData(int *session, unsigned char *data, int minLen, int maxLen, int *readLen)
 {
     ssize_t n;
     if (session == NULL || data == NULL || readLen == NULL || minLen > maxLen)
         return UAPI_ERR_PARAM;
-    for (*readLen = 0; *readLen < minLen; *readLen += (int)n)
-        if ((n = recv(*session, data + *readLen, (size_t)(maxLen - *readLen), 0)) <= 0)
+    for (*readLen = 0; *readLen < minLen; )
+    {
+        n = recv(*session, data + *readLen, (size_t)(maxLen - *readLen), 0);
+        if (n > 0)
+            *readLen += (int)n;
+        else if (n == 0 || errno != EINTR)
             return UAPI_ERR_IO;
+    }
     return 0;
 }

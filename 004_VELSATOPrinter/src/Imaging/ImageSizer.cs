@@ -53,7 +53,10 @@ namespace VELSATO.Imaging
                 g.PixelOffsetMode = PixelOffsetMode.HighQuality;
                 g.DrawImage(src, new Rectangle(0, 0, width, height), PAD, PAD, w, h, GraphicsUnit.Pixel);
             }
-            return result;
+            // libgdiplus (Mono) keeps what Graphics drew on a 32bppArgb bitmap in a surface of its own that
+            // undoes a later RotateFlip (EasyPrinterComm): hand out a copy that was never drawn on
+            using (result)
+                return BitmapReader.WriteArgb(BitmapReader.ReadArgb(result), width, height);
         }
         #endregion
     }
