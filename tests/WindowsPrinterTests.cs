@@ -1,13 +1,15 @@
 using System;
 using System.Collections.Generic;
 using Microsoft.Win32;
+using VELSATO.Interface;
 using VELSATO.Printer;
 using Xunit;
 
 namespace VELSATO.Tests
 {
-    // CUPS printers added by .ci/run: VelsatoWmiOnline, VelsatoWmiOffline (disabled);
-    // read through the WMI stand-in stubs/wmi.
+    // CUPS printers added by .ci/run: VelsatoWmiOnline, VelsatoWmiOffline (disabled), VelsatoWmiOther;
+    // read through the WMI stand-in stubs/wmi. One collection with the other tests that set VELSATO_PRINTERS.
+    [Collection("VELSATO_PRINTERS")]
     public class WindowsPrinterTests
     {
         [Fact]
@@ -52,6 +54,17 @@ namespace VELSATO.Tests
                 Registry.LocalMachine.DeleteSubKeyTree(usb, false);
                 Registry.LocalMachine.DeleteSubKeyTree(usbPrint, false);
             }
+        }
+
+        [Fact]
+        public void InstalledPrintersAreTheApiCapableOnes()
+        {
+            // GDI stand-in: the printers with a port in VELSATO_PRINTERS answer the driver API escape
+            Environment.SetEnvironmentVariable("VELSATO_PRINTERS", "VelsatoWmiOnline=9;VelsatoWmiOffline=9;VelsatoWmiOther");
+            Assert.Equal(new[] { "VelsatoWmiOnline" }, WindriverInterface.GetInstalledPrinters());
+            List<string> all = WindriverInterface.GetInstalledPrinters(false);
+            all.Sort();
+            Assert.Equal(new[] { "VelsatoWmiOffline", "VelsatoWmiOnline" }, all);
         }
     }
 }
