@@ -1,0 +1,143 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.IO.Ports;
+using System.Threading;
+using VELSATO.Interface;
+using VELSATO.Printer;
+using Xunit;
+
+namespace VELSATO.Tests
+{
+    /// <summary>
+    /// Mono never raises SerialPort.DataReceived: while data waits, a 1 ms timer raises the
+    /// port's received-data handler as the driver would. Nothing else of the transport changes.
+    /// </summary>
+    internal static class DataWaitingPoll
+    {
+        public static Timer Start(SerialPort port, SerialDataReceivedEventHandler handler)
+        {
+            object busy = new object();
+            return new Timer(delegate
+            {
+                if (!Monitor.TryEnter(busy))
+                    return;
+                try
+                {
+                    if (port.IsOpen && port.BytesToRead > 0)
+                        handler(port, null);
+                }
+                catch (Exception) { }   // closed meanwhile
+                finally { Monitor.Exit(busy); }
+            }, null, 1, 1);
+        }
+    }
+
+    public class PolledSerialInterface : SerialInterface
+    {
+        private readonly Timer _Poll;
+        public PolledSerialInterface() { _Poll = DataWaitingPoll.Start(comPort, comPort_DataReceived); }
+        protected override void Dispose(bool fDisposing) { _Poll.Dispose(); ClosePort(); base.Dispose(fDisposing); }
+    }
+
+    public class PolledUsbInterface : UsbInterface
+    {
+        private readonly Timer _Poll;
+        public PolledUsbInterface() { _Poll = DataWaitingPoll.Start(comPort, comPort_DataReceived); }
+        protected override void Dispose(bool fDisposing) { _Poll.Dispose(); ClosePort(); base.Dispose(fDisposing); }
+    }
+
+    /// <summary>
+    /// The printer stand-in and a pty pair (socat) whose other end is connected to its loopback
+    /// port; Port is the pty to open as the serial port.
+    /// </summary>
+    public sealed class SerialPrinterFixture : IDisposable
+    {
+        public readonly string Dir = Path.Combine(Path.GetTempPath(), "serial-" + Guid.NewGuid().ToString("N"));
+        public readonly string Port;
+        private readonly Process _Printer, _Socat;
+
+        public SerialPrinterFixture()
+        {
+            Directory.CreateDirectory(Dir);
+            string root = AppDomain.CurrentDomain.BaseDirectory;
+            while (!Directory.Exists(Path.Combine(root, "stubs")))
+                root = Path.GetDirectoryName(root.TrimEnd('/'));
+            ProcessStartInfo psi = new ProcessStartInfo("mono", Path.Combine(root, "stubs/printer/bin/Debug/net48/PrinterStandIn.exe") + " 0 " + Dir);
+            psi.UseShellExecute = false;
+            psi.RedirectStandardOutput = true;
+            _Printer = Process.Start(psi);
+            string tcpPort = _Printer.StandardOutput.ReadLine().Split(' ')[1];
+            Port = Path.Combine(Dir, "ttyV0");
+            psi = new ProcessStartInfo("socat", "pty,link=" + Port + ",raw,echo=0 tcp:127.0.0.1:" + tcpPort);
+            psi.UseShellExecute = false;
+            _Socat = Process.Start(psi);
+            for (int i = 0; i < 100 && !File.Exists(Port); i++)
+                Thread.Sleep(50);
+        }
+
+        public void Dispose()
+        {
+            foreach (Process p in new Process[] { _Socat, _Printer })
+            {
+                if (!p.HasExited)
+                    p.Kill();
+                p.WaitForExit();
+            }
+            Directory.Delete(Dir, true);
+        }
+    }
+
+    public class SmartSerialTests : IClassFixture<SerialPrinterFixture>, IDisposable
+    {
+        private readonly SerialPrinterFixture _Fx;
+        private readonly PolledSerialInterface _Port = new PolledSerialInterface();
+        private readonly SmartComm _Smart = new SmartComm();
+        private readonly List<string> _Messages = new List<string>();
+
+        public SmartSerialTests(SerialPrinterFixture fx)
+        {
+            _Fx = fx;
+            _Port.Port = fx.Port;
+            _Port.ComBaudRate = 115200;
+            _Port.Asyncron = true;
+            Assert.Equal(0, _Port.OpenPort());
+            _Smart.ComPort = _Port;
+            _Smart.MessageEvent += delegate (object sender, PrinterMessageEventArgs e)
+            {
+                lock (_Messages)
+                    _Messages.Add(e.Message);
+            };
+        }
+
+        public void Dispose()
+        {
+            _Port.Dispose();
+        }
+
+        private bool Seen(string text)
+        {
+            for (int i = 0; i < 100; i++)
+            {
+                lock (_Messages)
+                    foreach (string m in _Messages)
+                        if (m.Contains(text))
+                            return true;
+                Thread.Sleep(50);
+            }
+            return false;
+        }
+
+        [Fact]
+        public void SerialHandshakeThenFirmwareAndReset()
+        {
+            string version = "";
+            Assert.Equal(0, _Smart.GetFirmware(ref version));
+            Assert.True(Seen("New Serialnumber received!"));
+            Assert.True(Seen("Firmware (SMART01.07) received!"));
+            Assert.Equal(0, _Smart.PrinterReset1());
+            Assert.True(Seen("RESET OK!"));
+        }
+    }
+}
