@@ -129,15 +129,53 @@ namespace VELSATO.Tests
             return false;
         }
 
+        /// <summary>
+        /// Runs one command and waits for its answer's message, so the next command's state does
+        /// not take the answer.
+        /// </summary>
+        private void Step(Func<int> command, string answer)
+        {
+            lock (_Messages)
+                _Messages.Clear();
+            Assert.Equal(0, command());
+            Assert.True(Seen(answer), answer);
+        }
+
         [Fact]
-        public void SerialHandshakeThenFirmwareAndReset()
+        public void SerialHandshakeThenFirmwareStatusAndReset()
         {
             string version = "";
-            Assert.Equal(0, _Smart.GetFirmware(ref version));
+            byte state = 0;
+            Step(delegate { return _Smart.GetFirmware(ref version); }, "Firmware (SMART01.07) received!");
             Assert.True(Seen("New Serialnumber received!"));
-            Assert.True(Seen("Firmware (SMART01.07) received!"));
-            Assert.Equal(0, _Smart.PrinterReset1());
-            Assert.True(Seen("RESET OK!"));
+            Step(delegate { return _Smart.PrinterState(ref state); }, "Status-Answer {OK} received!");
+            Assert.True(Seen("Error: 0x00 no error"));
+            Step(_Smart.PrinterReset1, "RESET OK!");
+        }
+
+        [Fact]
+        public void CardPrintStartIsAcknowledged()
+        {
+            string dd = "";
+            Step(_Smart.ResetDirectionDetection, ":: 0x06 0x");
+            Step(_Smart.FeedCardFromFrontSlot, SmartComm.STATE_FEED_READY);
+            Step(delegate { return _Smart.ReadDirectionDetection(ref dd); }, "Direction Detection Value (000000001) received!");
+            _Smart.InitPrintData();
+            _Smart.AddPrintArea(2, 40, 100, 300);
+            _Smart.AddText("Hello", 5, 120, false, false, PrinterFonts.Medium, false);
+            Step(_Smart.PrintCard, "Status-Answer {PRINT-START} received!");
+            Assert.True(Seen(SmartComm.STATE_PRINT_DONE));
+            Assert.Equal("area 100 300\ntext 05 120 Hello\nrows 0\n", File.ReadAllText(Path.Combine(_Fx.Dir, "smart-print.txt")));
+        }
+
+        [Fact]
+        public void PrintWithoutCardIsRefusedWithItsErrorText()
+        {
+            Step(_Smart.ExitCard, SmartComm.STATE_TICKET_EJECTED);
+            _Smart.InitPrintData();
+            _Smart.AddText("Hello", 5, 120, false, false, PrinterFonts.Medium, false);
+            Step(_Smart.PrintCard, "Status-Answer {NOK} received!");
+            Assert.True(Seen("Error: 0x08 Print error: no ticket in printer (print job)"));
         }
     }
 }
