@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
@@ -6,6 +7,7 @@ using System.IO.Ports;
 using System.Threading;
 using VELSATO.Interface;
 using VELSATO.Printer;
+using DataReceivedEventArgs = VELSATO.Interface.DataReceivedEventArgs;
 using Xunit;
 
 namespace VELSATO.Tests
@@ -86,6 +88,54 @@ namespace VELSATO.Tests
                 p.WaitForExit();
             }
             Directory.Delete(Dir, true);
+        }
+    }
+
+    public class SerialInterfaceTests : IClassFixture<SerialPrinterFixture>, IDisposable
+    {
+        private readonly SerialPrinterFixture _Fx;
+        private readonly PolledSerialInterface _Port = new PolledSerialInterface();
+        private readonly BlockingCollection<DataReceivedEventArgs> _Answers = new BlockingCollection<DataReceivedEventArgs>();
+
+        public SerialInterfaceTests(SerialPrinterFixture fx)
+        {
+            _Fx = fx;
+            _Port.Port = fx.Port;
+            _Port.DataReceived += delegate (object sender, DataReceivedEventArgs e) { _Answers.Add(e); };
+        }
+
+        public void Dispose()
+        {
+            _Port.Dispose();
+        }
+
+        private DataReceivedEventArgs Next()
+        {
+            DataReceivedEventArgs e;
+            Assert.True(_Answers.TryTake(out e, 5000), "no answer");
+            return e;
+        }
+
+        [Fact]
+        public void SilentPrinterGivesTimeout()
+        {
+            _Port.Timeout = 200;
+            Assert.Equal(0, _Port.OpenPortHS(Handshake.None));
+            Stopwatch watch = Stopwatch.StartNew();
+            Assert.Equal(0, _Port.SendWithReceive(new byte[] { 0 }, 1, 10));   // a byte the printer drops
+            DataReceivedEventArgs e = Next();
+            Assert.True(e.TimeoutOccured);
+            Assert.Equal(0, e.BytesReceived);
+            Assert.True(watch.ElapsedMilliseconds >= 200);
+        }
+
+        [Fact]
+        public void MissingPortIsRefused()
+        {
+            _Port.Port = Path.Combine(_Fx.Dir, "ttyMissing");
+            Assert.Equal(-1, _Port.OpenPort());
+            Assert.False(_Port.IsOpen);
+            Assert.Equal(-1, _Port.SendWithReceive(new byte[] { 0x1b, (byte)'a' }, 2, 10));
         }
     }
 
