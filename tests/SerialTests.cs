@@ -116,6 +116,53 @@ namespace VELSATO.Tests
             return e;
         }
 
+        private static byte[] Esc(string command)
+        {
+            byte[] b = null;
+            StringUtils.StringToByteArray("\x1b" + command, ref b);
+            return b;
+        }
+
+        private static string Text(DataReceivedEventArgs e)
+        {
+            return StringUtils.ConvertDataToString(e.Data, e.BytesReceived, false);
+        }
+
+        [Fact]
+        public void SynchronousAnswersOfFixedLengthAndUpToCarriageReturn()
+        {
+            _Port.ComBaudRate = 19200;
+            _Port.ComParity = Parity.Even;   // a pty keeps no parity: not seen below
+            Assert.Equal(0, _Port.OpenPortHS(Handshake.RequestToSend));
+            ProcessStartInfo psi = new ProcessStartInfo("stty", "-a -F " + _Fx.Port);
+            psi.UseShellExecute = false;
+            psi.RedirectStandardOutput = true;
+            string stty = Process.Start(psi).StandardOutput.ReadToEnd();
+            Assert.Contains("speed 19200 baud", stty);
+            Assert.Contains(" crtscts", stty);
+
+            Assert.Equal(0, _Port.SendWithReceive(Esc("a"), 2, 10));
+            DataReceivedEventArgs e = Next();
+            Assert.False(e.TimeoutOccured);
+            Assert.Equal("CX01.05.12", Text(e));
+            Assert.Equal(0, _Port.SendWithReceive(Esc("*"), 2, -1));
+            e = Next();
+            Assert.Equal(-1, e.BytesToReceive);
+            Assert.Equal("EP0412 build 2015-03-18 10:22\r", Text(e));
+        }
+
+        [Fact]
+        public void AsynchronousModePassesEveryByteOn()
+        {
+            _Port.Asyncron = true;
+            Assert.Equal(0, _Port.OpenPort());
+            Assert.Equal(0, _Port.Send(Esc("a"), 2));
+            string answer = "";
+            while (answer.Length < 10)
+                answer += Text(Next());
+            Assert.Equal("CX01.05.12", answer);
+        }
+
         [Fact]
         public void SilentPrinterGivesTimeout()
         {
