@@ -2,9 +2,11 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Drawing;
 using System.IO;
 using System.IO.Ports;
 using System.Threading;
+using VELSATO.Imaging;
 using VELSATO.Interface;
 using VELSATO.Printer;
 using DataReceivedEventArgs = VELSATO.Interface.DataReceivedEventArgs;
@@ -54,19 +56,21 @@ namespace VELSATO.Tests
     /// The printer stand-in and a pty pair (socat) whose other end is connected to its loopback
     /// port; Port is the pty to open as the serial port.
     /// </summary>
-    public sealed class SerialPrinterFixture : IDisposable
+    public class SerialPrinterFixture : IDisposable
     {
         public readonly string Dir = Path.Combine(Path.GetTempPath(), "serial-" + Guid.NewGuid().ToString("N"));
         public readonly string Port;
         private readonly Process _Printer, _Socat;
 
-        public SerialPrinterFixture()
+        public SerialPrinterFixture() : this("cxone") { }
+
+        protected SerialPrinterFixture(string model)
         {
             Directory.CreateDirectory(Dir);
             string root = AppDomain.CurrentDomain.BaseDirectory;
             while (!Directory.Exists(Path.Combine(root, "stubs")))
                 root = Path.GetDirectoryName(root.TrimEnd('/'));
-            ProcessStartInfo psi = new ProcessStartInfo("mono", Path.Combine(root, "stubs/printer/bin/Debug/net48/PrinterStandIn.exe") + " 0 " + Dir);
+            ProcessStartInfo psi = new ProcessStartInfo("mono", Path.Combine(root, "stubs/printer/bin/Debug/net48/PrinterStandIn.exe") + " 0 " + Dir + " " + model);
             psi.UseShellExecute = false;
             psi.RedirectStandardOutput = true;
             _Printer = Process.Start(psi);
@@ -88,6 +92,55 @@ namespace VELSATO.Tests
                 p.WaitForExit();
             }
             Directory.Delete(Dir, true);
+        }
+    }
+
+    public sealed class EasySerialPrinterFixture : SerialPrinterFixture
+    {
+        public EasySerialPrinterFixture() : base("easy") { }
+    }
+
+    public class UsbEasyPrinterTests : IClassFixture<EasySerialPrinterFixture>
+    {
+        private readonly EasySerialPrinterFixture _Fx;
+
+        public UsbEasyPrinterTests(EasySerialPrinterFixture fx)
+        {
+            _Fx = fx;
+        }
+
+        [Fact]
+        public void CompressedPrintOverUsbShowsTheBitmap()
+        {
+            using (PolledUsbInterface port = new PolledUsbInterface())
+            using (Bitmap bmp = new Bitmap(64, 64))
+            {
+                port.Port = _Fx.Port;
+                Assert.Equal(0, port.OpenPort());
+                EasyPrinterComm easy = new EasyPrinterComm();
+                easy.ComPort = port;
+                easy.WaitForAnswer = true;
+                Assert.Equal(0, easy.FeedCardFromFrontSlot());
+                Graphics g = Graphics.FromImage(bmp);
+                g.Clear(Color.White);
+                g.FillRectangle(Brushes.Black, 0, 0, 32, 64);
+                g.Dispose();
+                easy.InitPrintData();
+                easy.AddBitmap(2, 200, bmp, 8, 64, Ditheringalgorithm.Dither_None);
+                Assert.Equal(0, easy.PrintCard());
+                string card = Path.Combine(_Fx.Dir, "card-1.png");
+                for (int i = 0; i < 100 && !File.Exists(card); i++)
+                    Thread.Sleep(50);
+                Thread.Sleep(200);
+                Assert.Equal(0x412, easy.PrinterFirmwareVersion);
+                string job = File.ReadAllText(Path.Combine(_Fx.Dir, "card-1.txt"));
+                Assert.Contains("raster", job);
+                using (Bitmap printed = new Bitmap(card))
+                {
+                    Assert.Equal(Color.Black.ToArgb(), printed.GetPixel(16 + 10, 210).ToArgb());
+                    Assert.Equal(Color.White.ToArgb(), printed.GetPixel(16 + 50, 210).ToArgb());
+                }
+            }
         }
     }
 
