@@ -75,6 +75,7 @@ namespace VELSATO.Tests
             psi.RedirectStandardOutput = true;
             _Printer = Process.Start(psi);
             string tcpPort = _Printer.StandardOutput.ReadLine().Split(' ')[1];
+            ThreadPool.QueueUserWorkItem(delegate { _Printer.StandardOutput.ReadToEnd(); });
             Port = Path.Combine(Dir, "ttyV0");
             psi = new ProcessStartInfo("socat", "pty,link=" + Port + ",raw,echo=0 tcp:127.0.0.1:" + tcpPort);
             psi.UseShellExecute = false;
