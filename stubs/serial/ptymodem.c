@@ -2,12 +2,17 @@
  * A pty has no modem lines, so the ioctls Mono's SerialPort uses for DTR/RTS fail with ENOTTY.
  * Where the real ioctl fails that way on a terminal, this keeps the lines per descriptor and reports
  * CTS/DSR/CD as set. Everything else goes to the real ioctl.
+ * A pty passes written bytes on only when the other end reads them, so flushing its output (as
+ * SerialPort.DiscardOutBuffer does before each write) would drop bytes a serial line has sent
+ * already: on a pty, output counts as sent and only input is flushed.
  * Build: gcc -shared -fPIC -o libptymodem.so ptymodem.c -ldl */
 #define _GNU_SOURCE
 #include <dlfcn.h>
 #include <errno.h>
 #include <stdarg.h>
 #include <sys/ioctl.h>
+#include <sys/stat.h>
+#include <sys/sysmacros.h>
 #include <termios.h>
 
 static int lines[1024];
@@ -36,4 +41,17 @@ int ioctl(int fd, unsigned long req, ...)
     case TIOCMBIC: lines[fd] &= ~*p; return 0;
     }
     return ret;
+}
+
+int tcflush(int fd, int queue)
+{
+    static int (*real)(int, int);
+    struct stat st;
+
+    if (!real)
+        real = (int (*)(int, int))dlsym(RTLD_NEXT, "tcflush");
+    if (queue != TCIFLUSH && fstat(fd, &st) == 0 && S_ISCHR(st.st_mode)
+        && major(st.st_rdev) >= 136 && major(st.st_rdev) <= 143)   /* pty slaves */
+        return queue == TCOFLUSH ? 0 : real(fd, TCIFLUSH);
+    return real(fd, queue);
 }
