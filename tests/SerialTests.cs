@@ -54,45 +54,31 @@ namespace VELSATO.Tests
 
     /// <summary>
     /// The printer stand-in and a pty pair (socat) whose other end is connected to its loopback
-    /// port; Port is the pty to open as the serial port.
+    /// port; Tty is the pty to open as the serial port.
     /// </summary>
-    public class SerialPrinterFixture : IDisposable
+    public class SerialPrinterFixture : PrinterStandInFixture, IDisposable
     {
-        public readonly string Dir = Path.Combine(Path.GetTempPath(), "serial-" + Guid.NewGuid().ToString("N"));
-        public readonly string Port;
-        private readonly Process _Printer, _Socat;
+        public readonly string Tty;
+        private readonly Process _Socat;
 
         public SerialPrinterFixture() : this("cxone") { }
 
-        protected SerialPrinterFixture(string model)
+        protected SerialPrinterFixture(string model) : base(model)
         {
-            Directory.CreateDirectory(Dir);
-            string root = AppDomain.CurrentDomain.BaseDirectory;
-            while (!Directory.Exists(Path.Combine(root, "stubs")))
-                root = Path.GetDirectoryName(root.TrimEnd('/'));
-            ProcessStartInfo psi = new ProcessStartInfo("mono", Path.Combine(root, "stubs/printer/bin/Debug/net48/PrinterStandIn.exe") + " 0 " + Dir + " " + model);
-            psi.UseShellExecute = false;
-            psi.RedirectStandardOutput = true;
-            _Printer = Process.Start(psi);
-            string tcpPort = _Printer.StandardOutput.ReadLine().Split(' ')[1];
-            ThreadPool.QueueUserWorkItem(delegate { _Printer.StandardOutput.ReadToEnd(); });
-            Port = Path.Combine(Dir, "ttyV0");
-            psi = new ProcessStartInfo("socat", "pty,link=" + Port + ",raw,echo=0 tcp:127.0.0.1:" + tcpPort);
+            Tty = Path.Combine(OutDir, "ttyV0");
+            ProcessStartInfo psi = new ProcessStartInfo("socat", "pty,link=" + Tty + ",raw,echo=0 tcp:127.0.0.1:" + Port);
             psi.UseShellExecute = false;
             _Socat = Process.Start(psi);
-            for (int i = 0; i < 100 && !File.Exists(Port); i++)
+            for (int i = 0; i < 100 && !File.Exists(Tty); i++)
                 Thread.Sleep(50);
         }
 
-        public void Dispose()
+        public new void Dispose()
         {
-            foreach (Process p in new Process[] { _Socat, _Printer })
-            {
-                if (!p.HasExited)
-                    p.Kill();
-                p.WaitForExit();
-            }
-            Directory.Delete(Dir, true);
+            if (!_Socat.HasExited)
+                _Socat.Kill();
+            _Socat.WaitForExit();
+            base.Dispose();
         }
     }
 
@@ -116,7 +102,7 @@ namespace VELSATO.Tests
             using (PolledUsbInterface port = new PolledUsbInterface())
             using (Bitmap bmp = new Bitmap(64, 64))
             {
-                port.Port = _Fx.Port;
+                port.Port = _Fx.Tty;
                 Assert.Equal(0, port.OpenPort());
                 EasyPrinterComm easy = new EasyPrinterComm();
                 easy.ComPort = port;
@@ -124,22 +110,21 @@ namespace VELSATO.Tests
                 Assert.Equal(0, easy.FeedCardFromFrontSlot());
                 Graphics g = Graphics.FromImage(bmp);
                 g.Clear(Color.White);
-                g.FillRectangle(Brushes.Black, 0, 0, 32, 64);
+                g.FillRectangle(Brushes.Black, 0, 0, 32, 64);   // left half
                 g.Dispose();
                 easy.InitPrintData();
-                easy.AddBitmap(2, 200, bmp, 8, 64, Ditheringalgorithm.Dither_None);
+                easy.AddBitmap(0, 200, bmp, 8, 64, Ditheringalgorithm.Dither_None);
+                int from = _Fx.LineCount;
                 Assert.Equal(0, easy.PrintCard());
-                string card = Path.Combine(_Fx.Dir, "card-1.png");
-                for (int i = 0; i < 100 && !File.Exists(card); i++)
-                    Thread.Sleep(50);
-                Thread.Sleep(200);
+                string card = _Fx.WaitForCard(from);
                 Assert.Equal(0x412, easy.PrinterFirmwareVersion);
-                string job = File.ReadAllText(Path.Combine(_Fx.Dir, "card-1.txt"));
-                Assert.Contains("raster", job);
+                Assert.Contains("raster 64 rows y 263-200", File.ReadAllText(Path.ChangeExtension(card, "txt")));
                 using (Bitmap printed = new Bitmap(card))
                 {
-                    Assert.Equal(Color.Black.ToArgb(), printed.GetPixel(16 + 10, 210).ToArgb());
-                    Assert.Equal(Color.White.ToArgb(), printed.GetPixel(16 + 50, 210).ToArgb());
+                    Assert.Equal(Color.Black.ToArgb(), printed.GetPixel(10, 230).ToArgb());
+                    Assert.Equal(Color.White.ToArgb(), printed.GetPixel(50, 230).ToArgb());
+                    Assert.Equal(Color.White.ToArgb(), printed.GetPixel(10, 199).ToArgb());
+                    Assert.Equal(Color.White.ToArgb(), printed.GetPixel(10, 264).ToArgb());
                 }
             }
         }
@@ -154,7 +139,7 @@ namespace VELSATO.Tests
         public SerialInterfaceTests(SerialPrinterFixture fx)
         {
             _Fx = fx;
-            _Port.Port = fx.Port;
+            _Port.Port = fx.Tty;
             _Port.DataReceived += delegate (object sender, DataReceivedEventArgs e) { _Answers.Add(e); };
         }
 
@@ -188,7 +173,7 @@ namespace VELSATO.Tests
             _Port.ComBaudRate = 19200;
             _Port.ComParity = Parity.Even;   // a pty keeps no parity: not seen below
             Assert.Equal(0, _Port.OpenPortHS(Handshake.RequestToSend));
-            ProcessStartInfo psi = new ProcessStartInfo("stty", "-a -F " + _Fx.Port);
+            ProcessStartInfo psi = new ProcessStartInfo("stty", "-a -F " + _Fx.Tty);
             psi.UseShellExecute = false;
             psi.RedirectStandardOutput = true;
             string stty = Process.Start(psi).StandardOutput.ReadToEnd();
@@ -233,7 +218,7 @@ namespace VELSATO.Tests
         [Fact]
         public void MissingPortIsRefused()
         {
-            _Port.Port = Path.Combine(_Fx.Dir, "ttyMissing");
+            _Port.Port = Path.Combine(_Fx.OutDir, "ttyMissing");
             Assert.Equal(-1, _Port.OpenPort());
             Assert.False(_Port.IsOpen);
             Assert.Equal(-1, _Port.SendWithReceive(new byte[] { 0x1b, (byte)'a' }, 2, 10));
@@ -250,7 +235,7 @@ namespace VELSATO.Tests
         public SmartSerialTests(SerialPrinterFixture fx)
         {
             _Fx = fx;
-            _Port.Port = fx.Port;
+            _Port.Port = fx.Tty;
             _Port.ComBaudRate = 115200;
             _Port.Asyncron = true;
             Assert.Equal(0, _Port.OpenPort());
@@ -316,7 +301,7 @@ namespace VELSATO.Tests
             _Smart.AddText("Hello", 5, 120, false, false, PrinterFonts.Medium, false);
             Step(_Smart.PrintCard, "Status-Answer {PRINT-START} received!");
             Assert.True(Seen(SmartComm.STATE_PRINT_DONE));
-            Assert.Equal("area 100 300\ntext 05 120 Hello\nrows 0\n", File.ReadAllText(Path.Combine(_Fx.Dir, "smart-print.txt")));
+            Assert.Equal("area 100 300\ntext 05 120 Hello\nrows 0\n", File.ReadAllText(Path.Combine(_Fx.OutDir, "smart-print.txt")));
         }
 
         [Fact]
