@@ -111,6 +111,7 @@ namespace VELSATO.Tests
                 Graphics g = Graphics.FromImage(bmp);
                 g.Clear(Color.White);
                 g.FillRectangle(Brushes.Black, 0, 0, 32, 64);   // left half
+                g.FillRectangle(Brushes.Black, 32, 0, 32, 8);   // and a bar along the top
                 g.Dispose();
                 easy.InitPrintData();
                 easy.AddBitmap(0, 200, bmp, 8, 64, Ditheringalgorithm.Dither_None);
@@ -123,6 +124,7 @@ namespace VELSATO.Tests
                 {
                     Assert.Equal(Color.Black.ToArgb(), printed.GetPixel(10, 230).ToArgb());
                     Assert.Equal(Color.White.ToArgb(), printed.GetPixel(50, 230).ToArgb());
+                    Assert.Equal(Color.Black.ToArgb(), printed.GetPixel(50, 203).ToArgb());
                     Assert.Equal(Color.White.ToArgb(), printed.GetPixel(10, 199).ToArgb());
                     Assert.Equal(Color.White.ToArgb(), printed.GetPixel(10, 264).ToArgb());
                 }
