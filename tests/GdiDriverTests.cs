@@ -14,6 +14,7 @@ namespace VELSATO.Tests
     /// Bitmaps through the GDI stand-in (stubs/gdi); the Windows printer driver path through it and
     /// the driver API stand-in (stubs/uapi). One class: the tests set VELSATO_PRINTERS for the process.
     /// </summary>
+    [Collection("VELSATO_PRINTERS")]
     public class GdiDriverTests : StandInTests, IClassFixture<EasyStandInFixture>
     {
         public GdiDriverTests(EasyStandInFixture f) : base(f) { }
