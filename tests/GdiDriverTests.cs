@@ -19,11 +19,6 @@ namespace VELSATO.Tests
     {
         public GdiDriverTests(EasyStandInFixture f) : base(f) { }
 
-        private static bool Black(Bitmap b, int x, int y)
-        {
-            return b.GetPixel(x, y).GetBrightness() < 0.5;
-        }
-
         [Fact]
         public void SmartCreatePrintDCGivesRasterLines()
         {

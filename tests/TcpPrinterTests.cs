@@ -36,6 +36,11 @@ namespace VELSATO.Tests
         {
             return File.ReadAllLines(Path.ChangeExtension(_F.WaitForCard(fromLine), ".txt"));
         }
+
+        protected static bool Black(Bitmap b, int x, int y)
+        {
+            return b.GetPixel(x, y).GetBrightness() < 0.5;
+        }
     }
 
     public class TcpInterfaceTests : StandInTests, IClassFixture<PrinterStandInFixture>
@@ -303,11 +308,6 @@ namespace VELSATO.Tests
     public class CXonePrintTests : StandInTests, IClassFixture<PrinterStandInFixture>
     {
         public CXonePrintTests(PrinterStandInFixture f) : base(f) { }
-
-        private static bool Black(Bitmap b, int x, int y)
-        {
-            return b.GetPixel(x, y).GetBrightness() < 0.5;
-        }
 
         [Fact]
         public void PrintsCardWithAreaTextsAndBitmap()
