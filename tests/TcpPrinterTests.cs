@@ -548,6 +548,8 @@ namespace VELSATO.Tests
                     _printerDispatcher.PrinterState();
                 else if (_AutoState == 2)
                 {
+                    // a loaded machine may take a second to answer; only the unanswered eject times out soon
+                    _printerDispatcher.ComPort.Timeout = 20;
                     byte[] eject = { 0x1B, (byte)'3' };
                     _printerDispatcher.SendPrinterData(ref eject, 2, 1);
                 }
@@ -565,14 +567,14 @@ namespace VELSATO.Tests
         [Fact]
         public void SubclassHandlesMessagesOnTimerThread()
         {
-            TcpInterface port = _F.Open(20);
+            TcpInterface port = _F.Open(2000);
             PrinterDispatcher d = new PrinterDispatcher();
             d.Type = PT.CXone;
             d.ComPort = port;
             d.FeedCardFromHopper();
             Job job = new Job(d);
             job.StartPrintJob();
-            bool done = job.Done.WaitOne(10000);
+            bool done = job.Done.WaitOne(30000);
             job.StopPrintJob();
             int steps = job.Steps.Count;
             d.GetFirmware();

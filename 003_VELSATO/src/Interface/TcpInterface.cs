@@ -533,7 +533,8 @@ namespace VELSATO.Interface
             else
             {
                 // On timeout the timer is disposed, so the next Send, SendWithReceive or Receive
-                // has to create a new one.
+                // has to create a new one. A tick already queued still runs after Dispose, so the
+                // flag is cleared too, or it would report the same timeout again.
                 if (timerReadIntervall != null)
                 {
                     timerReadIntervall.Dispose();
@@ -542,6 +543,7 @@ namespace VELSATO.Interface
                 _mBytesToReceive = 0;
                 _mBytesReceivedUntilNow = 0;
                 _Timeout = -1;
+                mTimeout = false;
                 
                 DoLogging("TCP Timeout");
                 DoLogging("TCP Timeout: Send Answer with 0 Bytes and error-flag!");
