@@ -94,6 +94,48 @@ namespace VELSATO.Tests
         }
 
         [Fact]
+        public void ReplyInTwoPiecesIsHandedOnWhole()
+        {
+            TcpListener l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            Thread printer = new Thread(delegate ()
+            {
+                using (TcpClient c = l.AcceptTcpClient())
+                {
+                    NetworkStream s = c.GetStream();
+                    foreach (string reply in new[] { "CX01|.05.12", "+0|31\r" })
+                    {
+                        s.ReadByte();   // ESC and the command letter
+                        s.ReadByte();
+                        foreach (string piece in reply.Split('|'))
+                        {
+                            s.Write(B(piece), 0, piece.Length);
+                            Thread.Sleep(40);
+                        }
+                    }
+                    s.ReadByte();   // until the port closes
+                }
+            });
+            printer.Start();
+            List<DataReceivedEventArgs> answers = new List<DataReceivedEventArgs>();
+            AutoResetEvent got = new AutoResetEvent(false);
+            using (TcpInterface port = new TcpInterface())
+            {
+                port.Port = "127.0.0.1";
+                port.TcpPort = ((IPEndPoint)l.LocalEndpoint).Port;
+                port.DataReceived += delegate (object s, DataReceivedEventArgs e) { answers.Add(e); got.Set(); };
+                Assert.Equal(0, port.OpenPort());
+                Assert.Equal(0, port.SendWithReceive(B("\x1b" + "a"), 2, 10));
+                Assert.True(got.WaitOne(5000));
+                Assert.Equal(0, port.SendWithReceive(B("\x1b" + "b"), 2, -1));
+                Assert.True(got.WaitOne(5000));
+            }
+            printer.Join();
+            l.Stop();
+            Assert.Equal(new[] { "CX01.05.12", "+031<0D>" }, answers.ConvertAll(e => StringUtils.ConvertDataToString(e.Data, e.BytesReceived, true)).ToArray());
+        }
+
+        [Fact]
         public void OpenRefusedWhenNothingListens()
         {
             TcpListener l = new TcpListener(IPAddress.Loopback, 0);

@@ -426,6 +426,7 @@ namespace VELSATO.Interface
         #endregion
 
         private int _InReadTick = 0;
+        private byte[] _ReadData = new byte[4096];
 
         /// <summary>
         /// Timer ticks overlap when one runs late (seen under Mono), and two ticks reading the same
@@ -454,10 +455,9 @@ namespace VELSATO.Interface
             if(_IsOpen == false)
                 return;
 
-            // A fresh buffer on each tick means a reply is only assembled when all of it can be
-            // read within one tick. The byte index carries over between ticks, but bytes read
-            // earlier are in the previous buffer.
-            byte[] Data = new byte[4096];
+            // The bytes of one reply stay in one buffer from tick to tick, like the byte index; a
+            // reply handed on keeps that array and the next one starts in a fresh buffer.
+            byte[] Data = _ReadData;
 
             if (mTimeout == false)
             {
@@ -501,6 +501,7 @@ namespace VELSATO.Interface
                             {
                                 _mBytesToReceive = 0;
                                 _mBytesReceivedUntilNow = 0;
+                                _ReadData = new byte[4096];
                                 DoDataReceived(iBytesToRecv, iBytesRec, Data, false);
                                 break;
                             }
@@ -515,6 +516,7 @@ namespace VELSATO.Interface
                             {
                                 _mBytesToReceive = 0;
                                 _mBytesReceivedUntilNow = 0;
+                                _ReadData = new byte[4096];
                                 DoDataReceived(iBytesToRecv, iBytesToRecv, Data, false); 
                                 break;
                             }
