@@ -110,8 +110,9 @@ namespace VELSATO.Tests
                 Assert.Equal(0, easy.FeedCardFromFrontSlot());
                 Graphics g = Graphics.FromImage(bmp);
                 g.Clear(Color.White);
-                g.FillRectangle(Brushes.Black, 0, 0, 32, 64);   // left half
-                g.FillRectangle(Brushes.Black, 32, 0, 32, 8);   // and a bar along the top
+                // the top 8 rows, sent last, stay blank: the block ends in one long zero run
+                g.FillRectangle(Brushes.Black, 0, 8, 32, 56);   // left half
+                g.FillRectangle(Brushes.Black, 32, 8, 32, 8);   // and a bar below the blank rows
                 g.Dispose();
                 easy.InitPrintData();
                 easy.AddBitmap(0, 200, bmp, 8, 64, Ditheringalgorithm.Dither_None);
@@ -124,7 +125,9 @@ namespace VELSATO.Tests
                 {
                     Assert.Equal(Color.Black.ToArgb(), printed.GetPixel(10, 230).ToArgb());
                     Assert.Equal(Color.White.ToArgb(), printed.GetPixel(50, 230).ToArgb());
-                    Assert.Equal(Color.Black.ToArgb(), printed.GetPixel(50, 203).ToArgb());
+                    Assert.Equal(Color.Black.ToArgb(), printed.GetPixel(50, 211).ToArgb());
+                    Assert.Equal(Color.White.ToArgb(), printed.GetPixel(10, 203).ToArgb());
+                    Assert.Equal(Color.Black.ToArgb(), printed.GetPixel(10, 208).ToArgb());
                     Assert.Equal(Color.White.ToArgb(), printed.GetPixel(10, 199).ToArgb());
                     Assert.Equal(Color.White.ToArgb(), printed.GetPixel(10, 264).ToArgb());
                 }

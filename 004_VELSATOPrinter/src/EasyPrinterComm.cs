@@ -1799,16 +1799,16 @@ namespace VELSATO.Printer
             int iEnd = -1;
 
             // Suche start 2 Zeichen
-            while (iPos < strCommand.Length)
+            while (iPos <= strCommand.Length)
             {
-                if (strCommand[iPos] == ZipChar && iStart < 0)
+                if (iPos < strCommand.Length && strCommand[iPos] == ZipChar && iStart < 0)
                 {
                     iStart = iPos;
                 }
 
-                // A run ends at the first non-zero byte, or once it passes 0xEFFF bytes so that
-                // the count fits in two bytes.
-                if (((iStart != -1) && (strCommand[iPos] != ZipChar)) ||
+                // A run ends at the first non-zero byte, at the end of the data, or once it passes
+                // 0xEFFF bytes so that the count fits in two bytes.
+                if (((iStart != -1) && (iPos == strCommand.Length || strCommand[iPos] != ZipChar)) ||
                     ((iStart != -1) && ((iPos - iStart) > 0xefff)))
                 {
                     iEnd = iPos;

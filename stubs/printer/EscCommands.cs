@@ -507,7 +507,9 @@ namespace PrinterStandIn
 
         /// <summary>
         /// ESC |U and four length bytes: the Easy printer's compressed raster, rows of 96 bytes in
-        /// which a run of zeros is sent as 00 and the run length - 1 in two bytes.
+        /// which a run of zeros is sent as 00 and the run length - 1 in two bytes. Every 00 starts
+        /// a run; a block whose last run is cut off or that does not decode to whole rows is
+        /// refused (logged, not printed).
         /// </summary>
         private string Compressed()
         {
@@ -517,20 +519,26 @@ namespace PrinterStandIn
             List<byte> raw = new List<byte>();
             for (int i = 0; i < z.Length; i++)
             {
-                if (z[i] == 0 && i + 2 < z.Length)
+                if (z[i] != 0)
+                    raw.Add(z[i]);
+                else if (i + 2 < z.Length)
                 {
                     raw.AddRange(new byte[((z[i + 1] << 8) | z[i + 2]) + 1]);
                     i += 2;
                 }
                 else
-                    raw.Add(z[i]);
+                {
+                    Log("refused |U block: zero run cut off at byte " + i + " of " + z.Length);
+                    return null;
+                }
+            }
+            if (raw.Count % 96 != 0)
+            {
+                Log("refused |U block: " + raw.Count + " bytes are not whole rows of 96");
+                return null;
             }
             for (int i = 0; i < raw.Count; i += 96)
-            {
-                byte[] row = new byte[96];
-                raw.CopyTo(i, row, 0, Math.Min(96, raw.Count - i));
-                _Band.Add(row);
-            }
+                _Band.Add(raw.GetRange(i, 96).ToArray());
             return null;
         }
 
