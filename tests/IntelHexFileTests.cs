@@ -38,6 +38,24 @@ namespace VELSATO.Tests
         }
 
         [Fact]
+        public void NextFileStartsFromUpperAddressZero()
+        {
+            new IntelHexFile().LoadFile(HexPath);   // its 04 record sets the upper word 0x0001
+            string path = Path.GetTempFileName();
+            try
+            {
+                File.WriteAllText(path, ":0402000001020304F0\r\n:00000001FF\r\n");
+                IntelHexFile hex = new IntelHexFile();
+                hex.LoadFile(path);
+                Assert.Equal(0x0200u, hex.HexFileLines[0].Address);
+            }
+            finally
+            {
+                File.Delete(path);
+            }
+        }
+
+        [Fact]
         public void LoadFileRefusesMissingFile()
         {
             Assert.Throws<ArgumentException>(() => new IntelHexFile().LoadFile(HexPath + ".missing"));

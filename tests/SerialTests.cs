@@ -221,6 +221,22 @@ namespace VELSATO.Tests
         }
 
         [Fact]
+        public void ComStringOfUsbPortIsItsNameAlone()
+        {
+            using (UsbInterface usb = new UsbInterface())
+            {
+                usb.Port = _Fx.Tty;
+                EasyPrinterComm onUsb = new EasyPrinterComm();
+                onUsb.ComPort = usb;
+                CXoneComm onSerial = new CXoneComm();
+                _Port.ComBaudRate = 19200;
+                onSerial.ComPort = _Port;
+                Assert.Equal(_Fx.Tty, onUsb.ComString);
+                Assert.Equal(_Fx.Tty + ":19200", onSerial.ComString);
+            }
+        }
+
+        [Fact]
         public void MissingPortIsRefused()
         {
             _Port.Port = Path.Combine(_Fx.OutDir, "ttyMissing");

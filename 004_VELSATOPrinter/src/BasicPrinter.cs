@@ -220,8 +220,8 @@ namespace VELSATO.Printer
         {
             string strPort = "";
             // The type test is false for null, so a null port yields an empty string. Serial ports
-            // add ":baud".
-            if ((_comPort is Interface.SerialInterface))
+            // add ":baud"; a USB port (a SerialInterface too) gives its name alone.
+            if ((_comPort is Interface.SerialInterface) && !(_comPort is Interface.UsbInterface))
             {
                 if (_comPort != null)
                     strPort = _comPort.Port + ":" + (_comPort as Interface.SerialInterface).ComBaudRate.ToString();

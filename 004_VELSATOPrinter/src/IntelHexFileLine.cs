@@ -14,8 +14,8 @@ namespace VELSATO.Printer
         private IntelHexFile.eRecordType _RecordType = IntelHexFile.eRecordType.DataRecord;
         private uint _Address = 0;
         /// <summary>
-        /// Static, so the upper address word carries across lines and across files; loading a
-        /// second file starts from the last file's value.
+        /// Static, so the upper address word carries from line to line; the end-of-file record
+        /// sets it back to 0, so the next file starts from 0.
         /// </summary>
         private static uint _HAddress = 0;
         /// <summary>
@@ -81,6 +81,7 @@ namespace VELSATO.Printer
                     break;
                 case IntelHexFile.eRecordType.EndOfFileRecord:
                     {
+                        _HAddress = 0;
                     }
                     break;
                 case IntelHexFile.eRecordType.ExtendedSegmentAddressRecord:
@@ -100,8 +101,7 @@ namespace VELSATO.Printer
                     break;
                 case IntelHexFile.eRecordType.ExtendedLinearAddressRecord:
                     {
-                        // Sets the upper address word for every following line, including lines in
-                        // files loaded later.
+                        // Sets the upper address word for every following line of this file.
                         _HAddress = System.Convert.ToUInt32(vsLine.Substring(IntelHexFileLine.DataOffset, 4), 16);
                         _Is32BitAdress = true;
                     }
