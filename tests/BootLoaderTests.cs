@@ -122,6 +122,22 @@ namespace VELSATO.Tests
         }
 
         [Fact]
+        public void Version3LoaderGetsDataWithChecksum()
+        {
+            Connect("version 3\n");
+            AVRBootLoaderTask task = DispatcherTask();
+            try
+            {
+                Flash(task, 101);
+            }
+            finally
+            {
+                task.CancelBootloader();
+            }
+            Assert.Equal(HexImage(), File.ReadAllBytes(_Flash));
+        }
+
+        [Fact]
         public void CancelBootloaderStopsTransferAndCancelsLoader()
         {
             Connect(null);
@@ -146,6 +162,16 @@ namespace VELSATO.Tests
             string version = "x";
             Assert.Equal(0, DispatcherTask().CheckVersionOfRomLoader(ref version));
             Assert.Equal("V03", version);
+        }
+
+        [Fact]
+        public void UnknownLoaderVersionIsAnError()
+        {
+            Connect("version 7\n");
+            string version = "x";
+            Assert.Equal(-1, DispatcherTask().CheckVersionOfRomLoader(ref version));
+            Assert.Equal("", version);
+            _Port.Send(new byte[] { (byte)'X' }, 1);   // the stand-in leaves its boot loader
         }
 
         [Fact]

@@ -56,6 +56,23 @@ namespace VELSATO.Tests
         }
 
         [Fact]
+        public void SegmentAddressRecordMovesFollowingData()
+        {
+            string path = Path.GetTempFileName();
+            try
+            {
+                File.WriteAllText(path, ":020000021000EC\r\n:0400100001020304E2\r\n:00000001FF\r\n");
+                IntelHexFile hex = new IntelHexFile();
+                hex.LoadFile(path);
+                Assert.Equal(0x10010u, hex.HexFileLines[1].Address);
+            }
+            finally
+            {
+                File.Delete(path);
+            }
+        }
+
+        [Fact]
         public void LoadFileRefusesMissingFile()
         {
             Assert.Throws<ArgumentException>(() => new IntelHexFile().LoadFile(HexPath + ".missing"));

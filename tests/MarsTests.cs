@@ -20,6 +20,12 @@ namespace VELSATO.Tests
         [DllImport("libc", EntryPoint = "unlink")]
         private static extern int Unlink(string path);
 
+        [DllImport("libc", EntryPoint = "mkdir")]
+        private static extern int MakeDir(string path, int mode);
+
+        [DllImport("libc", EntryPoint = "rmdir")]
+        private static extern int RemoveDir(string path);
+
         public MarsTests()
         {
             Directory.CreateDirectory(_dir);
@@ -93,8 +99,8 @@ namespace VELSATO.Tests
             OfferCard();
             Assert.Equal(0, _mars.Open());
             Assert.Equal(0, _mars.FeedCardFromFrontSlot());
-            Assert.Equal(1, _mars.SetMifareOffset(9));
-            Assert.Equal(1, _mars.SetPrintEnergy(-9));
+            Assert.Equal(0, _mars.SetMifareOffset(9));
+            Assert.Equal(0, _mars.SetPrintEnergy(-9));
             Assert.Equal(0, _mars.PrintCard());
             Assert.Contains("rf 19", File.ReadAllLines(Path.Combine(_dir, "card.txt")));
 
@@ -115,6 +121,7 @@ namespace VELSATO.Tests
         public void RefusesWhenClosedOrWithoutCard()
         {
             byte state = 0;
+            Assert.Equal(-12, _mars.PrintCard());
             Assert.Equal(-1, _mars.FeedCardFromFrontSlot());
             Assert.Equal(9999, _mars.PrinterState(ref state));
             Assert.Equal(9999, _mars.SetMifareOffset(0));
@@ -128,6 +135,39 @@ namespace VELSATO.Tests
             Assert.Equal(0, _mars.ExitCard());
             Assert.Equal(-9, _mars.PrintCard());
             Assert.False(File.Exists(Path.Combine(_dir, "card.txt")));
+        }
+
+        [Fact]
+        public void CardIsPrintedWhereDebugImagesCannotBeSaved()
+        {
+            // a folder stands where CreateCardBitmap saves its first debug image
+            string blocked = Path.Combine(Environment.CurrentDirectory, @".\ZoomedBmp.bmp");
+            Assert.Equal(0, MakeDir(blocked, 0x1ED));
+            try
+            {
+                OfferCard();
+                Assert.Equal(0, _mars.Open());
+                Assert.Equal(0, _mars.FeedCardFromFrontSlot());
+                Bitmap bmp = new Bitmap(100, 100);
+                using (Graphics g = Graphics.FromImage(bmp))
+                    g.Clear(Color.Black);
+                _mars.AddBitmap(10, 20, bmp, 100, 100, Ditheringalgorithm.Dither_None);
+                Assert.Equal(0, _mars.PrintCard());
+            }
+            finally
+            {
+                RemoveDir(blocked);
+            }
+            using (Bitmap card = new Bitmap(Path.Combine(_dir, "card.bmp")))
+                Assert.Equal(Color.Black.ToArgb(), card.GetPixel(30, 70).ToArgb());
+        }
+
+        [Fact]
+        public void ResetClosesTheUnitForTheNextOpen()
+        {
+            Assert.Equal(0, _mars.Open());
+            Assert.Equal(0, _mars.PrinterReset1());
+            Assert.Equal(0, _mars.Open());
         }
 
         [Fact]

@@ -345,6 +345,44 @@ namespace VELSATO.Tests
             Assert.Equal("HIGH QUALITY BT1", BasicPrinter.GetMaterialTypeName(TrwMaterialType.HIGH_QUALITY_BT1));
             Assert.Equal(TrwMaterialType.UNKNOWN_TYPE, BasicPrinter.GetMaterialTypeValue("blue type 1"));
         }
+
+        [Fact]
+        public void AnswersOfAReplacedPortNoLongerReachThePrinter()
+        {
+            CXoneComm p = new CXoneComm();
+            int messages = 0;
+            p.MessageEvent += delegate (object s, PrinterMessageEventArgs e) { messages++; };
+            AutoResetEvent got = new AutoResetEvent(false);
+            using (TcpInterface old = _F.Open())
+            {
+                p.ComPort = old;
+                p.ComPort = new TcpInterface();
+                old.DataReceived += delegate (object s, DataReceivedEventArgs e) { got.Set(); };
+                Assert.Equal(0, old.SendWithReceive(new byte[] { 0x1B, (byte)'a' }, 2, 10));
+                Assert.True(got.WaitOne(5000));
+            }
+            Assert.Equal(0, messages);
+        }
+
+        [Fact]
+        public void FailedSendOfPrintDataIsReported()
+        {
+            TcpListener l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            TcpInterface port = new TcpInterface();
+            port.Port = "127.0.0.1";
+            port.TcpPort = ((IPEndPoint)l.LocalEndpoint).Port;
+            Assert.Equal(0, port.OpenPort());
+            Socket printer = l.AcceptSocket();
+            printer.LingerState = new LingerOption(true, 0);
+            printer.Close();   // the printer resets the connection
+            l.Stop();
+            Thread.Sleep(200);
+            CXoneComm p = new CXoneComm();
+            p.ComPort = port;
+            byte[] data = new byte[] { 1, 2, 3 };
+            Assert.NotEqual(0, p.SendPrinterData(ref data, 3));
+        }
     }
 
     public class CXonePrintTests : StandInTests, IClassFixture<PrinterStandInFixture>
@@ -489,12 +527,14 @@ namespace VELSATO.Tests
         public void RfidAndMifare()
         {
             TcpInterface port;
-            EasyPrinterComm p = Connect(out port);
-            string number = "", data = "", all = "", uid = "";
+            PrinterDispatcher d = Connect(out port, PT.EasyPrinter);
+            EasyPrinterComm p = (EasyPrinterComm)d.Printer;
+            string number = "", data = "", all = "", uid = "", ext = "";
             byte[] key = { 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF }, wrong = { 1, 2, 3, 4, 5, 6 };
             byte[] block = new byte[16], read = null;
             block[0] = 0xCA; block[15] = 0xFE;
             p.ReadRfidCardNumber(ref number);
+            Assert.Equal(0, d.ReadExtRfidCardNumber(ref ext));
             p.ReadRfidCardData(ref data, 2);
             p.ReadRfidCardData(ref all, 1);
             Assert.Equal(-3, p.MifareAuthenticate(4, 0x60, wrong));
@@ -506,6 +546,7 @@ namespace VELSATO.Tests
             Assert.Equal(0, p.MifareUid(ref uid));
             port.Dispose();
             Assert.Equal("0077740828", number);
+            Assert.Equal("04A23B1C5D6E80\r", ext);
             Assert.Equal("MF<0D>CS3F7A12<0D>", data);
             Assert.StartsWith("MF<0D>0077740828<0D>", all);
             Assert.Equal("SCA0000000000000000000000000000FE", StringUtils.ByteArrayToString(read));

@@ -382,8 +382,8 @@ namespace VELSATO.Printer
                         if (ProgressChanged != null)
                             ProgressChanged(_CurrentProgress);
                         break;
-                    // These address records are skipped without being sent. Only the 16-bit record
-                    // address of each data record positions the device.
+                    // These address records are skipped without being sent. Only the address of
+                    // each data record, which holds the base they set, positions the device.
                     case IntelHexFile.eRecordType.ExtendedSegmentAddressRecord:
                     case IntelHexFile.eRecordType.StartSegmentAddressRecord: 
                     case IntelHexFile.eRecordType.ExtendedLinearAddressRecord: 
@@ -411,8 +411,6 @@ namespace VELSATO.Printer
             // lengths above 255.
             byte[] TxBuf = new byte[255];
             int nRetval = 0;
-            // For a loader version other than 1 or 2 neither branch breaks, so this loop only ends
-            // when the user cancels.
             while (_LoaderRunning)
             {
                 int nLen = 0;
@@ -427,8 +425,8 @@ namespace VELSATO.Printer
                     chkSum = (byte)(chkSum ^ data[i]);
                 }
                 // Version 1 makes a single attempt with no checksum, and any wrong answer returns
-                // -99. Version 2 retries on a non-CR answer while _Retry stays at or below 5, but
-                // a failed read returns -99 at once.
+                // -99. Versions 2 and 3 retry on a non-CR answer while _Retry stays at or below 5,
+                // but a failed read returns -99 at once.
                 if (_LoaderVersion == 1)
                 {
                     if (_UseDispatcher)
@@ -458,7 +456,7 @@ namespace VELSATO.Printer
                         break;
                     }
                 }
-                else if (_LoaderVersion == 2)
+                else if ((_LoaderVersion == 2) || (_LoaderVersion == 3))
                 {
 
                     TxBuf[nLen++] = chkSum;
@@ -517,8 +515,7 @@ namespace VELSATO.Printer
             const int MAX_RETRY = 5;
             byte[] TxBuf = new byte[255];
             int nRetval = 0;
-            // For version 2, chkSum is declared outside the loop and never reset, so on a retry it
-            // is XORed onto the previous value. Version 3 resets it for each attempt.
+            // Versions 2 and 3 reset chkSum for each attempt, so a retry sends the same checksum.
             byte chkSum = 0x0;
             while (_LoaderRunning)
             {
@@ -534,6 +531,7 @@ namespace VELSATO.Printer
                 }
                 else if (_LoaderVersion == 2)
                 {
+                    chkSum = 0;
                     chkSum ^= TxBuf[1];
                     chkSum ^= TxBuf[2];
                     TxBuf[nLen++] = chkSum;
@@ -609,6 +607,7 @@ namespace VELSATO.Printer
                 }
                 else if (_LoaderVersion == 2)
                 {
+                    chkSum = 0;
                     chkSum ^= TxBuf[1];
                     chkSum ^= TxBuf[2];
                     TxBuf[nLen++] = chkSum;
@@ -768,7 +767,7 @@ namespace VELSATO.Printer
 
         /// <summary>
         /// Sends 'V' and reads two bytes. An answer containing "01", "02" or "03" sets
-        /// _LoaderVersion.
+        /// _LoaderVersion; when none comes within the retries, -2 is returned.
         /// </summary>
         private int SendCheckVersion()
         {
@@ -818,11 +817,11 @@ namespace VELSATO.Printer
                     else
                     {
                         _Retry++;
-                        // When the retries run out, the loop breaks and returns the status of the
-                        // last read, which can be 0. In that case _LoaderVersion keeps its
-                        // previous value.
+                        // When the retries run out, the loop breaks and returns -2, so no unknown
+                        // loader version is taken as success.
                         if (_Retry > MAX_RETRY)
                         {
+                            nRetval = -2;
                             break;
                         }
                         else

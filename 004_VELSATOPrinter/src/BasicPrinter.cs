@@ -127,12 +127,13 @@ namespace VELSATO.Printer
             }
             set
             {
-                // Assigning the same instance does nothing. A new port gets this printer's handler
-                // attached, so its answers reach HandleReceivedData.
+                // Assigning the same instance does nothing. The handler leaves the old port and a
+                // new port gets it attached, so only its answers reach HandleReceivedData.
                 if (value != _comPort)
                 {
+                    if (_comPort != null)
+                        _comPort.DataReceived -= aktHandler;
                     _comPort = value;
-                    _comPort.DataReceived -= aktHandler;
                     aktHandler = new DataReceivedEventHandler(_comPort_DataReceived);
                     _comPort.DataReceived += aktHandler;
                 };
@@ -304,26 +305,28 @@ namespace VELSATO.Printer
         }
 
         /// <summary>
-        /// Unlike the string overload, the port's send result is ignored and the wait always
-        /// follows. With an answer expected, a failed send still blocks in WaitForSyncAnswer.
+        /// As in the string overload, a failed send returns the port's result without waiting.
         /// bInData must fit in the 120000-byte bCmdData, or CopyTo throws.
         /// </summary>
         protected virtual int DataToSend(byte[] bInData, int iInDataLen, int iRecvLen, int iID, int iTimeout = -1)
         {
+            int iRet = 0;
             bInData.CopyTo(bCmdData, 0);
             if ((iRecvLen > 0) || (iRecvLen == -1))
             {
                 CreateWaitAnswerSemaphore();
                 if (iTimeout > 0)
                 {
-                    _comPort.SendWithReceive(bCmdData, iInDataLen, iRecvLen, iTimeout);
+                    iRet = _comPort.SendWithReceive(bCmdData, iInDataLen, iRecvLen, iTimeout);
                     _SemTimeout = iTimeout;
                 }
                 else
                 {
-                    _comPort.SendWithReceive(bCmdData, iInDataLen, iRecvLen);
+                    iRet = _comPort.SendWithReceive(bCmdData, iInDataLen, iRecvLen);
                     _SemTimeout = _comPort.Timeout * 2;
                 }
+                if (iRet != 0)
+                    return iRet;
                 if (WaitForSyncAnswer() == true)
                 {
                     return 0;
@@ -335,8 +338,7 @@ namespace VELSATO.Printer
             }
             else
             {
-                _comPort.Send(bCmdData, iInDataLen);
-                return 0;
+                return _comPort.Send(bCmdData, iInDataLen);
             };
         }
 

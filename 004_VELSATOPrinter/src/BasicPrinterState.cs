@@ -174,12 +174,15 @@ namespace VELSATO.Printer
         {
             // Takes at most one message per tick, so a backlog drains at about ten messages a
             // second.
+            PrinterMessageEventArgs e = null;
+            lock (_AnswerBuffers)
             if (_AnswerBuffers.Count > 0)
             {
-                PrinterMessageEventArgs e = _AnswerBuffers[0];
+                e = _AnswerBuffers[0];
                 _AnswerBuffers.RemoveAt(0);
-                this.HandlePrinterMessage(this, e);
             }
+            if (e != null)
+                this.HandlePrinterMessage(this, e);
         }
 
         protected void DoErrorMessage(string msg)
@@ -215,8 +218,9 @@ namespace VELSATO.Printer
             // EventNumber addieren, odr neu erstellen!
             _in.EventNumber = _EventNr++;
             
-            // message cachen
-            _AnswerBuffers.Add(_in);
+            // message cachen; the timer thread takes messages out of the same list
+            lock (_AnswerBuffers)
+                _AnswerBuffers.Add(_in);
         }
 
         /// <summary>
@@ -255,6 +259,9 @@ namespace VELSATO.Printer
         public void StartPrintJob()
         {
             _bRun = true;
+            // A job stopped before handles messages again: the timer rearms itself once more.
+            _bfSignalTimerToStopp = 0;
+            StartWorkTimer();
 
             if (_UseDispatcher)
                 _printerDispatcher.MsgEvent += new PrinterMessageEventHandler(this.ReRouteHandler);

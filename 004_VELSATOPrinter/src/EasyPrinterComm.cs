@@ -764,7 +764,8 @@ namespace VELSATO.Printer
 		/// <summary>
 		/// Starts the measurement, then polls up to 50 times with 250 ms between polls, about 12.5
 		/// s in total. Return codes: -1 start failed, -2 start reported '-', -3 no '*' at start, -4
-		/// poll failed, -5 poll reported '-'. Failures set State to "---------".
+		/// poll failed, -5 poll reported '-', -6 still measuring after the last poll (State keeps
+		/// that answer). The other failures set State to "---------".
 		/// </summary>
 		public override int GetPrintheadState(ref string State)
 		{
@@ -795,6 +796,7 @@ namespace VELSATO.Printer
 								if (State.Contains("*"))
 								{
 									// Noch die Messung des Drucktkopfes
+									retVal = -6;
 								}
 								else
 								{
@@ -1643,6 +1645,7 @@ namespace VELSATO.Printer
 
 
             Bitmap monochromeBitmap = CopyToBpp(printBmp, 1);
+            printBmp.Dispose();
 
             byte[] inputBuffer = null;
             int width = 0;
@@ -1747,6 +1750,7 @@ namespace VELSATO.Printer
 
 
             Bitmap monochromeBitmap = CopyToBpp(printBmp, 1);
+            printBmp.Dispose();
 
             byte[] inputBuffer = null;
             int width = 0;

@@ -58,7 +58,7 @@ namespace VELSATO.Printer
 
             try
             {
-                fs = new FileStream(vsFilename, FileMode.Open);
+                fs = new FileStream(vsFilename, FileMode.Open, FileAccess.Read);
                 sr = new StreamReader(fs);
             }
             catch

@@ -14,8 +14,9 @@ namespace VELSATO.Printer
         private IntelHexFile.eRecordType _RecordType = IntelHexFile.eRecordType.DataRecord;
         private uint _Address = 0;
         /// <summary>
-        /// Static, so the upper address word carries from line to line; the end-of-file record
-        /// sets it back to 0, so the next file starts from 0.
+        /// Static, so the base address (the upper word of a linear address record, or a segment
+        /// times 16) carries from line to line; the end-of-file record sets it back to 0, so the
+        /// next file starts from 0.
         /// </summary>
         private static uint _HAddress = 0;
         /// <summary>
@@ -56,9 +57,9 @@ namespace VELSATO.Printer
                 throw new Exception("Zeilenbeginn != ':'");
 
             _NumBytes = System.Convert.ToByte(vsLine.Substring(1, 2), 16);
-            // The upper 16 bits come from the last extended linear address record, e.g. upper
+            // The base comes from the last extended linear or segment address record, e.g. upper
             // 0x0001 and offset 0x2000 give 0x00012000.
-            _Address = System.Convert.ToUInt32(vsLine.Substring(3, 4), 16)+(_HAddress<<16);
+            _Address = System.Convert.ToUInt32(vsLine.Substring(3, 4), 16)+_HAddress;
             int recordtype = System.Convert.ToByte(vsLine.Substring(7, 2), 16);
             // Only record types 0 to 5 pass this check, so the default branch of the switch is
             // never reached.
@@ -86,9 +87,8 @@ namespace VELSATO.Printer
                     break;
                 case IntelHexFile.eRecordType.ExtendedSegmentAddressRecord:
                     {
-                        // A segment base is the value times 16, cast to ushort, so anything from
-                        // 0x1000 up loses its upper bits.
-                        _Address =(ushort) ( System.Convert.ToUInt16(vsLine.Substring(IntelHexFileLine.DataOffset, 4), 16)*16);
+                        // A segment base is the value times 16 and moves every following line.
+                        _HAddress = (uint)System.Convert.ToUInt16(vsLine.Substring(IntelHexFileLine.DataOffset, 4), 16)*16;
                     }
                     break;
                 case IntelHexFile.eRecordType.StartLinearAddressRecord:
@@ -102,7 +102,7 @@ namespace VELSATO.Printer
                 case IntelHexFile.eRecordType.ExtendedLinearAddressRecord:
                     {
                         // Sets the upper address word for every following line of this file.
-                        _HAddress = System.Convert.ToUInt32(vsLine.Substring(IntelHexFileLine.DataOffset, 4), 16);
+                        _HAddress = System.Convert.ToUInt32(vsLine.Substring(IntelHexFileLine.DataOffset, 4), 16) << 16;
                         _Is32BitAdress = true;
                     }
                     break;

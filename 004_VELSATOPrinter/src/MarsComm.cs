@@ -489,8 +489,7 @@ namespace VELSATO.Printer
 
             try
             {
-                // A failed buffer clear skips everything and still returns 0, because iRet is
-                // never changed in that case.
+                // A failed buffer clear skips everything and returns -12.
                 if (prn_imgbuf_clr(_hPrinter) >= 0)  // Initial Image Buffer
                 {
                     #region "Print Background Image"
@@ -637,6 +636,8 @@ namespace VELSATO.Printer
                         }
                     }
                 }
+                else
+                    iRet = -12;
             }
             catch
             {
@@ -682,7 +683,8 @@ namespace VELSATO.Printer
                     }
                     // Height is passed before width here.
                     myBmp = VELSATO.Imaging.ImageSizer.ZoomImageBySize(myBmp, myHeight, myWidth);
-                    myBmp.Save(@".\ZoomedBmp.bmp");
+                    // The debug images are left out where the working directory takes no files.
+                    try { myBmp.Save(@".\ZoomedBmp.bmp"); } catch { }
 
 
                     Graphics myBitmap;
@@ -692,16 +694,18 @@ namespace VELSATO.Printer
                     if (i == 0)
                         myBitmap.FillRectangle(Brushes.White, new Rectangle(0, 0, bmp.Width, bmp.Height));
                     myBitmap.DrawImage(myBmp, new Rectangle((int)(dfg.PosX), (int)(dfg.PosY), myBmp.Width, myBmp.Height));
-                    bmp.Save(@".\CardBmp_" + i.ToString("D02") + ".bmp");
+                    try { bmp.Save(@".\CardBmp_" + i.ToString("D02") + ".bmp"); } catch { }
+                    myBitmap.Dispose();
+                    myBmp.Dispose();
                 }
 
                 // Dithering runs once on the combined canvas, then the result is cut down to one
                 // bit per pixel for the device.
                 VELSATO.Imaging.Dither dither = new VELSATO.Imaging.Dither();
                 bmp = dither.Dithering(bmp, eConditionedDithering);
-                bmp.Save(@".\CardBmpDither.bmp");
+                try { bmp.Save(@".\CardBmpDither.bmp"); } catch { }
                 bmp = bmp.CopyToBpp(1);
-                bmp.Save(@".\CardBmpMono.bmp");
+                try { bmp.Save(@".\CardBmpMono.bmp"); } catch { }
             }
             catch
             {
@@ -795,8 +799,9 @@ namespace VELSATO.Printer
                 }
                 if (retval >= 1)
                 {
-                    // After a successful initialization the handle is only set to zero without
-                    // CloseDevice, so IsOpen reports closed and Open will ask for a new handle.
+                    // After a successful initialization the device is closed, so IsOpen reports
+                    // closed and Open will ask for a new handle.
+                    CloseDevice(_hPrinter);
                     _hPrinter = IntPtr.Zero;
                     return 0;
                 }
@@ -897,12 +902,14 @@ namespace VELSATO.Printer
             {
                 retval = (int)(MarsErrors.ParamError);
             }
-            // Only exactly 1 counts as success; anything else is returned as 10000 plus the code,
-            // and 1 itself is returned unchanged rather than 0.
+            // Only exactly 1 counts as success and gives 0; anything else is returned as 10000
+            // plus the code.
             if (retval != 1)
             {
                 retval = 10000 + retval;
             }
+            else
+                retval = 0;
             return retval;
         }
         public override int SetPrintEnergy(int Value)
@@ -929,11 +936,13 @@ namespace VELSATO.Printer
             {
                 iRet = (int)(MarsErrors.ParamError);
             }
-            // As with the offset, success returns 1 here, not 0 as the other methods do.
+            // As with the offset, success (1) gives 0.
             if (iRet != 1)
             {
                 iRet = 10000 + iRet;
             }
+            else
+                iRet = 0;
             return iRet;
         }
 

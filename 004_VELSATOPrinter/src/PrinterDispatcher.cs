@@ -188,13 +188,10 @@ namespace VELSATO.Printer
         else return printer.ReadRfidCardNumber(ref Data);
     }
 
-    /// <summary>
-    /// This forwards to the same driver call as ReadRfidCardNumber, so both return identical data.
-    /// </summary>
     public int ReadExtRfidCardNumber(ref string Data)
     {
       if (printer == null) return -1;
-      else return printer.ReadRfidCardNumber(ref Data);
+      else return printer.ReadExtRfidCardNumber(ref Data);
     }
 
 		public int ReadRfidCardData(ref string Data)

@@ -125,7 +125,7 @@ namespace VELSATO.Printer
 
         public SmartComm()
         {
-            timerWork = new Timer(new TimerCallback(TimerWorkCallbackFunc), null, 100, 100);
+            timerWork = new Timer(new TimerCallback(TimerWorkCallbackOnce), null, 100, 100);
 
             this._ListPrinterText = new List<SmartPrinterText>();
 
@@ -173,6 +173,25 @@ namespace VELSATO.Printer
         };
 
         private string PrinterSerialNumber = "";
+        private readonly object _TimerWorkLock = new object();
+
+        /// <summary>
+        /// A tick that finds the previous one still at work, e.g. waiting for a payload, is
+        /// skipped, so only one callback at a time reads the answer buffer.
+        /// </summary>
+        private void TimerWorkCallbackOnce(object state)
+        {
+            if (!Monitor.TryEnter(_TimerWorkLock))
+                return;
+            try
+            {
+                TimerWorkCallbackFunc(state);
+            }
+            finally
+            {
+                Monitor.Exit(_TimerWorkLock);
+            }
+        }
 
         private void TimerWorkCallbackFunc(object state)
         {
@@ -379,8 +398,7 @@ namespace VELSATO.Printer
         protected override int DataToSend(string strInData, int iInDataLen, int iRecvLen, int iID, int iTimeout)
         {
             iCmdLen = PackCommand(this.strCommand, _iID);
-            this._comPort.Send(this.bCmdData, iCmdLen);
-            return 0;
+            return this._comPort.Send(this.bCmdData, iCmdLen);
         }
 
         /// <summary>
@@ -392,8 +410,7 @@ namespace VELSATO.Printer
             bInData.CopyTo(tmpData, 0);
 
             iCmdLen = PackCommand(tmpData, iInDataLen, STD_ID);
-            this._comPort.Send(this.bCmdData, iCmdLen);
-            return 0;
+            return this._comPort.Send(this.bCmdData, iCmdLen);
         }
 
         private CommandState _CommandState;
@@ -931,6 +948,7 @@ namespace VELSATO.Printer
             PRINTBITMAP.Save("Test.bmp");
 
             Bitmap sw = CopyToBpp(PRINTBITMAP, 1);
+            PRINTBITMAP.Dispose();
 
             byte[] bWriteBitmapData = null;
             int BmpBitsPerPixel = 0;
@@ -1039,10 +1057,12 @@ namespace VELSATO.Printer
 
                     iCmdLen = PackCommand(strCommand, STD_ID);
 
-                    this._comPort.Send(this.bCmdData, iCmdLen);
+                    iStatus = this._comPort.Send(this.bCmdData, iCmdLen);
                 }
                 else
                     iStatus = -1;
+            else
+                iStatus = -1;
 
             return iStatus;
         }

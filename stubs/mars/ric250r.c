@@ -50,8 +50,8 @@ static void clear_image(void)
 
 void *OpenDevice(uint32_t type, const char *name, uint32_t bps, uint32_t parity)
 {
-    if (getenv("MARS_STANDIN_DIR") == NULL)
-        return (void *)(intptr_t)-1; /* INVALID_HANDLE_VALUE: no unit */
+    if (getenv("MARS_STANDIN_DIR") == NULL || handle != 0)
+        return (void *)(intptr_t)-1; /* INVALID_HANDLE_VALUE: no unit, or its port is open */
     handle = ++last_handle;
     return (void *)handle;
 }
