@@ -1,7 +1,9 @@
 using System;
+using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
+using System.Runtime.Serialization.Formatters.Binary;
 using System.Text;
 using FileContainer;
 using Xunit;
@@ -72,6 +74,19 @@ namespace VELSATO.Tests
             Assert.Equal(-1, r.ReadFromFile(file, "secret"));
             Assert.Equal(0, r.ReadFromFile(file, "other"));
             Assert.Equal(4, r.GetFileList().Count);
+        }
+
+        [Fact]
+        public void ReadRefusesTypesTheContainerDoesNotWrite()
+        {
+            MemoryStream ms = new MemoryStream();
+            BinaryFormatter ser = new BinaryFormatter();
+            ser.Serialize(ms, new List<string> { "a.txt" });
+            ser.Serialize(ms, "today");
+            ser.Serialize(ms, "today");
+            string file = Path.Combine(dir, "other.ctx");
+            File.WriteAllBytes(file, VELSATO.Crypto.Encryption.EncryptByteArray(ms.ToArray(), "pw"));
+            Assert.Equal(-1, new ANFileCryptContainer().ReadFromFile(file, "pw"));
         }
 
         [Fact]

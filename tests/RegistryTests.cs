@@ -42,6 +42,14 @@ namespace VELSATO.Tests
         }
 
         [Fact]
+        public void SearchSubKeyValueSkipsNumericValue()
+        {
+            using (RegistryKey k = root.CreateSubKey(@"usbprint\dev_n")) k.SetValue("ParentIdPrefix", 7);
+            Assert.Equal(root + @"\usb\vid_2\dev_b", RegistryFncs.SearchSubKeyValue(root, "ParentIdPrefix", "7&22").ToString());
+            Assert.Null(RegistryFncs.SearchSubKeyValue(root, "ParentIdPrefix", "7&33"));
+        }
+
+        [Fact]
         public void SearchSubKeyByNameFragment()
         {
             Assert.Equal(root + @"\usb\vid_1", RegistryFncs.SearchSubKey(root, "vid_1").ToString());

@@ -93,10 +93,12 @@ namespace VELSATO.Tests
             }
             try
             {
+                using (RegistryKey k = Registry.LocalMachine.CreateSubKey(cls))
+                    k.SetValue("UpperFilters", new string[] { "VolSnap" }, RegistryValueKind.MultiString);
                 EWF ewf = new EWF();
                 Assert.Equal(0, ewf.Enable());
                 Assert.Equal("ENABLE", ewf.EwfAction);
-                Assert.Equal("Ewf", Registry.LocalMachine.OpenSubKey(cls).GetValue("UpperFilters"));
+                Assert.Equal(new string[] { "VolSnap", "Ewf" }, Registry.LocalMachine.OpenSubKey(cls).GetValue("UpperFilters"));
                 Assert.Equal(0, Registry.LocalMachine.OpenSubKey("SYSTEM\\CurrentControlSet\\Services\\Ewf").GetValue("Start"));
                 RegistryKey v = Registry.LocalMachine.OpenSubKey(vol);
                 Assert.Equal(0x5E0F1A2C, v.GetValue("DiskSignature"));

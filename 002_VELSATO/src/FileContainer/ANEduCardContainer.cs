@@ -85,15 +85,19 @@ namespace FileContainer
                     if (fileName.ToUpper().EndsWith(".BMP") ||
                         fileName.ToUpper().EndsWith(".JPG") || fileName.ToUpper().EndsWith(".JPEG") || fileName.ToUpper().EndsWith(".PNG"))
                     {
-                        System.Drawing.Bitmap newImg = (System.Drawing.Bitmap)System.Drawing.Image.FromFile(fileName);
-                        System.Drawing.Bitmap scaledImg = VELSATO.Imaging.ImageSizer.ZoomImageBySize(newImg, 300, 300);
-
-                        byte[] data = VELSATO.Imaging.ImageConversion.ImageToByteArray(scaledImg, "JPEG");
-                        AddFile(fileName, FileType.Unknown, data, "");
+                        using (System.Drawing.Bitmap newImg = (System.Drawing.Bitmap)System.Drawing.Image.FromFile(fileName))
+                        using (System.Drawing.Bitmap scaledImg = VELSATO.Imaging.ImageSizer.ZoomImageBySize(newImg, 300, 300))
+                        {
+                            byte[] data = VELSATO.Imaging.ImageConversion.ImageToByteArray(scaledImg, "JPEG");
+                            AddFile(fileName, FileType.Unknown, data, "");
+                        }
                     }
                 }
             }
-            catch { }
+            catch (Exception ex)
+            {
+                Logg("Exception on ImportFile: " + ex.Message, true);
+            }
         }
 
     }

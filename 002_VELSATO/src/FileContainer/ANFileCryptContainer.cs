@@ -4,6 +4,7 @@ using System.Linq;
 using System.IO;
 using System.IO.Compression;
 using System.Security.Cryptography;
+using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Diagnostics;
 
@@ -122,10 +123,10 @@ namespace FileContainer
                 byte[] dataEnc = VELSATO.Crypto.Encryption.EncryptByteArray(bFrmrdData, password);
 
                 MemoryStream ms = new MemoryStream(dataEnc);
-                FileStream fs = File.Create(filename);
-                ms.CopyTo(fs);
-                fs.Close();
-                fs = null;
+                using (FileStream fs = File.Create(filename))
+                {
+                    ms.CopyTo(fs);
+                }
             }
             catch (Exception ex)
             {
@@ -202,11 +203,11 @@ namespace FileContainer
             int state = 0;
             try
             {   // read encrypted binary data
-                FileStream fs = File.OpenRead(filename);
-
                 MemoryStream msCryp = new MemoryStream();
-                fs.CopyTo(msCryp);
-                fs.Close();
+                using (FileStream fs = File.OpenRead(filename))
+                {
+                    fs.CopyTo(msCryp);
+                }
 
                 if (password == null || password == "")
                 {
@@ -221,6 +222,7 @@ namespace FileContainer
                 MemoryStream ms = new MemoryStream(decData);
 
                 BinaryFormatter ser = new BinaryFormatter();
+                ser.Binder = new ContainerBinder();
 
                 DeserializeMe(ms, ser);
             }
@@ -237,6 +239,23 @@ namespace FileContainer
             _Files = ser.Deserialize(ms) as List<FileEntry>;
             _CreatedOn = ser.Deserialize(ms) as string;
             _ChangedOn = ser.Deserialize(ms) as string;
+        }
+
+        /// <summary>
+        /// Lets the formatter build only the types the container itself writes (the file list, its
+        /// entries and their file type), so a container file cannot create any other object
+        /// </summary>
+        protected class ContainerBinder : SerializationBinder
+        {
+            public override Type BindToType(string assemblyName, string typeName)
+            {
+                Type type = Type.GetType(typeName + ", " + assemblyName, false);
+                if (type != typeof(List<FileEntry>) && type != typeof(FileEntry[]) && type != typeof(FileEntry) && type != typeof(FileType))
+                {
+                    throw new SerializationException("Type not allowed in container: " + typeName);
+                }
+                return type;
+            }
         }
 
         public List<string> GetFileList()
@@ -292,7 +311,11 @@ namespace FileContainer
                 AddFiles(BaseDir, filter);
                 AddDirectory(BaseDir, filter);
             }
-            catch { }
+            catch (Exception ex)
+            {
+                ret = -1;
+                Logg("Exception on ImportBaseDirectory: " + ex.Message, true);
+            }
             return ret;
         }
 
@@ -331,7 +354,10 @@ namespace FileContainer
                     AddFile(fileName, FileType.Unknown, data, "");
                 }
             }
-            catch { }
+            catch (Exception ex)
+            {
+                Logg("Exception on ImportFile: " + ex.Message, true);
+            }
         }
 
         protected void Logg(string Data, bool bfLogToDebugView = true)

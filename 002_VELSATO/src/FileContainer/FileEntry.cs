@@ -47,7 +47,7 @@ namespace FileContainer
         private void SetFileData(string filename, FileType type, byte[] data)
         {
             _Filename = Path.GetFileName(filename);
-            _RelativePath = filename.Replace(_Filename, "");
+            _RelativePath = filename.Substring(0, filename.Length - _Filename.Length);
 
             _Data = new byte[data.Length];
             Buffer.BlockCopy(data, 0, _Data, 0, data.Length);

@@ -87,6 +87,7 @@ namespace VELSATO
                     // cannot block the child while this process waits for it.
                     string Output = psi.StandardOutput.ReadToEnd();
                     psi.WaitForExit();
+                    psi.Dispose();
 
                     Trace.WriteLine(Output);
                     i = GetState(Output);              
@@ -124,6 +125,7 @@ namespace VELSATO
                     psi.Start();
                     string Output = psi.StandardOutput.ReadToEnd();
                     psi.WaitForExit();
+                    psi.Dispose();
 
                     Trace.WriteLine(Output);
                     i = GetState(Output);
@@ -158,6 +160,7 @@ namespace VELSATO
                     psi.Start();
                     string Output = psi.StandardOutput.ReadToEnd();
                     psi.WaitForExit();
+                    psi.Dispose();
 
                     Trace.WriteLine(Output);
                     i = GetState(Output);
@@ -191,6 +194,7 @@ namespace VELSATO
                     psi.Start();
                     string Output = psi.StandardOutput.ReadToEnd();
                     psi.WaitForExit();
+                    psi.Dispose();
 
                     Trace.WriteLine(Output);
                     i = GetState(Output);
@@ -245,12 +249,19 @@ namespace VELSATO
                         // more throws, so Enable returns -2 before any registry write.
                         int Offset = Convert.ToInt32(_PartitionOffset);
 
-                        // Registers Ewf as an upper filter on this device class. This replaces the
-                        // whole UpperFilters value, so any filters already listed there are lost.
+                        // Registers Ewf as an upper filter on this device class, after the filters
+                        // already listed in the UpperFilters multi-string.
                         rk = Microsoft.Win32.Registry.LocalMachine.CreateSubKey("SYSTEM\\CurrentControlSet\\Control\\Class\\{71A27CDD-812A-11D0-BEC7-08002BE2092F}");
                         if (rk != null)
                         {
-                            rk.SetValue("UpperFilters", "Ewf");
+                            string[] filters = rk.GetValue("UpperFilters") as string[] ?? new string[0];
+                            if (Array.IndexOf(filters, "Ewf") < 0)
+                            {
+                                Array.Resize(ref filters, filters.Length + 1);
+                                filters[filters.Length - 1] = "Ewf";
+                            }
+                            rk.SetValue("UpperFilters", filters, Microsoft.Win32.RegistryValueKind.MultiString);
+                            rk.Close();
                         }
                         else
                         {
@@ -266,6 +277,7 @@ namespace VELSATO
                             // must be active before the protected volume is mounted.
                             rk.SetValue("Start", 0);
                             rk.SetValue("Type", 1);
+                            rk.Close();
                         }
                         else
                         {
@@ -284,6 +296,7 @@ namespace VELSATO
                             rk.SetValue("CompareBeforeAlloc", 0);
                             rk.SetValue("DiskSignature", DiskSignature);
                             rk.SetValue("PartitionOffset", Offset);
+                            rk.Close();
                         }
                         else
                         {
@@ -307,12 +320,14 @@ namespace VELSATO
                                 if (rk1 != null)
                                 {
                                     rk1.SetValue("MaxSize", 65536);
+                                    rk1.Close();
                                 }
                                 else
                                 {
-                                    Trace.WriteLine(rk1.Name + " MaxSize-Key could not be set!");
+                                    Trace.WriteLine("SYSTEM\\CurrentControlSet\\Services\\Eventlog\\" + s + " MaxSize-Key could not be set!");
                                 }
                             }
+                            rk.Close();
                         }
                        
                         
@@ -323,6 +338,7 @@ namespace VELSATO
                         if (rk != null)
                         {
                             rk.SetValue("NtfsDisableLastAccessUpdate", 1);
+                            rk.Close();
                         }
                         else
                         {
@@ -336,6 +352,7 @@ namespace VELSATO
                         if (rk != null)
                         {
                             rk.SetValue("Enable", "N");
+                            rk.Close();
                         }
                         else
                         {
@@ -363,6 +380,7 @@ namespace VELSATO
                                 p.Start();
                                 string output = p.StandardOutput.ReadToEnd();
                                 p.WaitForExit();
+                                p.Dispose();
                                 Trace.WriteLine("bcdedit: " + output);
                             }
                             catch (Exception eh)
@@ -389,6 +407,7 @@ namespace VELSATO
                                 p.Start();
                                 string output = p.StandardOutput.ReadToEnd();
                                 p.WaitForExit();
+                                p.Dispose();
                                 Trace.WriteLine("powercfg: " + output);
                             }
                             catch (Exception eh)
@@ -417,6 +436,7 @@ namespace VELSATO
                                 // block on a full pipe while WaitForExit waits.
                                 p.StandardOutput.ReadToEnd();
                                 p.WaitForExit();
+                                p.Dispose();
                                 Trace.WriteLine("dfrgui.exe started!");
                             }
                             catch (Exception eh)
@@ -445,6 +465,7 @@ namespace VELSATO
                                 p.Start();
                                 string Output = p.StandardOutput.ReadToEnd();
                                 p.WaitForExit();
+                                p.Dispose();
 
                                 Trace.WriteLine(Output);
                                 i = GetState(Output);
@@ -488,6 +509,7 @@ namespace VELSATO
                     psi.Start();
                     string Output = psi.StandardOutput.ReadToEnd();
                     psi.WaitForExit();
+                    psi.Dispose();
 
                     Trace.WriteLine(Output);
                     i = GetState(Output);
@@ -552,6 +574,7 @@ namespace VELSATO
                 psi.Start();
                 string Output = psi.StandardOutput.ReadToEnd();
                 psi.WaitForExit();
+                psi.Dispose();
 
                 Trace.WriteLine(Output);
                 ScanDiskId(Output);

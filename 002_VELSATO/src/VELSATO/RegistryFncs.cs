@@ -48,6 +48,8 @@ namespace VELSATO
                             OpenSubKey(regK.ToString().Replace(rHivePathRepl + "\\", "") + "\\" + subKeyName);
                 }
                 catch { continue; }
+                if (subKey == null)
+                    continue;   // removed since GetSubKeyNames
 
                 Trace.WriteLine("subKey: " + subKey.ToString());
 
@@ -57,7 +59,7 @@ namespace VELSATO
 
                     if (subKey.GetValueNames()[i] == Name)
                     {
-                        String text = (String)subKey.GetValue(Name);
+                        String text = subKey.GetValue(Name) as String;
                         if (text == Value)
                         {
                             foundKey = subKey;
@@ -68,6 +70,10 @@ namespace VELSATO
                 if (foundKey == null)
                 {   // only loop subkeys if we have not already found
                     foundKey = SearchSubKeyValue(subKey, Name, Value);
+                }
+                if (foundKey != subKey)
+                {   // only the returned key stays open
+                    subKey.Close();
                 }
                 if (foundKey != null)
                 {   // only loop while we have no result
@@ -100,6 +106,8 @@ namespace VELSATO
                             OpenSubKey(regK.ToString().Replace(rHivePathRepl + "\\", "") + "\\" + subKeyName);
                 }
                 catch { continue; }
+                if (subKey == null)
+                    continue;   // removed since GetSubKeyNames
 
                 Trace.WriteLine("subKey: " + subKey.ToString());
 
@@ -112,6 +120,10 @@ namespace VELSATO
                 if (foundKey == null)
                 {   // only loop subkeys if we have not already found
                     foundKey = SearchSubKey(subKey, NameFragment);
+                }
+                if (foundKey != subKey)
+                {   // only the returned key stays open
+                    subKey.Close();
                 }
                 if (foundKey != null)
                 {   // only loop while we have no result

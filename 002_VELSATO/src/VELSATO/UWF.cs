@@ -62,6 +62,7 @@ namespace VELSATO
                     // the error pipe first could block both processes.
                     string Error = psi.StandardError.ReadToEnd();
                     psi.WaitForExit();
+                    psi.Dispose();
 
                     // The result is taken from a fresh status query, not from the protect
                     // command's own output.
@@ -102,6 +103,7 @@ namespace VELSATO
                     string Output = psi.StandardOutput.ReadToEnd();
                     string Error = psi.StandardError.ReadToEnd();
                     psi.WaitForExit();
+                    psi.Dispose();
 
                     i = this.Status();
                 }
@@ -145,6 +147,7 @@ namespace VELSATO
                     string Output = psi.StandardOutput.ReadToEnd();
                     string Error = psi.StandardError.ReadToEnd();
                     psi.WaitForExit();
+                    psi.Dispose();
                                        
                     i = GetState(Output);
                 }

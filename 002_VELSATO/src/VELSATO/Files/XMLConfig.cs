@@ -51,13 +51,13 @@ namespace VELSATO.Files
             // ClassVersion and FileConverted have no setter, so they are not written to or read
             // from the file.
             xs = new XmlSerializer(this.GetType());
-            sw1 = File.CreateText(file);
+            using (sw1 = File.CreateText(file))
+            {
+                xs.Serialize(sw1, this);
 
-            xs.Serialize(sw1, this);
-
-            sw1.Flush();
-            sw1.Close();
-            sw1.Dispose();
+                sw1.Flush();
+                sw1.Close();
+            }
 
             xs = null;
 
