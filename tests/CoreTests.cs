@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Runtime.CompilerServices;
 using System.Threading;
 using Xunit;
 
@@ -124,6 +125,23 @@ namespace VELSATO.Tests
             Assert.Equal(-1, rb.ReadDataBlocking(ref outData, 2, 50));
             Assert.Equal(0, rb.DataCount);
         }
+
+        [Fact]
+        public void ReadWhileAnotherThreadAddsLosesNoByte()
+        {
+            const int N = 8000000;
+            DataRingBuffer rb = new DataRingBuffer(N);
+            byte[] block = new byte[N];
+            Thread writer = new Thread(delegate () { Thread.Sleep(100); rb.AddData(block, N); });
+            writer.Start();
+            byte[] outData = new byte[1000];
+            int n = 0;
+            while (n < N && rb.ReadDataBlocking(ref outData, 1000, 5000) == 0)
+                n += 1000;
+            writer.Join();
+            Assert.Equal(N, n);
+            Assert.Equal(0, rb.DataCount);
+        }
     }
 
     public class RecordTests
@@ -164,6 +182,47 @@ namespace VELSATO.Tests
             Assert.Equal(0, rec.GetItemValueInt32ByName("Bad"));
             Assert.Equal(new DateTime(2020, 5, 17), rec.GetItemValueDateByName("Date"));
             Assert.Equal(DateTime.MinValue, rec.GetItemValueDateByName("Bad"));
+        }
+
+        [Fact]
+        public void CollectedItemLeavesSharedEntry()
+        {
+            StringEntry s = new StringEntry("Remark");
+            s.Value = "kept";
+            DropItems(s);
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+            Assert.Equal("kept", s.Value);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        static void DropItems(StringEntry s)
+        {
+            for (int i = 0; i < 10; i++) new RecordItem(s);
+        }
+
+        [Fact]
+        public void CollectedRecordsLeaveTheirItemLists()
+        {
+            List<RecordItem>[] lists = ListsOfDroppedRecords();
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+            foreach (List<RecordItem> items in lists) Assert.Single(items);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        static List<RecordItem>[] ListsOfDroppedRecords()
+        {
+            List<RecordItem>[] lists = new List<RecordItem>[10];
+            for (int i = 0; i < lists.Length; i++) lists[i] = new Record(new RecordItem("N", "1")).RecordItems;
+            return lists;
+        }
+
+        [Fact]
+        public void ImageItemGivesItsBytesAsEntry()
+        {
+            BasicTypeEntry e = new RecordItem("Photo", new byte[] { 1, 2, 3 }).GetBasicTypeEntryValue();
+            Assert.Equal(new byte[] { 1, 2, 3 }, (byte[])e.Value);
         }
     }
 

@@ -20,6 +20,12 @@ namespace VELSATO.Tests
         }
 
         [Fact]
+        public void EncodeExWritesCharacterCodes()
+        {
+            Assert.Equal("a&#32;b&#252;", XmlUtils.HtmlEncodeSpecialCharEx("a b\u00fc"));
+        }
+
+        [Fact]
         public void NamesAndEmptyDocumentFromXsd()
         {
             Assert.Equal(new[] { "Card", "Name", "City", "Level" }, XmlUtils.CreateElementNameListFromXSDSchema(Xsd));
@@ -28,6 +34,24 @@ namespace VELSATO.Tests
             Assert.Equal(new[] { "Name", "City", "Level" }, root.Elements().Select(e => e.Name.LocalName));
             Assert.Equal("", (string)root.Element("City").Attribute("value"));
             Assert.Null(XmlUtils.CreateElementNameListFromXSDSchema("Data/missing.xsd"));
+        }
+
+        [Fact]
+        public void NoDocumentFromMissingXsd()
+        {
+            Assert.Equal("", XmlUtils.CreateXmlFromXsdSchemaFile("Data/missing.xsd"));
+        }
+
+        [Fact]
+        public void NamesFromXsdWithComment()
+        {
+            string file = Path.GetTempFileName();
+            try
+            {
+                File.WriteAllText(file, File.ReadAllText(Xsd).Replace("<xsd:element name=\"Card\">", "<xsd:element name=\"Card\"><!-- card -->"));
+                Assert.Equal(new[] { "Card", "Name", "City", "Level" }, XmlUtils.CreateElementNameListFromXSDSchema(file));
+            }
+            finally { File.Delete(file); }
         }
 
         [Fact]
@@ -56,6 +80,14 @@ namespace VELSATO.Tests
             Assert.False(XmlUtils.ValidateData(ref data, Xsd));
             data = "<Card><Name>";
             Assert.False(XmlUtils.ValidateData(ref data, Xsd));
+        }
+
+        [Fact]
+        public void ValidateInsertsNothingForRepeatedElement()
+        {
+            string data = "<Card><Name value=\"A\" /><City value=\"B\" /><Level value=\"3\" /><Level value=\"4\" /></Card>", before = data;
+            Assert.False(XmlUtils.ValidateData(ref data, Xsd));
+            Assert.Same(before, data);
         }
 
         [Fact]

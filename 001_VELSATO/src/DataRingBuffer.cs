@@ -16,10 +16,10 @@ namespace VELSATO
         private int _InIdx;
         private int _OutIdx;
         /// <summary>
-        /// _Busy is a plain bool checked and then set, not an atomic lock, so two threads can both
-        /// pass the wait loop at once.
+        /// _Busy is checked and set under _Lock, so only one thread at a time changes the buffer.
         /// </summary>
         private bool _Busy;
+        private readonly object _Lock = new object();
         #endregion
         #region Public Properties
         public int DataCount
@@ -61,17 +61,20 @@ namespace VELSATO
         /// </summary>
         public void FlushBuffer()
         {
-            while (_Busy)
+            lock (_Lock)
             {
-                Thread.Sleep(5);
+                while (_Busy)
+                {
+                    Thread.Sleep(5);
+                }
+                _Busy = true;
+
+                _Count = 0;
+                _InIdx = 0;
+                _OutIdx = 0;
+
+                _Busy = false;
             }
-            _Busy = true;
-
-            _Count = 0;
-            _InIdx = 0;
-            _OutIdx = 0;
-
-            _Busy = false;
         }
 
 
@@ -81,45 +84,17 @@ namespace VELSATO
         /// </summary>
         public int AddData(byte InData)
         {
-            while (_Busy)
+            lock (_Lock)
             {
-                Thread.Sleep(5);
-            }
+                while (_Busy)
+                {
+                    Thread.Sleep(5);
+                }
 
-            _Busy = true;
-            if (_Count < _BufferSize)
-            {
-                Data[_InIdx++] = InData;
-                _Count++;
-
-                if (_InIdx >= _BufferSize)
-                    _InIdx = 0;
-            }
-            else
-            {
-                _Busy = false;
-                return -1;
-            }
-            _Busy = false;
-            return 0;
-        }
-        /// <summary>
-        /// Bytes are stored one at a time, so when space runs out, the bytes added before that stay
-        /// in the buffer and -1 is returned without saying how many were stored.
-        /// </summary>
-        public int AddData(byte[] InData, int Count)
-        {
-            while (_Busy)
-            {
-                Thread.Sleep(5);
-            }
-
-            _Busy = true;
-            for (int i = 0; i < Count; i++)
-            {
+                _Busy = true;
                 if (_Count < _BufferSize)
                 {
-                    Data[_InIdx++] = InData[i];
+                    Data[_InIdx++] = InData;
                     _Count++;
 
                     if (_InIdx >= _BufferSize)
@@ -130,9 +105,43 @@ namespace VELSATO
                     _Busy = false;
                     return -1;
                 }
+                _Busy = false;
+                return 0;
             }
-            _Busy = false;
-            return 0;
+        }
+        /// <summary>
+        /// Bytes are stored one at a time, so when space runs out, the bytes added before that stay
+        /// in the buffer and -1 is returned without saying how many were stored.
+        /// </summary>
+        public int AddData(byte[] InData, int Count)
+        {
+            lock (_Lock)
+            {
+                while (_Busy)
+                {
+                    Thread.Sleep(5);
+                }
+
+                _Busy = true;
+                for (int i = 0; i < Count; i++)
+                {
+                    if (_Count < _BufferSize)
+                    {
+                        Data[_InIdx++] = InData[i];
+                        _Count++;
+
+                        if (_InIdx >= _BufferSize)
+                            _InIdx = 0;
+                    }
+                    else
+                    {
+                        _Busy = false;
+                        return -1;
+                    }
+                }
+                _Busy = false;
+                return 0;
+            }
         }
 
         /// <summary>
@@ -143,39 +152,42 @@ namespace VELSATO
         {
             int ret = 0;
 
-            while (_Busy)
+            lock (_Lock)
             {
-                Thread.Sleep(5);
-            }
-
-            int s;
-            int idx = _OutIdx;
-            // Scans without taking _Busy, so a writer can change the buffer during the scan.
-            for (s = 0; s < _Count; s++)
-            {
-                if (Data[idx++] == Seperator)
-                    break;
-                if (idx >= _BufferSize)
-                    idx = 0;    
-            }
-
-            // s is the offset of the separator from _OutIdx; for example bytes A B separator give
-            // s = 2 and a chunk of 3 bytes.
-            if (s < _Count)
-            {
-                if (ReadData(ref OutData, s + 1) == 0)
+                while (_Busy)
                 {
-                    // finally the chunck size;
-                    ret = (s + 1);
+                    Thread.Sleep(5);
+                }
+
+                int s;
+                int idx = _OutIdx;
+                // Scans under _Lock, so no other thread changes the buffer during the scan.
+                for (s = 0; s < _Count; s++)
+                {
+                    if (Data[idx++] == Seperator)
+                        break;
+                    if (idx >= _BufferSize)
+                        idx = 0;    
+                }
+
+                // s is the offset of the separator from _OutIdx; for example bytes A B separator give
+                // s = 2 and a chunk of 3 bytes.
+                if (s < _Count)
+                {
+                    if (ReadData(ref OutData, s + 1) == 0)
+                    {
+                        // finally the chunck size;
+                        ret = (s + 1);
+                    }
+                    else
+                    {
+                        ret = -2; ;
+                    }        
                 }
                 else
                 {
-                    ret = -2; ;
-                }        
-            }
-            else
-            {
-                ret = -1;
+                    ret = -1;
+                }
             }
 
             return ret;
@@ -186,37 +198,40 @@ namespace VELSATO
         /// </summary>
         public int ReadData(ref Byte[] OutData, int Count)
         {
-            while (_Busy)
+            lock (_Lock)
             {
-                Thread.Sleep(5);
-            }
-
-            _Busy = true;
-
-            if (_Count < Count)
-            {
-                _Busy = false;
-                return -2;
-            }
-
-            for (int i = 0; i < Count; i++)
-            {
-                if (_Count > 0)
+                while (_Busy)
                 {
-                    OutData[i] = Data[_OutIdx++];
-                    _Count--;
-
-                    if (_OutIdx >= _BufferSize)
-                        _OutIdx = 0;
+                    Thread.Sleep(5);
                 }
-                else
+
+                _Busy = true;
+
+                if (_Count < Count)
                 {
                     _Busy = false;
-                    return -1;
+                    return -2;
                 }
+
+                for (int i = 0; i < Count; i++)
+                {
+                    if (_Count > 0)
+                    {
+                        OutData[i] = Data[_OutIdx++];
+                        _Count--;
+
+                        if (_OutIdx >= _BufferSize)
+                            _OutIdx = 0;
+                    }
+                    else
+                    {
+                        _Busy = false;
+                        return -1;
+                    }
+                }
+                _Busy = false;
+                return 0;
             }
-            _Busy = false;
-            return 0;
         }
         /// <summary>
         /// Waits with no time limit until Count bytes are buffered; Count above the buffer size
@@ -232,25 +247,28 @@ namespace VELSATO
             {
                 Thread.Sleep(10);
             }
-            _Busy = true;
-            for (int i = 0; i < Count; i++)
+            lock (_Lock)
             {
-                if (_Count > 0)
+                _Busy = true;
+                for (int i = 0; i < Count; i++)
                 {
-                    OutData[i] = Data[_OutIdx++];
-                    _Count--;
+                    if (_Count > 0)
+                    {
+                        OutData[i] = Data[_OutIdx++];
+                        _Count--;
 
-                    if (_OutIdx >= _BufferSize)
-                        _OutIdx = 0;
+                        if (_OutIdx >= _BufferSize)
+                            _OutIdx = 0;
+                    }
+                    else
+                    {
+                        _Busy = false;
+                        return -1;
+                    }
                 }
-                else
-                {
-                    _Busy = false;
-                    return -1;
-                }
+                _Busy = false;
+                return 0;
             }
-            _Busy = false;
-            return 0;
         }
         /// <summary>
         /// Timeout is in milliseconds, counted in 10 ms sleeps. After it runs out, the bytes that
@@ -268,51 +286,57 @@ namespace VELSATO
                 Thread.Sleep(10);
                 Timeout -= 10;
             }
-            _Busy = true;
-            for (int i = 0; i < Count; i++)
+            lock (_Lock)
             {
+                _Busy = true;
+                for (int i = 0; i < Count; i++)
+                {
+                    if (_Count > 0)
+                    {
+                        OutData[i] = Data[_OutIdx++];
+                        _Count--;
+
+                        if (_OutIdx >= _BufferSize)
+                            _OutIdx = 0;
+                    }
+                    else
+                    {
+                        _Busy = false;
+                        return -1;
+                    }
+                }
+                _Busy = false;
+                return 0;
+            }
+        }
+        public int ReadByte(ref Byte OutData)
+        {
+            lock (_Lock)
+            {
+                while (_Busy)
+                {
+                    Thread.Sleep(5);
+                }
+                _Busy = true;
                 if (_Count > 0)
                 {
-                    OutData[i] = Data[_OutIdx++];
-                    _Count--;
+                    OutData = Data[_OutIdx++];
+                    _Count--; ;
 
                     if (_OutIdx >= _BufferSize)
                         _OutIdx = 0;
                 }
                 else
                 {
+                    // On an empty buffer OutData is set to 0xFF and -2 is returned; check the return
+                    // value, not the byte.
+                    OutData = 0xFF;
                     _Busy = false;
-                    return -1;
+                    return -2;
                 }
-            }
-            _Busy = false;
-            return 0;
-        }
-        public int ReadByte(ref Byte OutData)
-        {
-            while (_Busy)
-            {
-                Thread.Sleep(5);
-            }
-            _Busy = true;
-            if (_Count > 0)
-            {
-                OutData = Data[_OutIdx++];
-                _Count--; ;
-
-                if (_OutIdx >= _BufferSize)
-                    _OutIdx = 0;
-            }
-            else
-            {
-                // On an empty buffer OutData is set to 0xFF and -2 is returned; check the return
-                // value, not the byte.
-                OutData = 0xFF;
                 _Busy = false;
-                return -2;
+                return 0;
             }
-            _Busy = false;
-            return 0;
         }
         /// <summary>
         /// Waits with no time limit until at least one byte is buffered.
@@ -327,14 +351,17 @@ namespace VELSATO
             {
                 Thread.Sleep(10);
             }
-            _Busy = true;
-            OutData = Data[_OutIdx++];
-            _Count--; ;
+            lock (_Lock)
+            {
+                _Busy = true;
+                OutData = Data[_OutIdx++];
+                _Count--; ;
 
-            if (_OutIdx >= _BufferSize)
-                _OutIdx = 0;
-            _Busy = false;
-            return 0;
+                if (_OutIdx >= _BufferSize)
+                    _OutIdx = 0;
+                _Busy = false;
+                return 0;
+            }
         }
         #endregion
     }

@@ -87,13 +87,13 @@ namespace VELSATO
         /// </summary>
         public int LogToFile_Date(string strLogEntry)
         {
-			// DateTime.Now is read once per part, so the parts can come from different instants
-			// across a second or minute boundary.
-			string log = DateTime.Now.ToShortDateString() + "_" +
-						DateTime.Now.Hour.ToString("D02") + ":" +
-						DateTime.Now.Minute.ToString("D02") + ":" +
-						DateTime.Now.Second.ToString("D02")+"."+
-						DateTime.Now.Millisecond.ToString("D03")+" :: "+
+			// DateTime.Now is read once, so all parts come from the same instant.
+			DateTime now = DateTime.Now;
+			string log = now.ToShortDateString() + "_" +
+						now.Hour.ToString("D02") + ":" +
+						now.Minute.ToString("D02") + ":" +
+						now.Second.ToString("D02")+"."+
+						now.Millisecond.ToString("D03")+" :: "+
 						strLogEntry;
 			Trace.WriteLine(log);
             return LogToFile(log);

@@ -31,16 +31,12 @@ namespace VELSATO
             _Entry = null;
         }
         /// <summary>
-        /// The finalizer clears the shared Entry object, which can still be in use elsewhere.
+        /// The finalizer only drops the references; the Entry object can still be in use
+        /// elsewhere, so it is not cleared.
         /// </summary>
         ~RecordItem()
         {
             _ImageData = null;
-            if (Entry != null)
-            {
-                _Entry.Clear();
-
-            }
             _Entry = null;
         }
         public RecordItem(String Name, String Value)
@@ -224,8 +220,8 @@ namespace VELSATO
         }
 
         /// <summary>
-        /// For images, Value is assigned, which is "" for an item built from bytes, not the image
-        /// data. The BasicTypeEntry is returned as the same object, not a copy.
+        /// For images, a ByteArrayEntry gets a copy of the image data. The BasicTypeEntry is
+        /// returned as the same object, not a copy.
         /// </summary>
         public BasicTypeEntry GetBasicTypeEntryValue()
         {
@@ -240,7 +236,7 @@ namespace VELSATO
                 else if (Type == RecordItemType.Base64Image)
                 {
                     cRet = new ByteArrayEntry(Name);
-                    cRet.Value = Value;
+                    cRet.Value = ImageData;
                 }
                 else if (Type == RecordItemType.BasicTypeEntry)
                 {

@@ -43,7 +43,7 @@ namespace VELSATO
 
         ~Record()
         {
-            DeleteRecordItems();
+            // The items are not deleted: a caller can still hold the list from RecordItems.
             _RecordItems = null;
         }
 

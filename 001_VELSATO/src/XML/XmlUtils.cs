@@ -42,8 +42,7 @@ namespace VELSATO.XML
         }
         /// <summary>
         /// Every character outside 0-9, A-Z and a-z (plus characters between 'Z' and 'a' excluded
-        /// too) is written between &amp;# and ;, with the character itself inside rather than its
-        /// number.
+        /// too) is written as a character reference &amp;#code; with its decimal number.
         /// </summary>
         public static String HtmlEncodeSpecialCharEx(String strValue)
         {
@@ -53,7 +52,7 @@ namespace VELSATO.XML
                 char strTmp;
                 strTmp = strValue[i];
                 if ((strTmp < '0') || (strTmp > 'z') || ((strTmp > 'Z') && (strTmp < 'a')))
-                    cSB.Append("&#" + System.Convert.ToString(strTmp)).Append(';');
+                    cSB.Append("&#" + System.Convert.ToString((int)strTmp)).Append(';');
                 else
                     cSB.Append(System.Convert.ToString(strTmp));
             }
@@ -64,12 +63,14 @@ namespace VELSATO.XML
         /// Help Function
         /// </summary>
         /// <param name="XsdSchemFileName"></param>
-        /// <returns>XML String with one element value - to overtake the attributes</returns>
+        /// <returns>XML String with one element value - to overtake the attributes; "" when the
+        /// schema gives no element names</returns>
         public static String CreateXmlFromXsdSchemaFile(String XsdSchemFileName)
         {
             // Create an XML data stream using the
             // classes in System.Xml.Linq.
             String[] _XSDSchemaElementList = XmlUtils.CreateElementNameListFromXSDSchema(XsdSchemFileName);
+            if ((_XSDSchemaElementList == null) || (_XSDSchemaElementList.Length == 0)) return "";
 
             XDocument _XmlDoc = new XDocument();
             XmlWriter xmlwriter = _XmlDoc.CreateWriter();
@@ -166,14 +167,14 @@ namespace VELSATO.XML
                                                    idx++;
                                                }
                                            }
-                                           if (bfFound == true)
+                                           // only an element that is not already before it can be the missing one
+                                           if ((bfFound == true) && (idx > 0) && !sEle.ElementsBeforeSelf(ElementNames[idx - 1]).Any())
                                            {
                                                // try to add missing Item one position before the elemant where it was found
                                                sEle.AddBeforeSelf(new XElement(ElementNames[idx - 1]));
+                                               ValidateState = 1;  // set to retry validation with corrected data
+                                               bfExtended = true;
                                            }
-
-                                           ValidateState = 1;  // set to retry validation with corrected data
-                                           bfExtended = true;
                                        
                                            // if there are more errors in the xml file, the message interupts here
                                            // so do not care about all errors at the moment only the
@@ -463,7 +464,8 @@ namespace VELSATO.XML
             foreach (XmlNode child in ele.ChildNodes)
             {
                 // get also the description now
-                if (ele.Name.ToString().Contains("xsd:element"))
+                // comments and text nodes have no attributes
+                if (ele.Name.ToString().Contains("xsd:element") && (child.Attributes != null))
                 {
                     // get the attributes
                     foreach (XmlAttribute attrib in child.Attributes)
