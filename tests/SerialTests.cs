@@ -221,6 +221,18 @@ namespace VELSATO.Tests
         }
 
         [Fact]
+        public void TimeoutBeforeCarriageReturnLeavesNothingForTheNextAnswer()
+        {
+            Assert.Equal(0, _Port.OpenPort());
+            // "CX01.05.12" has no CR: a timeout after 2 s (5 ms ticks, slower on a loaded machine)
+            Assert.Equal(0, _Port.SendWithReceive(Esc("a"), 2, -1));
+            DataReceivedEventArgs e;
+            Assert.True(_Answers.TryTake(out e, 30000) && e.TimeoutOccured);
+            Assert.Equal(0, _Port.SendWithReceive(Esc("*"), 2, -1));
+            Assert.Equal("EP0412 build 2015-03-18 10:22\r", Text(Next()));
+        }
+
+        [Fact]
         public void ComStringOfUsbPortIsItsNameAlone()
         {
             using (UsbInterface usb = new UsbInterface())

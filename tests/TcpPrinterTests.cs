@@ -136,6 +136,40 @@ namespace VELSATO.Tests
         }
 
         [Fact]
+        public void ReplyLongerThanTheReadBufferIsHandedOn()
+        {
+            TcpListener l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            Thread printer = new Thread(delegate ()
+            {
+                using (TcpClient c = l.AcceptTcpClient())
+                {
+                    NetworkStream s = c.GetStream();
+                    s.ReadByte();
+                    s.Write(B(new string('x', 4999) + "y"), 0, 5000);
+                    s.ReadByte();   // until the port closes
+                }
+            });
+            printer.Start();
+            DataReceivedEventArgs answer = null;
+            AutoResetEvent got = new AutoResetEvent(false);
+            using (TcpInterface port = new TcpInterface())
+            {
+                port.Port = "127.0.0.1";
+                port.TcpPort = ((IPEndPoint)l.LocalEndpoint).Port;
+                port.DataReceived += delegate (object s, DataReceivedEventArgs e) { answer = e; got.Set(); };
+                Assert.Equal(0, port.OpenPort());
+                Assert.Equal(0, port.SendWithReceive(B("\x1b"), 1, 5000));
+                Assert.True(got.WaitOne(5000));
+            }
+            printer.Join();
+            l.Stop();
+            Assert.False(answer.TimeoutOccured);
+            Assert.Equal(5000, answer.BytesReceived);
+            Assert.Equal((byte)'y', answer.Data[4999]);
+        }
+
+        [Fact]
         public void OpenRefusedWhenNothingListens()
         {
             TcpListener l = new TcpListener(IPAddress.Loopback, 0);

@@ -78,13 +78,14 @@ namespace VELSATO.Interface
         }
 
         /// <summary>
-        /// ClosePort runs after the base dispose, and it sleeps for 750 ms in total, so a finalizer
-        /// that reaches this also blocks for that time.
+        /// ClosePort runs after the base dispose and sleeps for 750 ms in total; only Dispose runs
+        /// it, a finalizer leaves the client and stream to their own finalizers.
         /// </summary>
         protected override void Dispose(bool fDisposing)
         {
             base.Dispose(fDisposing);
-            ClosePort();
+            if (fDisposing)
+                ClosePort();
         }
 
         #region KeepAlive
@@ -475,14 +476,20 @@ namespace VELSATO.Interface
 
                 try
                 {                  
-                    while (_NetStream.DataAvailable)
+                    // A tick still reading when ClosePort clears _IsOpen leaves before the stream
+                    // is closed under it.
+                    while (_IsOpen && _NetStream.DataAvailable)
                     {
                         int iBytesRead = 0;
+                        // A reply longer than the buffer doubles it, so the offset
+                        // _mBytesReceivedUntilNow always lies inside.
+                        if (_mBytesReceivedUntilNow == Data.Length)
+                        {
+                            Array.Resize(ref _ReadData, Data.Length * 2);
+                            Data = _ReadData;
+                        }
                         try
                         {
-                            // Reads at offset _mBytesReceivedUntilNow, so more than 4096 bytes
-                            // without completion makes Read throw. The inner catch then counts the
-                            // read as zero.
                             iBytesRead = _NetStream.Read(Data, _mBytesReceivedUntilNow, 1);
                         }
                         catch
@@ -633,11 +640,10 @@ namespace VELSATO.Interface
                         tmpLine.Contains("00:50:C2:E9:4"))
                     {
                         PrinterInfoItem = new PrinterInfo();
-                        // After TrimStart, an "arp -a" line begins with the IP followed by a
-                        // single space and then the MAC. A second space before the MAC would make
-                        // the MAC empty.
-                        PrinterInfoItem.IP = tmpLine.Split(' ')[0];
-                        PrinterInfoItem.MAC = tmpLine.Split(' ')[1];
+                        // An "arp -a" line holds the IP, the MAC and the type in columns padded
+                        // with runs of spaces, so it is split on runs of whitespace.
+                        PrinterInfoItem.IP = tmpLine.Split((char[])null, StringSplitOptions.RemoveEmptyEntries)[0];
+                        PrinterInfoItem.MAC = tmpLine.Split((char[])null, StringSplitOptions.RemoveEmptyEntries)[1];
                         tmpPrinterInfoList.Add(PrinterInfoItem);
                         Trace.WriteLine("printer found: " + PrinterInfoItem.IP + " -- " + PrinterInfoItem.MAC);
                     }

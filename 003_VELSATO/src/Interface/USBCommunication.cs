@@ -95,7 +95,10 @@ namespace VELSATO.Interface
             {
                 CopyReceivedDataToRingbuffer();
             }
-            catch { }
+            catch (Exception ex)
+            {
+                DoLogging("comPort_DataReceived - Exception: " + ex.Message);
+            }
             
         }
         private void CopyReceivedDataToRingbuffer()
@@ -103,10 +106,8 @@ namespace VELSATO.Interface
             if (comPort.BytesToRead > 0)
             {
                 int BytesReading = comPort.BytesToRead;
-                // The scratch buffer is fixed at 4096 bytes, so a read of more than that at once
-                // throws. The handler swallows the exception, and those bytes are not added to the
-                // ring buffer.
-                byte[] tmpData = new byte[4096];
+                // The scratch buffer holds every byte pending in the port.
+                byte[] tmpData = new byte[BytesReading];
 
                 comPort.Read(tmpData, 0, BytesReading);
 
@@ -361,6 +362,9 @@ namespace VELSATO.Interface
                 else
                 {
                     Byte[] btmpData = new Byte[1];
+                    // Bytes of a reply cut off before its carriage return are dropped, or they
+                    // would start the next reply.
+                    RingBuffer.FlushBuffer();
 
                     LogErrorEvent(LocalBytesToRecv, btmpData);
                     DoDataReceived(LocalBytesToRecv, 0, btmpData, true);
