@@ -106,9 +106,9 @@ namespace VELSATO.Tests
             WindriverInterface port = new WindriverInterface();
             Assert.Equal(-1, port.OpenPort());
             port.Port = "Office Laser";
-            Assert.Equal(-7, port.OpenPort());
+            Assert.Equal(-4, port.OpenPort());
             port.Port = "Not Installed";
-            Assert.Equal(-7, port.OpenPort());
+            Assert.Equal(-4, port.OpenPort());
             Assert.False(port.IsOpen);
         }
     }

@@ -130,6 +130,8 @@ namespace VELSATO.Interface
 
 				if (nRet == ERROR_SUCCESS)
 				{
+					// a session of an earlier OpenPort is released before its handles are replaced
+					ClosePort();
 					// initialize Printer Driver and open port
 					nRet = InitializePrinterDriver(_portName);
 					if (nRet == ERROR_SUCCESS)
@@ -389,7 +391,7 @@ namespace VELSATO.Interface
 
 		/// <summary>
 		/// Creates a device context for the named printer, checks that its driver supports the API
-		/// escape, and opens a communication session; returns 0, -7, or API_ERROR_OFFSET plus the
+		/// escape, and opens a communication session; returns 0, -4, or API_ERROR_OFFSET plus the
 		/// API error, and clears both handles on failure.
 		/// </summary>
 		private int InitializePrinterDriver(string PrinterName)
@@ -411,7 +413,7 @@ namespace VELSATO.Interface
 			{								
 				// kein passender Windows-Driver gefunden
 				DoLogging("No compatible driver found! (" + Convert.ToString(_portName) + ")" );
-				nRet = -7;				
+				nRet = VELSATO_DRIVER_NOTCOMPLIANT;				
 			}
 
 			// Printerdriver seems to be OK
@@ -509,7 +511,8 @@ namespace VELSATO.Interface
                     }
                     else
                     {
-                        // TimeoutFehler den Ringbuffer senden
+                        // TimeoutFehler den Ringbuffer senden; Teildaten ohne CR verwerfen
+                        RingBuffer.FlushBuffer();
                         _mBytesToReceive = 0;
                         DoDataReceived(-1, 0, (byte[])null, true);
                         mRepeat = false;

@@ -122,6 +122,7 @@ namespace VELSATO.Printer
 			// compare Device VID+PID+SerialNo to find a Parent ID
 			string InfoPath = @"HKEY_LOCAL_MACHINE\SYSTEM\CurrentControlSet\Enum\USB\VID_" + Vid + "&PID_" + Pid + "\\" + SerialNumber;
             string ParentID = "";
+			RegistryKey baseKey = null, rk_USBPRINT = null, SubKey = null;
 			// Get Registry Value
 			try
 			{
@@ -130,10 +131,10 @@ namespace VELSATO.Printer
 				ParentID = (string)Registry.GetValue(InfoPath, "ParentIdPrefix", null);
 				// open Key
 				string rk_path = @"SYSTEM\CurrentControlSet\Enum\USBPRINT";
-				RegistryKey baseKey = RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Default);
-				RegistryKey rk_USBPRINT = baseKey.OpenSubKey(rk_path);
+				baseKey = RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Default);
+				rk_USBPRINT = baseKey.OpenSubKey(rk_path);
 				// search Key with same ParentID value	               
-				RegistryKey SubKey = RegistryFncs.SearchSubKey(rk_USBPRINT, ParentID);
+				SubKey = RegistryFncs.SearchSubKey(rk_USBPRINT, ParentID);
 				if (SubKey != null)
 				{
 					string strKey = SubKey.ToString();	// Format\\?WIN: String
@@ -146,6 +147,13 @@ namespace VELSATO.Printer
 			{
 				Trace.WriteLine("Exception Reading Registry: "+ ex.Message);
 				UsbPortAddress = "";			
+			}
+			finally
+			{
+				// close the opened keys
+				foreach (RegistryKey Key in new RegistryKey[] { SubKey, rk_USBPRINT, baseKey })
+					if (Key != null)
+						Key.Close();
 			}
 			//
 			return UsbPortAddress;
@@ -165,15 +173,16 @@ namespace VELSATO.Printer
 			// Colons are removed so a port such as "USB001:" matches the key name text.
 			UsbPort = UsbPort.Replace(":", "");
 			string ParentID = "";
+			RegistryKey baseKey = null, rk_USBPRINT = null, SubKey = null, rk_USB = null, SubKeyUSB = null;
 			try
 			{
 				// open USBPRINT Key
 				string rk_path = @"SYSTEM\CurrentControlSet\Enum\USBPRINT\" + ClassName;
-				RegistryKey baseKey = RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Default);
-				RegistryKey rk_USBPRINT = baseKey.OpenSubKey(rk_path);
+				baseKey = RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Default);
+				rk_USBPRINT = baseKey.OpenSubKey(rk_path);
 
 				// search Key with UsbPort	               
-				RegistryKey SubKey = RegistryFncs.SearchSubKey(rk_USBPRINT, UsbPort);
+				SubKey = RegistryFncs.SearchSubKey(rk_USBPRINT, UsbPort);
 				if (SubKey != null)
 				{
 					string strKey = SubKey.ToString();	// Format\\?WIN: String
@@ -187,10 +196,10 @@ namespace VELSATO.Printer
 				if (ParentID != "")
 				{                   
                     rk_path = @"SYSTEM\CurrentControlSet\Enum\USB";
-                    RegistryKey rk_USB = baseKey.OpenSubKey(rk_path);
+                    rk_USB = baseKey.OpenSubKey(rk_path);
                     if (rk_USB != null)
 				    {
-                        RegistryKey SubKeyUSB = RegistryFncs.SearchSubKeyValue(rk_USB, "ParentIdPrefix", ParentID);
+                        SubKeyUSB = RegistryFncs.SearchSubKeyValue(rk_USB, "ParentIdPrefix", ParentID);
 					    // If no USB key has a matching ParentIdPrefix, SubKeyUSB is null, the call
 					    // throws, and the catch returns an empty string.
 					    string strKeyUsb = SubKeyUSB.ToString();	// Format\\?WIN: String
@@ -205,6 +214,13 @@ namespace VELSATO.Printer
 			{
 				Trace.WriteLine("Exception Reading Registry: "+ ex.Message);
 				ServiceInfoString = "";			
+			}
+			finally
+			{
+				// close the opened keys
+				foreach (RegistryKey Key in new RegistryKey[] { SubKeyUSB, rk_USB, SubKey, rk_USBPRINT, baseKey })
+					if (Key != null)
+						Key.Close();
 			}
 			//
 			return ServiceInfoString;
