@@ -243,7 +243,7 @@ namespace FileContainer
 
         /// <summary>
         /// Lets the formatter build only the types the container itself writes (the file list, its
-        /// entries and their file type), so a container file cannot create any other object
+        /// entries and their file type), so a container file cannot create any other object.
         /// </summary>
         protected class ContainerBinder : SerializationBinder
         {
