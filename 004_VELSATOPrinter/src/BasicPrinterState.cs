@@ -176,11 +176,14 @@ namespace VELSATO.Printer
             // second.
             PrinterMessageEventArgs e = null;
             lock (_AnswerBuffers)
-            if (_AnswerBuffers.Count > 0)
             {
-                e = _AnswerBuffers[0];
-                _AnswerBuffers.RemoveAt(0);
+                if (_AnswerBuffers.Count > 0)
+                {
+                    e = _AnswerBuffers[0];
+                    _AnswerBuffers.RemoveAt(0);
+                }
             }
+            // handled outside the lock, so the receive thread can queue the next message meanwhile
             if (e != null)
                 this.HandlePrinterMessage(this, e);
         }
