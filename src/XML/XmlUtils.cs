@@ -131,8 +131,6 @@ namespace VELSATO.XML
                         {
                             bfReturn = true;
                             ValidateState = 0;
-                            var _XmlDocument = doc;
-                            var _XmlSchemaSet = schemas;
                             if (eventHandler == null)
                             {
                                 // The handler is built once and shares the locals bfReturn,
@@ -191,7 +189,7 @@ namespace VELSATO.XML
 
                             // The last argument makes Validate also add schema information to the
                             // nodes.
-                            _XmlDocument.Validate(_XmlSchemaSet, eventHandler, true);
+                            doc.Validate(schemas, eventHandler, true);
 
                         } while ((ValidateState == 1) && (loop++ < 255));
                         // A pass that ended with ValidateState 1 means the loop limit was reached,
