@@ -229,7 +229,6 @@ namespace VELSATO.XML
                 doc.XmlResolver = null;
                 doc.Load(XsdSchemaFilePath);
                 XmlElement root = doc.DocumentElement;
-                string tag = root.LocalName;
 
                 List<string> stringList = new List<string>();
                 foreach (XmlNode child in root.ChildNodes)
