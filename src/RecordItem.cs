@@ -153,10 +153,7 @@ namespace VELSATO
 
             if (_Type == RecordItemType.Text)
             {
-                String strCDATA =_Value;
-
-                strCDATA = XmlUtils.HtmlEncodeSpecialChars(strCDATA);
-                str = str + strCDATA;
+                str = str + XmlUtils.HtmlEncodeSpecialChars(_Value);
             }
             else if (_Type == RecordItemType.Base64Image)
             {
@@ -164,9 +161,7 @@ namespace VELSATO
             }
             else if (_Type == RecordItemType.BasicTypeEntry)
             {
-                String strCDATA =  _Entry.GetValueString();
-                strCDATA = XmlUtils.HtmlEncodeSpecialChars(strCDATA);
-                str = str + strCDATA;
+                str = str + XmlUtils.HtmlEncodeSpecialChars(_Entry.GetValueString());
             }
             str = str + "</" + _Name + ">";
             return str;
@@ -180,9 +175,7 @@ namespace VELSATO
 
             if (_Type == RecordItemType.Text)
             {
-                String strCDATA = _Value;
-                strCDATA = XmlUtils.HtmlEncodeSpecialChars(strCDATA);
-                str = str + strCDATA;
+                str = str + XmlUtils.HtmlEncodeSpecialChars(_Value);
             }
             else if (_Type == RecordItemType.Base64Image)
             {
@@ -190,9 +183,7 @@ namespace VELSATO
             }
             else if (_Type == RecordItemType.BasicTypeEntry)
             {
-                String strCDATA = _Entry.GetValueString();
-                strCDATA = XmlUtils.HtmlEncodeSpecialChars(strCDATA);
-                str = str + strCDATA;
+                str = str + XmlUtils.HtmlEncodeSpecialChars(_Entry.GetValueString());
             }
             str = str + "\" />";
             return str;
