@@ -49,12 +49,12 @@ namespace VELSATO.XML
             StringBuilder cSB = new StringBuilder();
             for (int i = 0; i < strValue.Length; i++)
             {
-                char strTmp;
-                strTmp = strValue[i];
-                if ((strTmp < '0') || (strTmp > 'z') || ((strTmp > 'Z') && (strTmp < 'a')))
-                    cSB.Append("&#" + System.Convert.ToString((int)strTmp)).Append(';');
+                char ch;
+                ch = strValue[i];
+                if ((ch < '0') || (ch > 'z') || ((ch > 'Z') && (ch < 'a')))
+                    cSB.Append("&#" + System.Convert.ToString((int)ch)).Append(';');
                 else
-                    cSB.Append(System.Convert.ToString(strTmp));
+                    cSB.Append(System.Convert.ToString(ch));
             }
             return cSB.ToString();
         }
