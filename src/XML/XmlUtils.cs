@@ -446,7 +446,7 @@ namespace VELSATO.XML
         /// </summary>
         private static void AddChilElementNames(ref List<String> lstStrings, XmlNode ele)
         {
-            if (ele.Name.ToString().Contains("xsd:element"))
+            if (ele.Name.Contains("xsd:element"))
             {
                 // get the attributes
                 foreach (XmlAttribute attrib in ele.Attributes)
@@ -462,7 +462,7 @@ namespace VELSATO.XML
             {
                 // get also the description now
                 // comments and text nodes have no attributes
-                if (ele.Name.ToString().Contains("xsd:element") && (child.Attributes != null))
+                if (ele.Name.Contains("xsd:element") && (child.Attributes != null))
                 {
                     // get the attributes
                     foreach (XmlAttribute attrib in child.Attributes)
