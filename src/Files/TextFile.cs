@@ -144,7 +144,6 @@ namespace VELSATO.Files
             String line = "";
             try
             {
-                line = "";
                 do
                 {
                     // For an empty file the do/while adds one null entry.
