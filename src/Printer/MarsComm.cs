@@ -661,25 +661,25 @@ namespace VELSATO.Printer
             {
                 for (int i = 0; i < _ListBitmap.Count; i++)
                 {
-                    BasicPrinterBitmap dfg = _ListBitmap[i];
+                    BasicPrinterBitmap bitmap = _ListBitmap[i];
                     // Only the dither mode of the last bitmap in the list is applied, because it
                     // is overwritten on every pass and used once after the loop.
-                    eConditionedDithering = dfg.Dither;
+                    eConditionedDithering = bitmap.Dither;
 
-                    Bitmap myBmp = (Bitmap)dfg.Bitmap.Clone();
-                    int myWidth = (int)(dfg.Width);
-                    int myHeight = (int)(dfg.Height);
+                    Bitmap myBmp = (Bitmap)bitmap.Bitmap.Clone();
+                    int myWidth = (int)(bitmap.Width);
+                    int myHeight = (int)(bitmap.Height);
 
                     // Width and height are cut so the picture ends at the print-area edge; e.g.
                     // PosX 300 and Width 50 leave myWidth 12. A PosX beyond 312 gives a negative
                     // size.
-                    if (dfg.PosX + dfg.Width > CARD_200_PRINTAREA_X)
+                    if (bitmap.PosX + bitmap.Width > CARD_200_PRINTAREA_X)
                     {
-                        myWidth = CARD_200_PRINTAREA_X - (int)(dfg.PosX);
+                        myWidth = CARD_200_PRINTAREA_X - (int)(bitmap.PosX);
                     }
-                    if (dfg.PosY + dfg.Height > CARD_200_PRINTAREA_Y)
+                    if (bitmap.PosY + bitmap.Height > CARD_200_PRINTAREA_Y)
                     {
-                        myHeight = CARD_200_PRINTAREA_Y - (int)(dfg.PosY);
+                        myHeight = CARD_200_PRINTAREA_Y - (int)(bitmap.PosY);
                     }
                     // Height is passed before width here.
                     myBmp = VELSATO.Imaging.ImageSizer.ZoomImageBySize(myBmp, myHeight, myWidth);
@@ -693,7 +693,7 @@ namespace VELSATO.Printer
                     // pictures draw on top of earlier ones.
                     if (i == 0)
                         myBitmap.FillRectangle(Brushes.White, new Rectangle(0, 0, bmp.Width, bmp.Height));
-                    myBitmap.DrawImage(myBmp, new Rectangle((int)(dfg.PosX), (int)(dfg.PosY), myBmp.Width, myBmp.Height));
+                    myBitmap.DrawImage(myBmp, new Rectangle((int)(bitmap.PosX), (int)(bitmap.PosY), myBmp.Width, myBmp.Height));
                     try { bmp.Save(@".\CardBmp_" + i.ToString("D02") + ".bmp"); } catch { }
                     myBitmap.Dispose();
                     myBmp.Dispose();
