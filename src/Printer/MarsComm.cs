@@ -687,15 +687,15 @@ namespace VELSATO.Printer
                     try { myBmp.Save(@".\ZoomedBmp.bmp"); } catch { }
 
 
-                    Graphics myBitmap;
-                    myBitmap = Graphics.FromImage(bmp);
+                    Graphics g;
+                    g = Graphics.FromImage(bmp);
                     // The canvas is filled white only once, before the first picture, so later
                     // pictures draw on top of earlier ones.
                     if (i == 0)
-                        myBitmap.FillRectangle(Brushes.White, new Rectangle(0, 0, bmp.Width, bmp.Height));
-                    myBitmap.DrawImage(myBmp, new Rectangle((int)(bitmap.PosX), (int)(bitmap.PosY), myBmp.Width, myBmp.Height));
+                        g.FillRectangle(Brushes.White, new Rectangle(0, 0, bmp.Width, bmp.Height));
+                    g.DrawImage(myBmp, new Rectangle((int)(bitmap.PosX), (int)(bitmap.PosY), myBmp.Width, myBmp.Height));
                     try { bmp.Save(@".\CardBmp_" + i.ToString("D02") + ".bmp"); } catch { }
-                    myBitmap.Dispose();
+                    g.Dispose();
                     myBmp.Dispose();
                 }
 
