@@ -1650,8 +1650,8 @@ namespace VELSATO.Printer
             byte[] inputBuffer = null;
             int width = 0;
             int height = 0;
-            int allBytesPrepared = 0;
-            BitmapReader.ReadBmp2ByteArray(monochromeBitmap, ref inputBuffer, ref width, ref height, ref allBytesPrepared);
+            int stride = 0;
+            BitmapReader.ReadBmp2ByteArray(monochromeBitmap, ref inputBuffer, ref width, ref height, ref stride);
 
             int value = 0;
             string strLine = "";
@@ -1755,8 +1755,8 @@ namespace VELSATO.Printer
             byte[] inputBuffer = null;
             int width = 0;
             int height = 0;
-            int allBytesPrepared = 0;
-            BitmapReader.ReadBmp2ByteArray(monochromeBitmap, ref inputBuffer, ref width, ref height, ref allBytesPrepared);
+            int stride = 0;
+            BitmapReader.ReadBmp2ByteArray(monochromeBitmap, ref inputBuffer, ref width, ref height, ref stride);
 
             int value = 0;
             byte Bw;
