@@ -421,7 +421,7 @@ namespace VELSATO.Printer
                 TxBuf[nLen++] = (byte)iLen;
                 for (int i = 0; i < iLen; i++)
                 {
-                    TxBuf[nLen++] = (byte)data[i];
+                    TxBuf[nLen++] = data[i];
                     chkSum = (byte)(chkSum ^ data[i]);
                 }
                 // Version 1 makes a single attempt with no checksum, and any wrong answer returns

@@ -24,7 +24,7 @@ namespace VELSATO.Printer
         /// GDI raster operation that copies source pixels unchanged. BitBlt uses it to move the
         /// bitmap into the DIB section.
         /// </summary>
-        private static int SRCCOPY = (int)0x00CC0020;     /* dest = source					*/
+        private static int SRCCOPY = 0x00CC0020;     /* dest = source					*/
         static uint BI_RGB = 0;
         static uint DIB_RGB_COLORS = 0; /* color table in RGBs					*/
 
@@ -1819,7 +1819,7 @@ namespace VELSATO.Printer
                     strCommand = strCommand.Remove(iStart, iEnd - iStart);
 
                     string s = "";
-                    s += (char)ZipChar;
+                    s += ZipChar;
                     s += (char)(((iEnd - iStart - 1) & 0xff00) >> 8);
                     s += (char)((iEnd - iStart - 1) & 0xff);
 
@@ -1979,8 +1979,8 @@ namespace VELSATO.Printer
                     uiMaxY = printArea.EndY;
             }
 
-			uiMinY = (uint)(uiMinY > PRINTEND ? PRINTEND : uiMinY < 0 ? 0 : uiMinY);
-			uiMaxY = (uint)(uiMaxY > PRINTEND ? PRINTEND : uiMaxY < 0 ? 0 : uiMaxY);
+			uiMinY = uiMinY > PRINTEND ? PRINTEND : uiMinY < 0 ? 0 : uiMinY;
+			uiMaxY = uiMaxY > PRINTEND ? PRINTEND : uiMaxY < 0 ? 0 : uiMaxY;
 
 			// With no areas, the full range 0..1400 and X 0..96 is used.
 			if (_ListPrintArea.Count == 0)

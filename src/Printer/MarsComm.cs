@@ -761,14 +761,14 @@ namespace VELSATO.Printer
 
                     State = (byte)(ret);
                     _RecData[0] = (byte)(ret);
-                    _DataLen = ((int)(1));
+                    _DataLen = 1;
 
                     _Error = 0;
                 }
                 else
                 {
                     _RecData[0] = 0;
-                    _DataLen = ((int)(0));
+                    _DataLen = 0;
                     _Error = 10000 + retval;
                 }
                 // The result is reported again about 50 ms later through the timer callback as a
@@ -968,9 +968,9 @@ namespace VELSATO.Printer
             pt.Rotate180Degrees = bRotate180Degrees;
             // The values are uint, so the "< 0" test never holds; only the upper limits of 4 for
             // zoom and 16 for pitch take effect.
-            pt.TextXZoom = (uint)(XZoom < 0 ? 0 : XZoom > 4 ? 4 : XZoom);
-            pt.TextYZoom = (uint)(YZoom < 0 ? 0 : YZoom > 4 ? 4 : YZoom);
-            pt.TextPitch = (uint)(Pitch < 0 ? 0 : Pitch > 16 ? 16 : Pitch);
+            pt.TextXZoom = XZoom < 0 ? 0 : XZoom > 4 ? 4 : XZoom;
+            pt.TextYZoom = YZoom < 0 ? 0 : YZoom > 4 ? 4 : YZoom;
+            pt.TextPitch = Pitch < 0 ? 0 : Pitch > 16 ? 16 : Pitch;
             _ListPrinterText.Add(pt);
 
             return 0;
