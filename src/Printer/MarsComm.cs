@@ -628,9 +628,7 @@ namespace VELSATO.Printer
                     // all sent; moving it earlier would print with the previous settings.
                     if (iRet == 0)
                     {
-                        int prn1_ret;
-                        prn1_ret = prn_print1(_hPrinter, 0);
-                        if (prn1_ret < 0)
+                        if (prn_print1(_hPrinter, 0) < 0)
                         {
                             iRet = -9;
                         }
