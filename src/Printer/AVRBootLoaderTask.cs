@@ -853,7 +853,7 @@ namespace VELSATO.Printer
                         nRetval = _printerDispatcher.ReadPrinterData(ref TxBuf, 1, ref nRxCnt);
                     else
                     {
-                        TxBuf[0] = 0x0d;
+                        TxBuf[0] = CR;
                         nRxCnt = 1;
                     }
                 }
@@ -866,7 +866,7 @@ namespace VELSATO.Printer
                         nRetval = _Printer.ReadPrinterData(ref TxBuf, 1, ref nRxCnt);
                     else
                     {
-                        TxBuf[0] = 0x0d;
+                        TxBuf[0] = CR;
                         nRxCnt = 1;
                     }
                 }

@@ -1417,13 +1417,13 @@ namespace VELSATO.Printer
 			switch (Option)
 			{
 				case "SL032 StrongLink":
-					bRetVal = 0x01;
+					bRetVal = (byte)InternalOptions.SL032_StrongLink;
 					break;
 				case "TWN3 TAGnology":
-					bRetVal = 0x00;
+					bRetVal = (byte)InternalOptions.TWN3_TAGnology;
 					break;
 				default:
-					bRetVal = 0xff; //"FL20 GIGATEK";
+					bRetVal = (byte)InternalOptions.FL20_GIGATEK;
 					break;
 			}
 
