@@ -27,8 +27,6 @@ namespace FileContainer
 
         protected override byte[] SerializeMe(BinaryFormatter ser)
         {
-            byte[] bFrmrdData;
-
             MemoryStream ms = new MemoryStream();
 
             ser.Serialize(ms, _Files);
@@ -36,9 +34,7 @@ namespace FileContainer
             ser.Serialize(ms, _ChangedOn);
             ser.Serialize(ms, _SchoolID);
 
-            bFrmrdData = ms.ToArray();
-
-            return bFrmrdData;
+            return ms.ToArray();
         }
 
         protected override void DeserializeMe(MemoryStream ms, BinaryFormatter ser)

@@ -110,8 +110,7 @@ namespace FileContainer
                 }
                 BinaryFormatter ser = new BinaryFormatter();
 
-                byte[] bFrmrdData;
-                bFrmrdData = SerializeMe(ser);
+                byte[] serializedData = SerializeMe(ser);
 
 
                 if (password == null || password == "")
@@ -120,7 +119,7 @@ namespace FileContainer
                 }
 
                 // encrypt data
-                byte[] dataEnc = VELSATO.Crypto.Encryption.EncryptByteArray(bFrmrdData, password);
+                byte[] dataEnc = VELSATO.Crypto.Encryption.EncryptByteArray(serializedData, password);
 
                 MemoryStream ms = new MemoryStream(dataEnc);
                 using (FileStream fs = File.Create(filename))
@@ -154,8 +153,7 @@ namespace FileContainer
 
                 BinaryFormatter ser = new BinaryFormatter();
 
-                byte[] bFrmrdData;
-                bFrmrdData = SerializeMe(ser);
+                byte[] serializedData = SerializeMe(ser);
 
 
                 if (password == null || password == "")
@@ -164,7 +162,7 @@ namespace FileContainer
                 }
 
                 // encrypt data
-                byte[] dataEnc = VELSATO.Crypto.Encryption.EncryptByteArray(bFrmrdData, password);
+                byte[] dataEnc = VELSATO.Crypto.Encryption.EncryptByteArray(serializedData, password);
 
                 stream = new MemoryStream(dataEnc);
             }
@@ -185,17 +183,13 @@ namespace FileContainer
         /// <returns>serialized data as byte array</returns>
         protected virtual byte[] SerializeMe(BinaryFormatter ser)
         {
-            byte[] bFrmrdData;
-
             MemoryStream ms = new MemoryStream();
 
             ser.Serialize(ms, _Files);
             ser.Serialize(ms, _CreatedOn);
             ser.Serialize(ms, _ChangedOn);
 
-            bFrmrdData = ms.ToArray();
-
-            return bFrmrdData;
+            return ms.ToArray();
         }
 
         public int ReadFromFile(string filename, string password)
@@ -214,10 +208,7 @@ namespace FileContainer
                     password = "DEFAULT_PASSWORD_PLACEHOLDER";
                 }
 
-                Byte[] mData = null;
-                mData = msCryp.ToArray();
-                Byte[] decData;
-                decData = VELSATO.Crypto.Encryption.DecryptByteArray(mData, password);
+                Byte[] decData = VELSATO.Crypto.Encryption.DecryptByteArray(msCryp.ToArray(), password);
 
                 MemoryStream ms = new MemoryStream(decData);
 
