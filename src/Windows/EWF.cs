@@ -612,8 +612,7 @@ namespace VELSATO
                 else
                 {
                     _DiskId = "";
-                    Exception up = new Exception("Disk ID not found!");
-                    throw (up);
+                    throw new Exception("Disk ID not found!");
                 }
             }           
 
@@ -644,8 +643,7 @@ namespace VELSATO
                 else
                 {
                     _PartitionOffset = "";
-                    Exception up = new Exception("Partition Offset not found!");
-                    throw (up);
+                    throw new Exception("Partition Offset not found!");
                 }
             }            
 
@@ -655,14 +653,10 @@ namespace VELSATO
             /// </summary>
             protected virtual int GetState(string output)
             {
-                int i = 0;
-
                 _EwfState = ScanLineData(output, "State", true);
                 Trace.WriteLine("State: " + _EwfState);
 
-                i = DecodeBootCmd(output);
-
-                return i;
+                return DecodeBootCmd(output);
             }
 
             /// <summary>
@@ -672,9 +666,7 @@ namespace VELSATO
             protected int DecodeBootCmd(string output)
             {
                 int i = 0;
-                string Cmd = "";                
-
-                Cmd = ScanLineData(output, "Boot Command", true);
+                string Cmd = ScanLineData(output, "Boot Command", true);
                 Trace.WriteLine("Boot Command: " + Cmd);
 
                 switch (Cmd.ToUpper())
@@ -751,8 +743,7 @@ namespace VELSATO
                 else
                 {
                     ret = "";
-                    Exception up = new Exception("Disk ID not found!");
-                    throw (up);
+                    throw new Exception("Disk ID not found!");
                 }
 
                 return ret;

@@ -24,11 +24,7 @@ namespace VELSATO
 
             public override int Commit()
             {
-                int i = -1;
-
-                
-
-                return i;
+                return -1;
             }
 
             public override int Enable()
@@ -172,8 +168,6 @@ namespace VELSATO
             /// </summary>
             protected override int GetState(string output)
             {
-                int i = 0;
-
                 Trace.WriteLine("*****************");
                 Trace.WriteLine("UWF ---- GetState()");
                 Trace.WriteLine("*****************");
@@ -193,7 +187,7 @@ namespace VELSATO
                 _EwfAction = ScanLineData(s2, "Volume state:", true);
                 Trace.WriteLine("_EwfAction: " + _EwfAction);
 
-                return i;
+                return 0;
             }
 
             /// <summary>
