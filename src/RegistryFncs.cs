@@ -11,17 +11,17 @@ namespace VELSATO
     {
         public static List<RegistryKey> EnumerateKeys(RegistryKey regK)
         {
-            List<RegistryKey> foundKey = new List<RegistryKey>();
+            List<RegistryKey> foundKeys = new List<RegistryKey>();
             foreach (String subKeyName in regK.GetSubKeyNames())
             {
-                RegistryKey keyName = RegistryKey.OpenBaseKey(GetRegistryHive(regK), Microsoft.Win32.RegistryView.Default).
+                RegistryKey subKey = RegistryKey.OpenBaseKey(GetRegistryHive(regK), Microsoft.Win32.RegistryView.Default).
                     OpenSubKey(regK.ToString().Replace(GetRegistryHiveReplacement(GetRegistryHive(regK)) + "\\", "") + "\\" + subKeyName);
 
-                Trace.WriteLine("subKeyNames: " + keyName.ToString());
+                Trace.WriteLine("subKeyNames: " + subKey.ToString());
 
-                foundKey.Add(keyName);
+                foundKeys.Add(subKey);
             }
-            return foundKey;
+            return foundKeys;
         }
 
         /// <summary>
