@@ -94,7 +94,7 @@ namespace VELSATO.Files
                     sr = File.OpenText(file);
                 }
 
-                xc = (XMLConfig)xs.Deserialize(sr);
+                xs.Deserialize(sr);
             }
             catch
             {
@@ -160,7 +160,7 @@ namespace VELSATO.Files
 
                 sStream.Position = 0;
 
-                xc = (XMLConfig)xs.Deserialize(sStream);
+                xs.Deserialize(sStream);
             }
             catch
             {
