@@ -79,7 +79,7 @@ namespace VELSATO.Interface
         /// Commas inside double-quoted parts become U+001B, so the string can be split
         /// at the remaining commas, e.g. a,"b,c" gives a,"b\x1Bc".
         /// </summary>
-        public static string ReplaceKommaInHyphenString(string strData)
+        public static string ReplaceKommaInQuotedString(string strData)
         {
             StringBuilder sb = new StringBuilder(strData);
             bool bInQuotes = false;

@@ -265,8 +265,8 @@ namespace VELSATO.XML
             String[] strDN;
             String[] strDaten;
 
-            strDN = StringUtils.ReplaceKommaInHyphenString(strDatenfeldNamen).Split(new char[] { ',' });
-            strDaten = StringUtils.ReplaceKommaInHyphenString(strDatenfeldWerte).Split(new char[] { ',' });
+            strDN = StringUtils.ReplaceKommaInQuotedString(strDatenfeldNamen).Split(new char[] { ',' });
+            strDaten = StringUtils.ReplaceKommaInQuotedString(strDatenfeldWerte).Split(new char[] { ',' });
 
             // insert data element
             for (int _loop = 0; _loop < strDN.Length; _loop++)
@@ -387,8 +387,8 @@ namespace VELSATO.XML
             String[] strDN;
             String[] strDaten;
 
-            strDN = StringUtils.ReplaceKommaInHyphenString(strDatenfeldNamen).Split(new char[] { ',' });
-            strDaten = StringUtils.ReplaceKommaInHyphenString(strDatenfeldWerte).Split(new char[] { ',' });
+            strDN = StringUtils.ReplaceKommaInQuotedString(strDatenfeldNamen).Split(new char[] { ',' });
+            strDaten = StringUtils.ReplaceKommaInQuotedString(strDatenfeldWerte).Split(new char[] { ',' });
 
             // insert data element
             for (int _loop = 0; _loop < strDN.Length; _loop++)
