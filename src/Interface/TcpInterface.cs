@@ -59,7 +59,7 @@ namespace VELSATO.Interface
         protected int _TcpPort = 50020;
 
 
-        private int _Timeout;
+        private int _TimeoutCount;
 
 
         public TcpInterface() { InitializeData(); }                                 //constructor
@@ -154,7 +154,7 @@ namespace VELSATO.Interface
 
                 // The poll timer starts here with its first tick after 5 ms. _IsOpen is set after
                 // it, and the callback returns early until the flag is true.
-                _Timeout = 0;
+                _TimeoutCount = 0;
                 timerReadIntervall = new System.Threading.Timer(new TimerCallback(ReadCallbackFunc), null, 5, 5);
                 _IsOpen = true;
 
@@ -227,7 +227,7 @@ namespace VELSATO.Interface
                 _mBytesToReceive = iBytesToRecv;
                 _mBytesReceivedUntilNow = 0;
                 mTimeout = false;
-                _Timeout = 0;
+                _TimeoutCount = 0;
                 if (timerReadIntervall == null)
                     timerReadIntervall = new System.Threading.Timer(new TimerCallback(ReadCallbackFunc), null, 5, 5);
 
@@ -273,7 +273,7 @@ namespace VELSATO.Interface
                 _mBytesToReceive = iBytesToRecv;
                 _mBytesReceivedUntilNow = 0;
                 mTimeout = false;
-                _Timeout = 0;
+                _TimeoutCount = 0;
                 if (timerReadIntervall == null) timerReadIntervall = new System.Threading.Timer(new TimerCallback(ReadCallbackFunc), null, 5, 5);
 
                 byte[] SendBuffer = new byte[iBytesToSend];
@@ -302,7 +302,7 @@ namespace VELSATO.Interface
         }
 
         /// <summary>
-        /// Send-only. _Timeout = -1 stops the tick counter, and _mBytesToReceive = 0 means no reply
+        /// Send-only. _TimeoutCount = -1 stops the tick counter, and _mBytesToReceive = 0 means no reply
         /// is waited for.
         /// </summary>
         public override int Send(byte[] bDataToSend, int iBytesToSend)
@@ -312,7 +312,7 @@ namespace VELSATO.Interface
             _mBytesToReceive = 0;
             _mBytesReceivedUntilNow = 0;
             mTimeout = false;
-            _Timeout = -1;
+            _TimeoutCount = -1;
             if (timerReadIntervall == null) timerReadIntervall = new System.Threading.Timer(new TimerCallback(ReadCallbackFunc), null, 5, 5);
 
             if (_IsOpen == true && _NetStream != null)
@@ -415,7 +415,7 @@ namespace VELSATO.Interface
                 _mBytesToReceive = iBytesToRecv;
                 _mBytesReceivedUntilNow = 0;
                 mTimeout = false;
-                _Timeout = 0;
+                _TimeoutCount = 0;
                 if (timerReadIntervall == null) timerReadIntervall = new System.Threading.Timer(new TimerCallback(ReadCallbackFunc), null, 5, 5);
             }
             else
@@ -464,11 +464,11 @@ namespace VELSATO.Interface
             {
                 if (_mBytesToReceive != 0)
                 {
-                    // _Timeout counts 5 ms ticks and is compared with the base Timeout. For
+                    // _TimeoutCount counts 5 ms ticks and is compared with the base Timeout. For
                     // example, a Timeout of 200 gives about 1 s. A value of -1 freezes the count.
-                    if (_Timeout >= 0) 
-                        _Timeout++;
-                    if (_Timeout > Timeout)
+                    if (_TimeoutCount >= 0) 
+                        _TimeoutCount++;
+                    if (_TimeoutCount > Timeout)
                     {
                         mTimeout = true;
                     }
@@ -551,7 +551,7 @@ namespace VELSATO.Interface
                 }
                 _mBytesToReceive = 0;
                 _mBytesReceivedUntilNow = 0;
-                _Timeout = -1;
+                _TimeoutCount = -1;
                 mTimeout = false;
                 
                 DoLogging("TCP Timeout");
