@@ -109,9 +109,9 @@ namespace VELSATO.Interface
             byte[] inOptionValues = new byte[Marshal.SizeOf(dummy) * 3];
             // The first slot is the on/off flag. Any non-zero keepaliveTime turns keepalive on,
             // and zero turns it off.
-            BitConverter.GetBytes((uint)keepaliveTime).CopyTo(inOptionValues, 0);
-            BitConverter.GetBytes((uint)keepaliveTime).CopyTo(inOptionValues, Marshal.SizeOf(dummy));
-            BitConverter.GetBytes((uint)keepaliveInterval).CopyTo(inOptionValues, Marshal.SizeOf(dummy) * 2);
+            BitConverter.GetBytes(keepaliveTime).CopyTo(inOptionValues, 0);
+            BitConverter.GetBytes(keepaliveTime).CopyTo(inOptionValues, Marshal.SizeOf(dummy));
+            BitConverter.GetBytes(keepaliveInterval).CopyTo(inOptionValues, Marshal.SizeOf(dummy) * 2);
 
             // write SIO_VALS to Socket IOControl
             socket.IOControl(IOControlCode.KeepAliveValues, inOptionValues, null);

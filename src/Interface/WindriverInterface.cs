@@ -124,7 +124,7 @@ namespace VELSATO.Interface
 				if (_portName == "")
 				{
 					// no Printer found
-					this.DoLogging("Port not found! (" + Convert.ToString(_portName) + ")");
+					this.DoLogging("Port not found! (" + _portName + ")");
 					nRet = -1;					
 				}
 
@@ -140,7 +140,7 @@ namespace VELSATO.Interface
 						_IsOpen = true;
 						_mBytesToReceive = 0;
 						_mBytesReceivedUntilNow = 0;
-						DoLogging("Port opend! (" + Convert.ToString(_portName) + ")");
+						DoLogging("Port opend! (" + _portName + ")");
 					}
 				}
 			}
@@ -412,7 +412,7 @@ namespace VELSATO.Interface
 			if (nRetVal <= 0)
 			{								
 				// kein passender Windows-Driver gefunden
-				DoLogging("No compatible driver found! (" + Convert.ToString(_portName) + ")" );
+				DoLogging("No compatible driver found! (" + _portName + ")" );
 				nRet = VELSATO_DRIVER_NOTCOMPLIANT;				
 			}
 
@@ -502,7 +502,7 @@ namespace VELSATO.Interface
                         byte[] cachedBuffer2 = new byte[4096];
                         // The loop repeats until a CR-terminated block is available in the ring
                         // buffer.
-                        int nRead = RingBuffer.ReadDataUntilSeperator(ref cachedBuffer2, (byte)0x0D);
+                        int nRead = RingBuffer.ReadDataUntilSeperator(ref cachedBuffer2, 0x0D);
                         if (nRead > 0)
                         {
                             DoDataReceived(-1, nRead, cachedBuffer2, false);
@@ -514,7 +514,7 @@ namespace VELSATO.Interface
                         // TimeoutFehler den Ringbuffer senden; Teildaten ohne CR verwerfen
                         RingBuffer.FlushBuffer();
                         _mBytesToReceive = 0;
-                        DoDataReceived(-1, 0, (byte[])null, true);
+                        DoDataReceived(-1, 0, null, true);
                         mRepeat = false;
                         break;
                     }
