@@ -565,9 +565,7 @@ namespace VELSATO.Interface
         /// </summary>
         public static string[] GetPrintersOnInterface()
         {
-            string[] IPArray = (string[])(GetPrintersOnInterface(PrinterInfoType.StringIPArray));
-
-            return IPArray;
+            return (string[])GetPrintersOnInterface(PrinterInfoType.StringIPArray);
         }
         /// <summary>
         /// Clears the ARP cache, pings every host address on each active non-loopback adapter, then
@@ -723,8 +721,7 @@ namespace VELSATO.Interface
         private static string IntToIP(uint ip)
         {
             string s;
-            uint gg = ((ip & 0xFF000000) >> 24);
-            s = gg.ToString();
+            s = ((ip & 0xFF000000) >> 24).ToString();
             s += "." + ((ip & 0x00FF0000) >> 16).ToString();
             s += "." + ((ip & 0x0000FF00) >> 8).ToString();
             s += "." + ((ip & 0x000000FF)).ToString();

@@ -229,9 +229,7 @@ namespace VELSATO.Interface
 		/// </summary>
 		public override int SendWithReceive(byte[] bDataToSend, int iBytesToSend, int iBytesToRecv, int iTimeout)
 		{
-			int iRetVal = -1;
-			iRetVal = SendWithReceive(bDataToSend, iBytesToSend, iBytesToRecv);
-			return iRetVal;
+			return SendWithReceive(bDataToSend, iBytesToSend, iBytesToRecv);
 		}
 
 
