@@ -288,7 +288,7 @@ namespace VELSATO.Interface
 				// set data to Driver port
                 retVal = SendData( _hPrinterSession, SendBuffer, iBytesToSend );
 
-                if ( retVal != 0 )
+                if ( retVal != ERROR_SUCCESS )
 				{
 					retVal = -5;
 
@@ -327,7 +327,7 @@ namespace VELSATO.Interface
 						Buffer.BlockCopy(SendBuffer, Offset, Local, 0, BytesToSend);							
 						 retVal = SendData( _hPrinterSession, Local, BytesToSend);						
 
-						if (retVal != 0)
+						if (retVal != ERROR_SUCCESS)
 						{
 							retVal = -5;
 
@@ -350,7 +350,7 @@ namespace VELSATO.Interface
 						Buffer.BlockCopy(SendBuffer, Offset, Local, 0, 250);						
                         retVal = SendData(_hPrinterSession, Local, 250);						
 
-						if (retVal != 0)
+						if (retVal != ERROR_SUCCESS)
 						{
 							retVal = -5;
 
@@ -422,14 +422,14 @@ namespace VELSATO.Interface
 				nRetVal = WindriverInterface.EnableCommunications(_hPrinterDC, ref _hPrinterSession);
 				DoLogging("API Result: " + nRetVal.ToString());
 
-				if (nRetVal != 0)
+				if (nRetVal != ERROR_SUCCESS)
 				{
 					// create Error from returned API
 					nRet = API_ERROR_OFFSET + nRetVal;
 				}				
 			}
 			
-			if (nRet != 0)
+			if (nRet != ERROR_SUCCESS)
 			{
 				// Fehler: Clean-up
 				if (_hPrinterDC != IntPtr.Zero)
