@@ -473,7 +473,7 @@ namespace VELSATO.Interface
 		/// </summary>
 		private int ReceiveDataFromWinDriver()
 		{
-            int nRet = -1;
+            int nBytesRead = -1;
 			int iRet = 0;
             bool mRepeat = true;
 
@@ -483,15 +483,14 @@ namespace VELSATO.Interface
                 {
                     // Read any available Data until CR received				
                     byte[] cachedBuffer1 = new byte[4096];
-                    // MinDataLen 1 returns as soon as any data is present; nRet receives the
-                    // number of bytes read.
-                    iRet = ReadData(_hPrinterSession, cachedBuffer1, 1, 4096, ref nRet);
+                    // MinDataLen 1 returns as soon as any data is present.
+                    iRet = ReadData(_hPrinterSession, cachedBuffer1, 1, 4096, ref nBytesRead);
 
                     DebugLog(cachedBuffer1);
                     if (iRet == 0)
                     {
                         // Daten im Ringbuffer ablegen
-                        iRet = RingBuffer.AddData(cachedBuffer1, nRet);
+                        iRet = RingBuffer.AddData(cachedBuffer1, nBytesRead);
                     }
 
                     if (iRet == 0)
@@ -523,13 +522,13 @@ namespace VELSATO.Interface
                     if (RingBuffer.DataCount < _mBytesToReceive)
                     {
                         byte[] cachedBuffer1 = new byte[4096];
-                        iRet = ReadData(_hPrinterSession, cachedBuffer1, _mBytesToReceive, 4096, ref nRet);
+                        iRet = ReadData(_hPrinterSession, cachedBuffer1, _mBytesToReceive, 4096, ref nBytesRead);
 
                         DebugLog(cachedBuffer1);
 
                         if (iRet == 0)
                         {
-                            iRet = RingBuffer.AddData(cachedBuffer1, nRet);
+                            iRet = RingBuffer.AddData(cachedBuffer1, nBytesRead);
                         }
                     }
 
