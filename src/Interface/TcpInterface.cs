@@ -623,12 +623,12 @@ namespace VELSATO.Interface
                 RemoteCmd.ExecuteCommandSync("arp -a");
                 Trace.WriteLine("arp -a");
 
-                string[] arrCalc = (RemoteCmd.Result).Split('\n');
+                string[] arpLines = (RemoteCmd.Result).Split('\n');
 
                 PrinterInfo PrinterInfoItem = null;
                 
 
-                foreach (string line in arrCalc)
+                foreach (string line in arpLines)
                 {
                     string tmpLine = line.TrimStart(' ').ToUpper();
 
