@@ -604,7 +604,7 @@ namespace VELSATO.Interface
                     uint tmpSubnet = IPtoInt(IntfInfo.Subnet);
                     uint NetAddress = CalcNetworkAddress(tmpIP, tmpSubnet);
                     uint NetCount = CalcNetworkClientCount(tmpSubnet);
-                    uint BroadcastAddress = CalcNetworkBraodcastAddress(tmpSubnet, NetAddress);
+                    uint BroadcastAddress = CalcNetworkBroadcastAddress(tmpSubnet, NetAddress);
 
                     for (uint j = NetAddress; j < NetAddress + NetCount; j++)
                     {
@@ -693,7 +693,7 @@ namespace VELSATO.Interface
             }
             return ReturnValue;
         }
-        private static uint CalcNetworkBraodcastAddress(uint sub, uint netIP)
+        private static uint CalcNetworkBroadcastAddress(uint sub, uint netIP)
         {
             return ~sub | netIP;
         }
