@@ -203,7 +203,7 @@ namespace VELSATO.Printer
         protected void DoInfo(string msg, PrinterFunc prnfnc, int NewWindowState = -1)
         {
             if (InfoEvent != null)
-                InfoEvent(this, new InfomationEventArg(msg, prnfnc, NewWindowState));
+                InfoEvent(this, new InformationEventArgs(msg, prnfnc, NewWindowState));
         }
         #endregion
 

@@ -3,7 +3,7 @@ namespace VELSATO.Printer
     /// <summary>
     /// Argument von BasicPrinterState.InfoEvent
     /// </summary>
-    public class InfomationEventArg : System.EventArgs
+    public class InformationEventArgs : System.EventArgs
     {
         #region Member
         private string _msg;
@@ -39,14 +39,14 @@ namespace VELSATO.Printer
         #endregion
 
         #region ctor
-        public InfomationEventArg(string Message, PrinterFunc PFunc)
+        public InformationEventArgs(string Message, PrinterFunc PFunc)
         {
             _msg = Message;
             _prnfnc = PFunc;
             _WindowState = -1;
         }
 
-        public InfomationEventArg(string Message, PrinterFunc PFunc, int NewWindowState)
+        public InformationEventArgs(string Message, PrinterFunc PFunc, int NewWindowState)
         {
             _msg = Message;
             _prnfnc = PFunc;
