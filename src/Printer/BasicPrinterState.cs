@@ -13,7 +13,7 @@ namespace VELSATO.Printer
     public class BasicPrinterState
     {
         #region Events
-        public event InformationEventHndler InfoEvent = null;
+        public event InformationEventHandler InfoEvent = null;
         public event ErrorMessageEventHandler MessageErrorEvent = null;
         public event FatalErrorMessageEventHandler MessageFatalErrorEvent = null;
         #endregion

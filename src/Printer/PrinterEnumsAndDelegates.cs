@@ -19,7 +19,7 @@ namespace VELSATO.Printer
 
     public delegate void FatalErrorMessageEventHandler(object sender, string e);
 
-    public delegate void InformationEventHndler(object sender, InformationEventArgs e);
+    public delegate void InformationEventHandler(object sender, InformationEventArgs e);
 
     /// <summary>
     /// Magnet track
