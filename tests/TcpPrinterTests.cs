@@ -307,8 +307,8 @@ namespace VELSATO.Tests
             int card = 0, re = 0, head = 0, chip = 0, energy = 0, temp = 0, factory = 0, corr = 0;
             byte reader = 0, bits = 0, bitsExt = 0;
             string serial = "", mac = "", ip = "", gw = "", mask = "";
-            d.SetFactoryCarPositionOffset(-120);
-            d.GetFactoryCarPositionOffset(ref card);
+            d.SetFactoryCardPositionOffset(-120);
+            d.GetFactoryCardPositionOffset(ref card);
             d.SetFactoryReCardPositionOffset(7);
             d.GetFactoryReCardPositionOffset(ref re);
             d.Printer.SetFactoryHeadPositionOffset(600);

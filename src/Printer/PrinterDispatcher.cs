@@ -287,16 +287,13 @@ namespace VELSATO.Printer
 			else return printer.MoveCardBackward(Steps);
 		}
 		
-		/// <summary>
-		/// The public name drops a letter but calls the driver's card position offset setter.
-		/// </summary>
-		public int SetFactoryCarPositionOffset(int Value)
+		public int SetFactoryCardPositionOffset(int Value)
 		{
 			if (printer == null) return -1;
 			else return printer.SetFactoryCardPositionOffset(Value);
 		}
 
-		public int GetFactoryCarPositionOffset(ref int Value)
+		public int GetFactoryCardPositionOffset(ref int Value)
 		{
 			if (printer == null) return -1;
 			else return printer.GetFactoryCardPositionOffset(ref Value);
