@@ -486,7 +486,7 @@ namespace VELSATO.Tests
             p.FeedCardFromHopper();
             p.InitPrintData();
             p.EdgeErase = edge;
-            p.SetPrintWitoutErase(noErase);
+            p.SetPrintWithoutErase(noErase);
             p.AddPrintArea(10, 60, 200, 500);
             p.AddText("Hello", 5, 300, false, false, PrinterFonts.MediumDoubleHeight, false);
             int from = _F.LineCount;

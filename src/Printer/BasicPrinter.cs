@@ -1821,7 +1821,7 @@ namespace VELSATO.Printer
             return 0;
         }
 
-        public virtual int SetPrintWitoutErase(bool bfOn)
+        public virtual int SetPrintWithoutErase(bool bfOn)
         {
             _PrintWithoutErase = bfOn;
             return 0;
