@@ -20,7 +20,7 @@ namespace VELSATO.Printer
         /// Bit masks for the status byte returned by PrinterState. Several may be set at once.
         /// </summary>
         public const Int32 CXM_PHOTO_SENSOR_PRINT_POS = 0x0001;     // Card is in photo sensor - use this value with PrinterState
-        public const Int32 CXM_PHOTO_SENSOR_FORNT_POS = 0x0002;     // Card is in photo sensor - use this value with KXF2210
+        public const Int32 CXM_PHOTO_SENSOR_FRONT_POS = 0x0002;     // Card is in photo sensor - use this value with KXF2210
         public const Int32 CXM_PHOTO_SENSOR_BACK_POS  = 0x0004;     // Card is in photo sensor - use this value with KXF2210
         public const Int32 CXM_CARD_IN_PRINT_POS      = 0x0008;     // Card is in print position
         public const Int32 CXM_PRINTING_IN_PROGRESS   = 0x0010;     // Prtinting in progress
