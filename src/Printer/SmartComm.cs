@@ -43,7 +43,7 @@ namespace VELSATO.Printer
         #region VariablesPrinting
 
         public const string STATE_FEED_READY = "  * Feed completed";
-        public const string STATE_NO_FFED = "  * No Feed done";
+        public const string STATE_NO_FEED = "  * No Feed done";
         public const string STATE_PRINT_DONE = "  * Printing completed";
         public const string STATE_NO_PRINT = "  * No printing done";
         public const string STATE_BC_VERIFIED = "  * Barcode verified";
@@ -724,7 +724,7 @@ namespace VELSATO.Printer
             }
             else
             {
-                msg += (Environment.NewLine + STATE_NO_FFED);
+                msg += (Environment.NewLine + STATE_NO_FEED);
             }
 
             if ((decode[1] & 0x02) == 0x02)
