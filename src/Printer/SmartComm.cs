@@ -47,7 +47,7 @@ namespace VELSATO.Printer
         public const string STATE_PRINT_DONE = "  * Printing completed";
         public const string STATE_NO_PRINT = "  * No printing done";
         public const string STATE_BC_VERIFIED = "  * Barcode verified";
-        public const string STATE_NO_BC_VERIFIED_ = "  * No barcode verified";
+        public const string STATE_NO_BC_VERIFIED = "  * No barcode verified";
         public const string STATE_TICKET_EJECTED = "  * Ticket ejected";
         public const string STATE_NO_TICKET_EJECTED = "  * No ticket ejected";
         public const string STATE_TICKET_IN_PRINTER = "  * Ticket in printer";
@@ -749,7 +749,7 @@ namespace VELSATO.Printer
             }
             else
             {
-                msg += (Environment.NewLine + STATE_NO_BC_VERIFIED_);
+                msg += (Environment.NewLine + STATE_NO_BC_VERIFIED);
             }
 
             if ((decode[1] & 0x08) == 0x08)
