@@ -64,11 +64,11 @@ namespace VELSATO.Printer
 
         #region Methods
 //////////////////////////////////////////////////////////////////////
-        public PrinterMessageEventArgs(PrinterMessageType tMessageType, string tMessag, 
+        public PrinterMessageEventArgs(PrinterMessageType tMessageType, string tMessage, 
                                        byte[] tData, int tDataCount, int tErrorNumber)
         {
             _MessageType = tMessageType;
-            _Message = tMessag;
+            _Message = tMessage;
             _Data = tData;
             _DataCount = tDataCount;
             _ErrorNumber = tErrorNumber;
