@@ -404,7 +404,7 @@ namespace VELSATO.Printer
             {
                 _comPort.FlushBuffer();
                 // issue GetFirmware command
-                strCommand = ((char)27) + "a";                      // EC61-091
+                strCommand = ASCII_ESC + "a";                      // EC61-091
 
                 // The answer is taken as exactly 10 bytes, whatever arrived.
                 iRet = DataToSend(strCommand, 2, 10, 0);
@@ -420,7 +420,7 @@ namespace VELSATO.Printer
             {
                 _comPort.FlushBuffer();
                 // issue ReadErrorNumber command
-                strCommand = ((char)27) + "$E";
+                strCommand = ASCII_ESC + "$E";
                 // Asks for 5 bytes but converts only the first 4 into ErrorNumber.
                 iRet = DataToSend(strCommand, 3, 5, 0);
                 ErrorNumber = Interface.StringUtils.ConvertDataToString(bRetData, 4, false);
@@ -433,7 +433,7 @@ namespace VELSATO.Printer
             if (_comPort != null && _comPort.IsOpen)
             {
                 // issue DisableFeed command
-                strCommand = ((char)27) + "2";
+                strCommand = ASCII_ESC + "2";
                 return DataToSend(strCommand, 2, 0, 0);
             }
             return (int)PrinterError.NOT_OPENED;
@@ -444,7 +444,7 @@ namespace VELSATO.Printer
             if (_comPort != null && _comPort.IsOpen)
             {
                 // issue FeedCard command
-                strCommand = ((char)27) + "1";
+                strCommand = ASCII_ESC + "1";
                 return DataToSend(strCommand, 2, 0, 0);
             }
             return (int)PrinterError.NOT_OPENED;
@@ -455,7 +455,7 @@ namespace VELSATO.Printer
             if (_comPort != null && _comPort.IsOpen)
             {
                 // issue FeedCard command
-                strCommand = ((char)27) + "c";
+                strCommand = ASCII_ESC + "c";
                 return DataToSend(strCommand, 2, 0, 0);
             }
             return (int)PrinterError.NOT_OPENED;
@@ -466,7 +466,7 @@ namespace VELSATO.Printer
             if (_comPort != null && _comPort.IsOpen)
             {
                 // issue AbortFeed command
-                strCommand = ((char)27) + "2";
+                strCommand = ASCII_ESC + "2";
                 return DataToSend(strCommand, 2, 0, 0);
             }
             return (int)PrinterError.NOT_OPENED;
@@ -477,7 +477,7 @@ namespace VELSATO.Printer
             if (_comPort != null && _comPort.IsOpen)
             {
                 // issue ExitCard command
-                strCommand = ((char)27) + "3";
+                strCommand = ASCII_ESC + "3";
                 return DataToSend(strCommand, 2, 0, 0);
             }
             return (int)PrinterError.NOT_OPENED;
@@ -508,7 +508,7 @@ namespace VELSATO.Printer
                 if (Type == MagnetTrack.JIS_II)
                 {
                     iRet = 0;
-                    strCommand = ((char)27) + "$Mr3";
+                    strCommand = ASCII_ESC + "$Mr3";
                 }
                 else
                     iRet = (int)PrinterError.NOT_CLOSED;
@@ -563,7 +563,7 @@ namespace VELSATO.Printer
             if (_comPort != null && _comPort.IsOpen)
             {
                 _comPort.FlushBuffer();
-                strCommand = ((char)27) + "#";
+                strCommand = ASCII_ESC + "#";
                 iRet = DataToSend(strCommand, strCommand.Length, 8, 0);
                 Data = Interface.StringUtils.ConvertDataToString(bRetData, 8, false);
                 return (iRet);
@@ -675,7 +675,7 @@ namespace VELSATO.Printer
             if (_comPort != null && _comPort.IsOpen)
             {
                 strCommand = "";
-                strCommand += ((char)27) + "r1";
+                strCommand += ASCII_ESC + "r1";
                 return DataToSend(strCommand, strCommand.Length, 0, 0);
             }
             return (int)PrinterError.NOT_OPENED;
@@ -688,7 +688,7 @@ namespace VELSATO.Printer
             if (_comPort != null && _comPort.IsOpen)
             {
                 strCommand = "";
-                strCommand += ((char)27) + "r2";
+                strCommand += ASCII_ESC + "r2";
                 return DataToSend(strCommand, strCommand.Length, 0, 240);
             }
             return (int)PrinterError.NOT_OPENED;
@@ -699,7 +699,7 @@ namespace VELSATO.Printer
             if (_comPort != null && _comPort.IsOpen)
             {
                 strCommand = "";
-                strCommand += ((char)27) + "r3";
+                strCommand += ASCII_ESC + "r3";
                 return DataToSend(strCommand, strCommand.Length, 0, 240);
             }
             return (int)PrinterError.NOT_OPENED;
@@ -712,7 +712,7 @@ namespace VELSATO.Printer
             if (_comPort != null && _comPort.IsOpen)
             {
                 strCommand = "";
-                strCommand += ((char)27) + "$R";
+                strCommand += ASCII_ESC + "$R";
                 return DataToSend(strCommand, strCommand.Length, 0, 0);
             }
             return (int)PrinterError.NOT_OPENED;
@@ -751,7 +751,7 @@ namespace VELSATO.Printer
             To = (To > 999 ? 999 : (To < 100 ? 100 : To));
             if (_comPort != null && _comPort.IsOpen)
             {
-                strCommand = ((char)27) + "d" + From.ToString("D3") + To.ToString("D3");
+                strCommand = ASCII_ESC + "d" + From.ToString("D3") + To.ToString("D3");
                 return DataToSend(strCommand, strCommand.Length, 0, 0);
             }
             return (int)PrinterError.NOT_OPENED;
@@ -771,7 +771,7 @@ namespace VELSATO.Printer
             To = (To > 999 ? 999 : (To < 100 ? 100 : To));
             if (_comPort != null && _comPort.IsOpen)
             {
-                strCommand = ((char)27) + "e" + From.ToString("D3") + To.ToString("D3");
+                strCommand = ASCII_ESC + "e" + From.ToString("D3") + To.ToString("D3");
                 return DataToSend(strCommand, strCommand.Length, 0, 0);
             }
             return (int)PrinterError.NOT_OPENED;
@@ -791,7 +791,7 @@ namespace VELSATO.Printer
             if (_comPort != null && _comPort.IsOpen)
             {
                 strCommand = "";
-                strCommand += ((char)27) + "j";
+                strCommand += ASCII_ESC + "j";
                 // The step count is sent as three raw bytes, most significant first. Bits above 24
                 // are dropped. Example: 20540 = 0x00503C, sent as 0x00, 0x50, 0x3C.
                 strCommand += (char)((iSteps & 0xff0000) >> 16);
@@ -813,7 +813,7 @@ namespace VELSATO.Printer
             if (_comPort != null && _comPort.IsOpen)
             {
                 strCommand = "";
-                strCommand += ((char)27) + "k";
+                strCommand += ASCII_ESC + "k";
                 // Same 24-bit big-endian encoding as MoveCardForward: 24930 = 0x006162, sent as
                 // 0x00, 0x61, 0x62.
                 strCommand += (char)((iSteps & 0xff0000) >> 16);
@@ -847,9 +847,9 @@ namespace VELSATO.Printer
                 // sign, for example -5 gives "-005" and 31 gives "+031". The field is always four
                 // characters.
                 if (iValue >= 0)
-                    strCommand = strCommand + ((char)27) + "%Oc+" + (iValue).ToString("D3");
+                    strCommand = strCommand + ASCII_ESC + "%Oc+" + (iValue).ToString("D3");
                 else
-                    strCommand = strCommand + ((char)27) + "%Oc" + (iValue).ToString("D3");
+                    strCommand = strCommand + ASCII_ESC + "%Oc" + (iValue).ToString("D3");
                 return DataToSend(strCommand, strCommand.Length, 0, 0);
             }
             return (int)PrinterError.NOT_OPENED;
@@ -865,7 +865,7 @@ namespace VELSATO.Printer
                 _comPort.FlushBuffer();
                 // issue GetConfig command
                 strCommand = "";
-                strCommand += ((char)27) + "%oc";
+                strCommand += ASCII_ESC + "%oc";
                 // The answer length is open (-1), so the parse uses whatever iRetLen holds after
                 // the wait.
                 iRet = DataToSend(strCommand, strCommand.Length, -1, 0);
@@ -901,9 +901,9 @@ namespace VELSATO.Printer
             {
                 strCommand = "";
                 if (iValue >= 0)
-                    strCommand = strCommand + ((char)27) + "%Or+" + (iValue).ToString("D3");
+                    strCommand = strCommand + ASCII_ESC + "%Or+" + (iValue).ToString("D3");
                 else
-                    strCommand = strCommand + ((char)27) + "%Or" + (iValue).ToString("D3");
+                    strCommand = strCommand + ASCII_ESC + "%Or" + (iValue).ToString("D3");
                 return DataToSend(strCommand, strCommand.Length, 0, 0);
             }
             return (int)PrinterError.NOT_OPENED;
@@ -918,7 +918,7 @@ namespace VELSATO.Printer
                 _comPort.FlushBuffer();
                 // issue GetConfig command
                 strCommand = "";
-                strCommand += ((char)27) + "%or";
+                strCommand += ASCII_ESC + "%or";
                 iRet = DataToSend(strCommand, strCommand.Length, -1, 0);
 
                 string str = Interface.StringUtils.ConvertDataToString(bRetData, iRetLen, false);
@@ -950,9 +950,9 @@ namespace VELSATO.Printer
             {
                 strCommand = "";
                 if (iValue >= 0)
-                    strCommand = strCommand + ((char)27) + "%OP+" + (iValue).ToString("D3");
+                    strCommand = strCommand + ASCII_ESC + "%OP+" + (iValue).ToString("D3");
                 else
-                    strCommand = strCommand + ((char)27) + "%OP" + (iValue).ToString("D3");
+                    strCommand = strCommand + ASCII_ESC + "%OP" + (iValue).ToString("D3");
                 return DataToSend(strCommand, strCommand.Length, 0, 0);
             }
             return (int)PrinterError.NOT_OPENED;
@@ -967,7 +967,7 @@ namespace VELSATO.Printer
                 _comPort.FlushBuffer();
                 // issue GetConfig command
                 strCommand = "";
-                strCommand += ((char)27) + "%oP";
+                strCommand += ASCII_ESC + "%oP";
                 iRet = DataToSend(strCommand, strCommand.Length, -1, 0);
 
                 string str = Interface.StringUtils.ConvertDataToString(bRetData, iRetLen, false);
@@ -999,9 +999,9 @@ namespace VELSATO.Printer
             {
                 strCommand = "";
                 if (iValue >= 0)
-                    strCommand = strCommand + ((char)27) + "%Op+" + (iValue).ToString("D3");
+                    strCommand = strCommand + ASCII_ESC + "%Op+" + (iValue).ToString("D3");
                 else
-                    strCommand = strCommand + ((char)27) + "%Op" + (iValue).ToString("D3");
+                    strCommand = strCommand + ASCII_ESC + "%Op" + (iValue).ToString("D3");
                 return DataToSend(strCommand, strCommand.Length, 0, 0);
             }
             return (int)PrinterError.NOT_OPENED;
@@ -1016,7 +1016,7 @@ namespace VELSATO.Printer
                 _comPort.FlushBuffer();
                 // issue GetConfig command
                 strCommand = "";
-                strCommand += ((char)27) + "%op";
+                strCommand += ASCII_ESC + "%op";
                 iRet = DataToSend(strCommand, strCommand.Length, -1, 0);
 
                 string str = Interface.StringUtils.ConvertDataToString(bRetData, iRetLen, false);
@@ -1065,9 +1065,9 @@ namespace VELSATO.Printer
             {
                 strCommand = "";
                 if (iValue >= 0)
-                    strCommand = strCommand + ((char)27) + "$Op+" + (iValue).ToString("D3");
+                    strCommand = strCommand + ASCII_ESC + "$Op+" + (iValue).ToString("D3");
                 else
-                    strCommand = strCommand + ((char)27) + "$Op" + (iValue).ToString("D3");
+                    strCommand = strCommand + ASCII_ESC + "$Op" + (iValue).ToString("D3");
                 return DataToSend(strCommand, strCommand.Length, 0, 0);
             }
             return (int)PrinterError.NOT_OPENED;
@@ -1088,9 +1088,9 @@ namespace VELSATO.Printer
             {
                 strCommand = "";
                 if (iValue >= 0)
-                    strCommand = strCommand + ((char)27) + "$Oe+" + (iValue).ToString("D3");
+                    strCommand = strCommand + ASCII_ESC + "$Oe+" + (iValue).ToString("D3");
                 else
-                    strCommand = strCommand + ((char)27) + "$Oe" + (iValue).ToString("D3");
+                    strCommand = strCommand + ASCII_ESC + "$Oe" + (iValue).ToString("D3");
                 return DataToSend(strCommand, strCommand.Length, 0, 0);
             }
             return (int)PrinterError.NOT_OPENED;
@@ -1106,7 +1106,7 @@ namespace VELSATO.Printer
                 _comPort.FlushBuffer();
                 // issue GetPrintEnergy command
                 strCommand = "";
-                strCommand += ((char)27) + "$op";
+                strCommand += ASCII_ESC + "$op";
                 iRet = DataToSend(strCommand, strCommand.Length, -1, 0);
 
                 string str = Interface.StringUtils.ConvertDataToString(bRetData, iRetLen, false);
@@ -1144,9 +1144,9 @@ namespace VELSATO.Printer
             {
                 strCommand = "";
                 if (iValue >= 0)
-                    strCommand = strCommand + ((char)27) + "$OP+" + (iValue).ToString("D3");
+                    strCommand = strCommand + ASCII_ESC + "$OP+" + (iValue).ToString("D3");
                 else
-                    strCommand = strCommand + ((char)27) + "$OP" + (iValue).ToString("D3");
+                    strCommand = strCommand + ASCII_ESC + "$OP" + (iValue).ToString("D3");
                 return DataToSend(strCommand, strCommand.Length, 0, 0);
             }
             return (int)PrinterError.NOT_OPENED;
@@ -1168,9 +1168,9 @@ namespace VELSATO.Printer
             {
                 strCommand = "";
                 if (iValue >= 0)
-                    strCommand = strCommand + ((char)27) + "$OT+" + (iValue).ToString("D3");
+                    strCommand = strCommand + ASCII_ESC + "$OT+" + (iValue).ToString("D3");
                 else
-                    strCommand = strCommand + ((char)27) + "$OT" + (iValue).ToString("D3");
+                    strCommand = strCommand + ASCII_ESC + "$OT" + (iValue).ToString("D3");
                 return DataToSend(strCommand, strCommand.Length, 0, 0);
             }
             return (int)PrinterError.NOT_OPENED;
@@ -1195,7 +1195,7 @@ namespace VELSATO.Printer
                 _comPort.FlushBuffer();
                 // issue GetFactoryPrintEnergy command
                 strCommand = "";
-                strCommand += ((char)27) + "$oP";
+                strCommand += ASCII_ESC + "$oP";
                 iRet = DataToSend(strCommand, strCommand.Length, -1, 0);
 
                 string str = Interface.StringUtils.ConvertDataToString(bRetData, iRetLen, false);
@@ -1226,7 +1226,7 @@ namespace VELSATO.Printer
             {
                 strCommand = "";
                 // The byte is appended as one raw character, not as three ASCII digits.
-                strCommand = strCommand + ((char)27) + "%OC" + (char)bValue;
+                strCommand = strCommand + ASCII_ESC + "%OC" + (char)bValue;
                 return DataToSend(strCommand, strCommand.Length, 0, 0);
             }
             return (int)PrinterError.NOT_OPENED;
@@ -1241,7 +1241,7 @@ namespace VELSATO.Printer
                 _comPort.FlushBuffer();
                 // issue ReadConfig command
                 strCommand = "";
-                strCommand += ((char)27) + "%oC";
+                strCommand += ASCII_ESC + "%oC";
 
                 iRet = DataToSend(strCommand, strCommand.Length, 1, 0);
 
@@ -1265,7 +1265,7 @@ namespace VELSATO.Printer
                 strCommand = "";
                 // The value goes out as a single raw character, whatever the summary above says
                 // about three ASCII digits.
-                strCommand = strCommand + ((char)27) + "%OL" + (char)bValue;
+                strCommand = strCommand + ASCII_ESC + "%OL" + (char)bValue;
                 return DataToSend(strCommand, strCommand.Length, 0, 0);
             }
             return (int)PrinterError.NOT_OPENED;
@@ -1284,7 +1284,7 @@ namespace VELSATO.Printer
             {
                 strCommand = "";
                 // Sent as one raw character, the same as SetPrinterDefinitionBits.
-                strCommand = strCommand + ((char)27) + "%Ol" + (char)bValue;
+                strCommand = strCommand + ASCII_ESC + "%Ol" + (char)bValue;
                 return DataToSend(strCommand, strCommand.Length, 0, 0);
             }
             return (int)PrinterError.NOT_OPENED;
@@ -1299,7 +1299,7 @@ namespace VELSATO.Printer
                 _comPort.FlushBuffer();
                 // issue ReadConfig command
                 strCommand = "";
-                strCommand += ((char)27) + "%oL";
+                strCommand += ASCII_ESC + "%oL";
 
                 iRet = DataToSend(strCommand, strCommand.Length, 1, 0);
 
@@ -1318,7 +1318,7 @@ namespace VELSATO.Printer
                 _comPort.FlushBuffer();
                 // issue ReadConfig command
                 strCommand = "";
-                strCommand += ((char)27) + "%ol";
+                strCommand += ASCII_ESC + "%ol";
 
                 iRet = DataToSend(strCommand, strCommand.Length, 1, 0);
 
@@ -1344,9 +1344,9 @@ namespace VELSATO.Printer
             {
                 strCommand = "";
                 if (iValue >= 0)
-                    strCommand = strCommand + ((char)27) + "%OB+" + ((iValue)).ToString("D3");
+                    strCommand = strCommand + ASCII_ESC + "%OB+" + ((iValue)).ToString("D3");
                 else
-                    strCommand = strCommand + ((char)27) + "%OB" + ((iValue)).ToString("D3");
+                    strCommand = strCommand + ASCII_ESC + "%OB" + ((iValue)).ToString("D3");
                 return DataToSend(strCommand, strCommand.Length, 0, 0);
             }
             return (int)PrinterError.NOT_OPENED;
@@ -1362,7 +1362,7 @@ namespace VELSATO.Printer
                 _comPort.FlushBuffer();
                 // issue GetConfig command
                 strCommand = "";
-                strCommand += ((char)27) + "%oB";
+                strCommand += ASCII_ESC + "%oB";
                 // Asks for 5 bytes, a sign plus up to four characters, and parses the iRetLen
                 // bytes that actually arrived.
                 iRet = DataToSend(strCommand, strCommand.Length, 5, 0);
@@ -1399,7 +1399,7 @@ namespace VELSATO.Printer
                     SerialNumber10Digit = '0' + SerialNumber10Digit;
                 }
                 strCommand = "";
-                strCommand = strCommand + ((char)27) + "%OS" + SerialNumber10Digit.Substring(0, 10);
+                strCommand = strCommand + ASCII_ESC + "%OS" + SerialNumber10Digit.Substring(0, 10);
                 return DataToSend(strCommand, strCommand.Length, 0, 0);
             }
             return (int)PrinterError.NOT_OPENED;
@@ -1414,7 +1414,7 @@ namespace VELSATO.Printer
                 _comPort.FlushBuffer();
                 // issue ReadConfig command
                 strCommand = "";
-                strCommand += ((char)27) + "%oS";
+                strCommand += ASCII_ESC + "%oS";
 
                 // Always 10 bytes, matching the fixed length used by SetPrinterSerialNumber.
                 iRet = DataToSend(strCommand, strCommand.Length, 10, 0);
@@ -1442,7 +1442,7 @@ namespace VELSATO.Printer
                 }
 
                 strCommand = "";
-                strCommand = strCommand + ((char)27) + "%OM" + MacNumber12Digit.Substring(0, 12);
+                strCommand = strCommand + ASCII_ESC + "%OM" + MacNumber12Digit.Substring(0, 12);
                 return DataToSend(strCommand, strCommand.Length, 0, 0);
             }
             return (int)PrinterError.NOT_OPENED;
@@ -1457,7 +1457,7 @@ namespace VELSATO.Printer
                 _comPort.FlushBuffer();
                 // issue ReadConfig command      
                 strCommand = "";
-                strCommand += ((char)27) + "%oM";
+                strCommand += ASCII_ESC + "%oM";
 
                 // Always 12 characters, matching SetPrinterMAC.
                 iRet = DataToSend(strCommand, strCommand.Length, 12, 0);
@@ -1486,7 +1486,7 @@ namespace VELSATO.Printer
                 if (iRet == 0)
                 {
                     strCommand = "";
-                    strCommand += ((char)27) + "%OI";
+                    strCommand += ASCII_ESC + "%OI";
                     // The four octets go out as raw bytes, not as the dotted text.
                     strCommand += (char)Values[0];
                     strCommand += (char)Values[1];
@@ -1510,7 +1510,7 @@ namespace VELSATO.Printer
                 _comPort.FlushBuffer();
                 // issue ReadConfig command      
                 strCommand = "";
-                strCommand += ((char)27) + "%oI";
+                strCommand += ASCII_ESC + "%oI";
 
                 iRet = DataToSend(strCommand, strCommand.Length, 4, 0);
                 Value = "";
@@ -1536,7 +1536,7 @@ namespace VELSATO.Printer
                 if (iRet == 0)
                 {
                     strCommand = "";
-                    strCommand += ((char)27) + "%OG";
+                    strCommand += ASCII_ESC + "%OG";
                     strCommand += (char)Values[0];
                     strCommand += (char)Values[1];
                     strCommand += (char)Values[2];
@@ -1559,7 +1559,7 @@ namespace VELSATO.Printer
                 _comPort.FlushBuffer();
                 // issue ReadConfig command      
                 strCommand = "";
-                strCommand += ((char)27) + "%oG";
+                strCommand += ASCII_ESC + "%oG";
 
                 // Four raw bytes are formatted as dotted decimal, regardless of the send result.
                 iRet = DataToSend(strCommand, strCommand.Length, 4, 0);
@@ -1584,7 +1584,7 @@ namespace VELSATO.Printer
                 if (iRet == 0)
                 {
                     strCommand = "";
-                    strCommand += ((char)27) + "%ON";
+                    strCommand += ASCII_ESC + "%ON";
                     strCommand += (char)Values[0];
                     strCommand += (char)Values[1];
                     strCommand += (char)Values[2];
@@ -1607,7 +1607,7 @@ namespace VELSATO.Printer
                 _comPort.FlushBuffer();
                 // issue ReadConfig command      
                 strCommand = "";
-                strCommand += ((char)27) + "%oN";
+                strCommand += ASCII_ESC + "%oN";
 
                 // Same four-byte dotted formatting as GetPrinterIP.
                 iRet = DataToSend(strCommand, strCommand.Length, 4, 0);
@@ -1721,7 +1721,7 @@ namespace VELSATO.Printer
                 _comPort.FlushBuffer();
                 // issue ConfigSensorADSet command
                 strCommand = "";
-                strCommand += ((char)27) + "%A";
+                strCommand += ASCII_ESC + "%A";
                 // The channel is sent as decimal text with no padding, so channel 3 gives "%A3"
                 // and channel 12 gives "%A12".
                 strCommand += Channel.ToString();

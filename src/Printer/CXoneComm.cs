@@ -193,7 +193,7 @@ namespace VELSATO.Printer
             Bitmap _bitmap1;
 
             // Evakuieren-Kram
-            strCommand = strCommand + (char)27 + "y" + _iTop.ToString("D3");
+            strCommand = strCommand + ASCII_ESC + "y" + _iTop.ToString("D3");
 
             // targetrange checken                
             if (_iRight > _PrintDC.Width - 1)
@@ -220,14 +220,14 @@ namespace VELSATO.Printer
             {
                 // Each row is ESC G, one character holding the byte count, then that many bytes,
                 // e.g. a 576 dot row sends 72 bytes.
-                _strProtokol = ((char)27) + ("G") + ((char)(_width / 8));
+                _strProtokol = ASCII_ESC + ("G") + ((char)(_width / 8));
 
                 for (int i = 0; i < _width / 8; i++)
                     _strProtokol += ((char)((~_pixelArray[_index++])));
                 strCommand += _strProtokol;
                 
                 // Each raster row is followed by ESC J with 1 to feed one dot row.
-                strCommand = strCommand + (char)27 + "J" + (char)1;
+                strCommand = strCommand + ASCII_ESC + "J" + (char)1;
                 // Skips the padding at the end of each row, since bitmap rows are stored in
                 // multiples of 4 bytes.
                 while (_index % 4 != 0)
@@ -296,16 +296,16 @@ namespace VELSATO.Printer
             // otherwise the whole rows from top to bottom are erased.
             if (_bPartial)
             {
-                strCommand += ((char)27) + "d100999";
+                strCommand += ASCII_ESC + "d100999";
                 // Fields are fixed width: two digits for X and three for Y, so values must stay
                 // below 100 and 1000.
-                strCommand += ((char)27) + "$a2" + _iLeft.ToString("D2") + _iTop.ToString("D3") + _iRight.ToString("D2") + _iBottom.ToString("D3");
+                strCommand += ASCII_ESC + "$a2" + _iLeft.ToString("D2") + _iTop.ToString("D3") + _iRight.ToString("D2") + _iBottom.ToString("D3");
             }
             else
             {
-                strCommand += ((char)27) + "d" + _iTop.ToString("D3") + _iBottom.ToString("D3");
-                strCommand += ((char)27) + "$a00000000000";
-                strCommand += ((char)27) + "e" + _iTop.ToString("D3") + _iBottom.ToString("D3");
+                strCommand += ASCII_ESC + "d" + _iTop.ToString("D3") + _iBottom.ToString("D3");
+                strCommand += ASCII_ESC + "$a00000000000";
+                strCommand += ASCII_ESC + "e" + _iTop.ToString("D3") + _iBottom.ToString("D3");
             }
             return strCommand;
         }
@@ -320,58 +320,58 @@ namespace VELSATO.Printer
             {
                 EasyPrinterText _pt = _ListPrinterText[i];
                 if (_pt.Rotate180Degrees)
-                    strCommand += ((char)27) + ("T");
+                    strCommand += ASCII_ESC + ("T");
                 else
-                    strCommand += ((char)27) + ("U");
+                    strCommand += ASCII_ESC + ("U");
 
                 if (_pt.Landscape)
-                    strCommand += ((char)27) + ("N");
+                    strCommand += ASCII_ESC + ("N");
                 else
-                    strCommand += ((char)27) + ("O");
+                    strCommand += ASCII_ESC + ("O");
                 switch (_pt.FontSize)
                 {
                     case PrinterFonts.Small:
-                        strCommand += ((char)27) + ("C") + ((char)27) + ("b0") + ((char)27) + ("w0");
+                        strCommand += ASCII_ESC + ("C") + ASCII_ESC + ("b0") + ASCII_ESC + ("w0");
                         break;
                     case PrinterFonts.SmallDoubleHeight:
-                        strCommand += ((char)27) + ("C") + ((char)27) + ("b0") + ((char)27) + ("w1");
+                        strCommand += ASCII_ESC + ("C") + ASCII_ESC + ("b0") + ASCII_ESC + ("w1");
                         break;
                     case PrinterFonts.SmallDoubleWidth:
-                        strCommand += ((char)27) + ("C") + ((char)27) + ("b1") + ((char)27) + ("w0");
+                        strCommand += ASCII_ESC + ("C") + ASCII_ESC + ("b1") + ASCII_ESC + ("w0");
                         break;
                     case PrinterFonts.SmallDoubleAll:
-                        strCommand += ((char)27) + ("C") + ((char)27) + ("b1") + ((char)27) + ("w1");
+                        strCommand += ASCII_ESC + ("C") + ASCII_ESC + ("b1") + ASCII_ESC + ("w1");
                         break;
                     case PrinterFonts.Medium:
-                        strCommand += ((char)27) + ("D") + ((char)27) + ("b0") + ((char)27) + ("w0");
+                        strCommand += ASCII_ESC + ("D") + ASCII_ESC + ("b0") + ASCII_ESC + ("w0");
                         break;
                     case PrinterFonts.MediumDoubleHeight:
-                        strCommand += ((char)27) + ("D") + ((char)27) + ("b0") + ((char)27) + ("w1");
+                        strCommand += ASCII_ESC + ("D") + ASCII_ESC + ("b0") + ASCII_ESC + ("w1");
                         break;
                     case PrinterFonts.MediumDoubleWidth:
-                        strCommand += ((char)27) + ("D") + ((char)27) + ("b1") + ((char)27) + ("w0");
+                        strCommand += ASCII_ESC + ("D") + ASCII_ESC + ("b1") + ASCII_ESC + ("w0");
                         break;
                     case PrinterFonts.MediumDoubleAll:
-                        strCommand += ((char)27) + ("D") + ((char)27) + ("b1") + ((char)27) + ("w1");
+                        strCommand += ASCII_ESC + ("D") + ASCII_ESC + ("b1") + ASCII_ESC + ("w1");
                         break;
                     case PrinterFonts.Large:
-                        strCommand += ((char)27) + ("E") + ((char)27) + ("b0") + ((char)27) + ("w0");
+                        strCommand += ASCII_ESC + ("E") + ASCII_ESC + ("b0") + ASCII_ESC + ("w0");
                         break;
                     case PrinterFonts.LargeDoubleHeight:
-                        strCommand += ((char)27) + ("E") + ((char)27) + ("b0") + ((char)27) + ("w1");
+                        strCommand += ASCII_ESC + ("E") + ASCII_ESC + ("b0") + ASCII_ESC + ("w1");
                         break;
                     case PrinterFonts.LargeDoubleWidth:
-                        strCommand += ((char)27) + ("E") + ((char)27) + ("b1") + ((char)27) + ("w0");
+                        strCommand += ASCII_ESC + ("E") + ASCII_ESC + ("b1") + ASCII_ESC + ("w0");
                         break;
                     case PrinterFonts.LargeDoubleAll:
-                        strCommand += ((char)27) + ("E") + ((char)27) + ("b1") + ((char)27) + ("w1");
+                        strCommand += ASCII_ESC + ("E") + ASCII_ESC + ("b1") + ASCII_ESC + ("w1");
                         break;
                     default: break;
                 }
                 // Position is sent as two digits of X and three of Y; larger values make the
                 // fields longer.
-                strCommand += ((char)27) + ("x") + _pt.PosX.ToString("D2");
-                strCommand += ((char)27) + ("y") + _pt.PosY.ToString("D3");
+                strCommand += ASCII_ESC + ("x") + _pt.PosX.ToString("D2");
+                strCommand += ASCII_ESC + ("y") + _pt.PosY.ToString("D3");
                 strCommand += _pt.Text;
             }
             return strCommand;
