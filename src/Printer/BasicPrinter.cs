@@ -267,12 +267,12 @@ namespace VELSATO.Printer
         /// it when the answer length is not fixed. 0 or any other value only sends. The answer
         /// lands in bRetData and its length in iRetLen.
         /// </summary>
-        protected virtual int DataToSend(string strInData, int iInDataLen, int iRecvLen, int iID, int iTimeout = -1)
+        protected virtual int DataToSend(string strInData, int iInDataLen, int iRecvLen, int iID, int iTimeout = TIMEOUT_DEFAULT)
         {
             int iRet = 0;
 
             Interface.StringUtils.StringToByteArray(strInData, ref bCmdData);
-            if ((iRecvLen > 0) || (iRecvLen == -1))
+            if ((iRecvLen > 0) || (iRecvLen == VAR_ANSWER_SIZE))
             {
                 // The semaphore must exist before the send. An answer that arrives before it is
                 // created finds no semaphore, and its release is lost.
@@ -308,11 +308,11 @@ namespace VELSATO.Printer
         /// As in the string overload, a failed send returns the port's result without waiting.
         /// bInData must fit in the 120000-byte bCmdData, or CopyTo throws.
         /// </summary>
-        protected virtual int DataToSend(byte[] bInData, int iInDataLen, int iRecvLen, int iID, int iTimeout = -1)
+        protected virtual int DataToSend(byte[] bInData, int iInDataLen, int iRecvLen, int iID, int iTimeout = TIMEOUT_DEFAULT)
         {
             int iRet = 0;
             bInData.CopyTo(bCmdData, 0);
-            if ((iRecvLen > 0) || (iRecvLen == -1))
+            if ((iRecvLen > 0) || (iRecvLen == VAR_ANSWER_SIZE))
             {
                 CreateWaitAnswerSemaphore();
                 if (iTimeout > 0)
@@ -868,7 +868,7 @@ namespace VELSATO.Printer
                 strCommand += ASCII_ESC + "%oc";
                 // The answer length is open (-1), so the parse uses whatever iRetLen holds after
                 // the wait.
-                iRet = DataToSend(strCommand, strCommand.Length, -1, 0);
+                iRet = DataToSend(strCommand, strCommand.Length, VAR_ANSWER_SIZE, 0);
 
                 string str = Interface.StringUtils.ConvertDataToString(bRetData, iRetLen, false);
                 try
@@ -919,7 +919,7 @@ namespace VELSATO.Printer
                 // issue GetConfig command
                 strCommand = "";
                 strCommand += ASCII_ESC + "%or";
-                iRet = DataToSend(strCommand, strCommand.Length, -1, 0);
+                iRet = DataToSend(strCommand, strCommand.Length, VAR_ANSWER_SIZE, 0);
 
                 string str = Interface.StringUtils.ConvertDataToString(bRetData, iRetLen, false);
                 try
@@ -968,7 +968,7 @@ namespace VELSATO.Printer
                 // issue GetConfig command
                 strCommand = "";
                 strCommand += ASCII_ESC + "%oP";
-                iRet = DataToSend(strCommand, strCommand.Length, -1, 0);
+                iRet = DataToSend(strCommand, strCommand.Length, VAR_ANSWER_SIZE, 0);
 
                 string str = Interface.StringUtils.ConvertDataToString(bRetData, iRetLen, false);
                 try
@@ -1017,7 +1017,7 @@ namespace VELSATO.Printer
                 // issue GetConfig command
                 strCommand = "";
                 strCommand += ASCII_ESC + "%op";
-                iRet = DataToSend(strCommand, strCommand.Length, -1, 0);
+                iRet = DataToSend(strCommand, strCommand.Length, VAR_ANSWER_SIZE, 0);
 
                 string str = Interface.StringUtils.ConvertDataToString(bRetData, iRetLen, false);
                 try
@@ -1107,7 +1107,7 @@ namespace VELSATO.Printer
                 // issue GetPrintEnergy command
                 strCommand = "";
                 strCommand += ASCII_ESC + "$op";
-                iRet = DataToSend(strCommand, strCommand.Length, -1, 0);
+                iRet = DataToSend(strCommand, strCommand.Length, VAR_ANSWER_SIZE, 0);
 
                 string str = Interface.StringUtils.ConvertDataToString(bRetData, iRetLen, false);
                 try
@@ -1196,7 +1196,7 @@ namespace VELSATO.Printer
                 // issue GetFactoryPrintEnergy command
                 strCommand = "";
                 strCommand += ASCII_ESC + "$oP";
-                iRet = DataToSend(strCommand, strCommand.Length, -1, 0);
+                iRet = DataToSend(strCommand, strCommand.Length, VAR_ANSWER_SIZE, 0);
 
                 string str = Interface.StringUtils.ConvertDataToString(bRetData, iRetLen, false);
                 try

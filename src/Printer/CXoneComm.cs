@@ -116,7 +116,7 @@ namespace VELSATO.Printer
 				// formfeed
 				_strCommand += (char)0x0C;
 
-                DataToSend(_strCommand, _strCommand.Length, 0, 0, -1);
+                DataToSend(_strCommand, _strCommand.Length, 0, 0, TIMEOUT_DEFAULT);
             }
             else
                 _iRet = -1;
