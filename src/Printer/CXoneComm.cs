@@ -119,7 +119,7 @@ namespace VELSATO.Printer
                 DataToSend(_strCommand, _strCommand.Length, 0, 0, TIMEOUT_DEFAULT);
             }
             else
-                _iRet = -1;
+                _iRet = (int)PrinterError.NOT_OPENED;
 
             return _iRet;
         }

@@ -474,7 +474,7 @@ namespace VELSATO.Printer
                     this._comPort.Send(this.bCmdData, iCmdLen);
                     return 0;
                 }
-            return -1;
+            return (int)PrinterError.NOT_OPENED;
         }
 
         public override int ReadDirectionDetection(ref string Data)
@@ -490,7 +490,7 @@ namespace VELSATO.Printer
                     this._comPort.Send(this.bCmdData, iCmdLen);
                     return 0;
                 }
-            return -1;
+            return (int)PrinterError.NOT_OPENED;
         }
 
         public override int PrinterState(ref byte State)
@@ -1060,9 +1060,9 @@ namespace VELSATO.Printer
                     iStatus = this._comPort.Send(this.bCmdData, iCmdLen);
                 }
                 else
-                    iStatus = -1;
+                    iStatus = (int)PrinterError.NOT_OPENED;
             else
-                iStatus = -1;
+                iStatus = (int)PrinterError.NOT_OPENED;
 
             return iStatus;
         }
