@@ -491,7 +491,7 @@ namespace VELSATO.Printer
 		{
 			if (msgEvent != null)
 				msgEvent(this, new PrinterMessageEventArgs(PrinterMessageEventArgs.PrinterMessageType.msgInfo,
-					"Printercommand not supported!",  null, 0, -4));
+					"Printercommand not supported!",  null, 0, (int)BasicPrinter.PrinterError.NOT_AVAILABLE));
 		}
 		#endregion
 
