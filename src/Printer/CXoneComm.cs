@@ -46,7 +46,7 @@ namespace VELSATO.Printer
             _ListPrinterText = new List<EasyPrinterText>();
 			// One 672 by 990 canvas is kept for the object's lifetime and cleared to white for
 			// each card.
-			_PrintDC = new System.Drawing.Bitmap(672, 990, System.Drawing.Imaging.PixelFormat.Format24bppRgb);
+			_PrintDC = new System.Drawing.Bitmap(CARD_WIDTH, CARD_HEIGHT, System.Drawing.Imaging.PixelFormat.Format24bppRgb);
         }
 
         ~CXoneComm()

@@ -898,7 +898,7 @@ namespace VELSATO.Printer
 
             // StartY starts at 999 and EndY at 100, so the crop always reaches at least row 100
             // even for small images.
-            uint StartY = 999;
+            uint StartY = PRINTEND;
             uint EndY = 100;
             uint iMaxWidth = 0;
 
@@ -1075,7 +1075,7 @@ namespace VELSATO.Printer
         {
             uint StartX = 48;
             uint EndX = 0;
-            uint StartY = 999;
+            uint StartY = PRINTEND;
             uint EndY = 0;
             int i;
 
@@ -1102,10 +1102,10 @@ namespace VELSATO.Printer
 
             p_StartX = p_StartX > 48 ? (uint)48 : p_StartX < 0 ? 0 : p_StartX;
             p_EndX = p_EndX > 48 ? (uint)48 : p_EndX < 0 ? 0 : EndX;
-            StartY = StartY > (uint)990 ? (uint)CARD_HEIGHT : StartY < 0 ? 0 : StartY;
-            EndY = EndY > 999 ? (uint)PRINTEND : EndY < 0 ? 0 : EndY;
-            p_StartY = p_StartY > 999 ? (uint)CARD_HEIGHT : p_StartY < 0 ? 0 : p_StartY;
-            p_EndY = p_EndY > 999 ? (uint)PRINTEND : p_EndY < 0 ? 0 : p_EndY;
+            StartY = StartY > CARD_HEIGHT ? CARD_HEIGHT : StartY < 0 ? 0 : StartY;
+            EndY = EndY > PRINTEND ? PRINTEND : EndY < 0 ? 0 : EndY;
+            p_StartY = p_StartY > PRINTEND ? CARD_HEIGHT : p_StartY < 0 ? 0 : p_StartY;
+            p_EndY = p_EndY > PRINTEND ? PRINTEND : p_EndY < 0 ? 0 : p_EndY;
 
             // Only the unpadded StartX, StartY, EndX and EndY are sent; the p_ values are computed
             // but not used.
