@@ -598,10 +598,8 @@ namespace VELSATO.Printer
                 if (this._comPort.IsOpen)
                 {
                     this.strCommand = "";
-                    byte[] bData;
                     byte[] data = new byte[1]; data[0] = 0x06;
-                    bData = data;
-                    iCmdLen = PackCommand(bData, 1, PRINT_ACK_ID);
+                    iCmdLen = PackCommand(data, 1, PRINT_ACK_ID);
                     this._comPort.Send(this.bCmdData, iCmdLen);
                 }
         }
@@ -827,8 +825,6 @@ namespace VELSATO.Printer
 
         private void LogPayloadDataReceived(byte[] decode, int Len)
         {
-            char[] cSeperators = new char[] { '\n', '\r' };
-
             string msg = "(" + StringUtils.ConvertDataToString(decode, Len, false) + ") :: ";
             for (int i = 0; i < Len; i++)
                 msg += "0x" + decode[i].ToString("x2") + " ";
