@@ -434,7 +434,7 @@ namespace VELSATO.Printer
             _CommandState = CommandState.CS_FW_ANSWER;
             _iID = STD_ID;
 
-            return base.GetFirmware(ref Version); ;
+            return base.GetFirmware(ref Version);
         }
 
         public override int FeedCardFromFrontSlot()
@@ -534,7 +534,7 @@ namespace VELSATO.Printer
             _CommandState = CommandState.CS_STATE;
             _iID = STD_ID;
 
-            return base.MoveCardForward(iSteps); ;
+            return base.MoveCardForward(iSteps);
         }
 
         public override int SetPrintEnergy(int iValue)
