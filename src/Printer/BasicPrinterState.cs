@@ -342,11 +342,11 @@ namespace VELSATO.Printer
         {
             Debug.WriteLine("StopTimerSave() - Start");
             _bfSignalTimerToStopp = 1;
-            int e=0;
+            int iWaits=0;
             while (true) {
                 Debug.WriteLine("StopTimerSave() - Waiting");
                 Thread.Sleep(100);
-                if (e++>100)
+                if (iWaits++>100)
                 {
                     break;
                 }
