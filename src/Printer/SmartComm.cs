@@ -937,9 +937,9 @@ namespace VELSATO.Printer
             // 990 - StartY - 1 rows.
             if (iWidth > (uint)(_PrintDC.Width - 1))
                 iWidth = (uint)_PrintDC.Width;
-            uint iHeight = (uint)EndY - StartY;
+            uint iHeight = EndY - StartY;
             if (iHeight > ((uint)_PrintDC.Height - StartY - 1))
-                iHeight = (uint)_PrintDC.Height - (uint)StartY - 1;
+                iHeight = (uint)_PrintDC.Height - StartY - 1;
             Bitmap PRINTBITMAP = _PrintDC.Clone(new Rectangle(0, (int)StartY, (int)iWidth, (int)iHeight), _PrintDC.PixelFormat);
             PRINTBITMAP.Save("Test.bmp");
 
