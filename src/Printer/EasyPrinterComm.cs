@@ -197,7 +197,7 @@ namespace VELSATO.Printer
 				_comPort.FlushBuffer();
 
 				strCommand = "";
-				strCommand += (char)0x1b;
+				strCommand += ASCII_ESC;
 				strCommand += "*";
 
                 // The reply is 30 bytes long.
@@ -263,7 +263,7 @@ namespace VELSATO.Printer
 
 			if (_comPort != null && _comPort.IsOpen)
 			{
-				strCommand = "" + (char)0x1b + "d" + From.ToString("D4") + To.ToString("D4");
+				strCommand = "" + ASCII_ESC + "d" + From.ToString("D4") + To.ToString("D4");
                 return DataToSend(strCommand, strCommand.Length, 0, 0, TIMEOUT_DEFAULT);
 			}
 			else
@@ -290,7 +290,7 @@ namespace VELSATO.Printer
 		{
 			if (_comPort != null && _comPort.IsOpen)
 			{
-				strCommand = "" + (char)0x1b + "L1" + FromX.ToString("D2") + FromY.ToString("D4") + ToX.ToString("D2") + ToY.ToString("D4");
+				strCommand = "" + ASCII_ESC + "L1" + FromX.ToString("D2") + FromY.ToString("D4") + ToX.ToString("D2") + ToY.ToString("D4");
                 return DataToSend(strCommand, strCommand.Length, 0, 0, TIMEOUT_DEFAULT);
 			}
 			else
@@ -308,9 +308,9 @@ namespace VELSATO.Printer
 			{
 
                 if (bfPermanent)
-                    strCommand = "" + (char)0x1b + "L2" + FromX.ToString("D2") + FromY.ToString("D4") + ToX.ToString("D2") + ToY.ToString("D4");
+                    strCommand = "" + ASCII_ESC + "L2" + FromX.ToString("D2") + FromY.ToString("D4") + ToX.ToString("D2") + ToY.ToString("D4");
                 else
-                    strCommand = "" + (char)0x1b + "L1" + FromX.ToString("D2") + FromY.ToString("D4") + ToX.ToString("D2") + ToY.ToString("D4");
+                    strCommand = "" + ASCII_ESC + "L1" + FromX.ToString("D2") + FromY.ToString("D4") + ToX.ToString("D2") + ToY.ToString("D4");
 
 				return DataToSend(strCommand, strCommand.Length, 0, 0, TIMEOUT_DEFAULT);
 			}
@@ -330,19 +330,19 @@ namespace VELSATO.Printer
 				switch (EType)
 				{
 					case EasyAreaEraseType.NON_PERMANENT:
-						strCommand = "" + (char)0x1b + "L1" + FromX.ToString("D2") + FromY.ToString("D4") + ToX.ToString("D2") + ToY.ToString("D4");
+						strCommand = "" + ASCII_ESC + "L1" + FromX.ToString("D2") + FromY.ToString("D4") + ToX.ToString("D2") + ToY.ToString("D4");
 						break;
 
 					case EasyAreaEraseType.PERMANENT:
-						strCommand = "" + (char)0x1b + "L2" + FromX.ToString("D2") + FromY.ToString("D4") + ToX.ToString("D2") + ToY.ToString("D4");
+						strCommand = "" + ASCII_ESC + "L2" + FromX.ToString("D2") + FromY.ToString("D4") + ToX.ToString("D2") + ToY.ToString("D4");
 						break;
 
 					case EasyAreaEraseType.CARD_EDGE:
-						strCommand = "" + (char)0x1b + "L4" + FromX.ToString("D2") + FromY.ToString("D4") + ToX.ToString("D2") + ToY.ToString("D4");
+						strCommand = "" + ASCII_ESC + "L4" + FromX.ToString("D2") + FromY.ToString("D4") + ToX.ToString("D2") + ToY.ToString("D4");
 						break;
 
 					default:
-						strCommand = "" + (char)0x1b + "L0000000000000";
+						strCommand = "" + ASCII_ESC + "L0000000000000";
 						break;
 				}
 
@@ -366,7 +366,7 @@ namespace VELSATO.Printer
 			{
 				_comPort.FlushBuffer();
 
-				strCommand = "" + (char)0x1b + "L3000000000000";
+				strCommand = "" + ASCII_ESC + "L3000000000000";
 				RetVal = DataToSend(strCommand, strCommand.Length, 13, 0, TIMEOUT_DEFAULT);
 
 				if (RetVal == 0)
@@ -406,23 +406,23 @@ namespace VELSATO.Printer
 				switch (MType)
 				{
 					case TrwMaterialType.BLACK_TYPE_1:
-						strCommand = "" + (char)0x1b + "%M2";
+						strCommand = "" + ASCII_ESC + "%M2";
 						break;
 
 					case TrwMaterialType.BLACK_TYPE_2:
-						strCommand = "" + (char)0x1b + "%M3";
+						strCommand = "" + ASCII_ESC + "%M3";
 						break;
 
 					case TrwMaterialType.HIGH_QUALITY:
-						strCommand = "" + (char)0x1b + "%M4";
+						strCommand = "" + ASCII_ESC + "%M4";
 						break;
 
 					case TrwMaterialType.HIGH_QUALITY_BT1:
-						strCommand = "" + (char)0x1b + "%M5";
+						strCommand = "" + ASCII_ESC + "%M5";
 						break;
 
 					default:
-						strCommand = "" + (char)0x1b + "%M1";
+						strCommand = "" + ASCII_ESC + "%M1";
 						break;
 				}
 
@@ -444,7 +444,7 @@ namespace VELSATO.Printer
 			if (_comPort != null && _comPort.IsOpen)
 			{
 				_comPort.FlushBuffer();
-				strCommand = "" + (char)0x1b + "%m";
+				strCommand = "" + ASCII_ESC + "%m";
                 RetVal = DataToSend(strCommand, strCommand.Length, 1, 0, TIMEOUT_DEFAULT);
 
 				if (RetVal == 0)
@@ -554,9 +554,9 @@ namespace VELSATO.Printer
 
 				strCommand = "";
 				if (bAuto)
-					strCommand += (char)0x1b + "$D0";
+					strCommand += ASCII_ESC + "$D0";
 				else
-					strCommand = strCommand + (char)0x1b + "$D1" + strDisplay;
+					strCommand = strCommand + ASCII_ESC + "$D1" + strDisplay;
 
                 return DataToSend(strCommand, strCommand.Length, 0, 0, TIMEOUT_DEFAULT);
 			}
@@ -576,7 +576,7 @@ namespace VELSATO.Printer
 			{
 				_comPort.FlushBuffer();
 
-				strCommand = "" + (char)0x1b + "§";
+				strCommand = "" + ASCII_ESC + "§";
                 retVal = DataToSend(strCommand, strCommand.Length, 10, 0, TIMEOUT_DEFAULT);
 				Data = StringUtils.ConvertDataToString(bRetData, 10, false);
 
@@ -595,7 +595,7 @@ namespace VELSATO.Printer
 			{
 				_comPort.FlushBuffer();
 
-				strCommand = "" + (char)0x1b + "+";
+				strCommand = "" + ASCII_ESC + "+";
                 // Variable-length reply. iRetLen holds the number of bytes actually received.
                 retVal = DataToSend(strCommand, strCommand.Length, VAR_ANSWER_SIZE, 0, TIMEOUT_DEFAULT);
 				Data = StringUtils.ConvertDataToString(bRetData, iRetLen, false);
@@ -622,7 +622,7 @@ namespace VELSATO.Printer
 			{
 				_comPort.FlushBuffer();
 
-				strCommand = "" + (char)0x1b + "$oH";
+				strCommand = "" + ASCII_ESC + "$oH";
                 retVal = DataToSend(strCommand, strCommand.Length, 4, 0, TIMEOUT_DEFAULT);
 
 				if (retVal == 0)
@@ -657,7 +657,7 @@ namespace VELSATO.Printer
 			if (_comPort != null && _comPort.IsOpen)
 			{
 				strCommand = "";
-                strCommand = strCommand + (char)0x1b + "j" + (char)((iSteps & 0xff00) >> 8) + (char)(iSteps & 0xff);
+                strCommand = strCommand + ASCII_ESC + "j" + (char)((iSteps & 0xff00) >> 8) + (char)(iSteps & 0xff);
 
                 return DataToSend(strCommand, strCommand.Length, 0, 0, TIMEOUT_DEFAULT);
 			}
@@ -674,7 +674,7 @@ namespace VELSATO.Printer
 			if (_comPort != null && _comPort.IsOpen)
 			{
 				strCommand = "";
-                strCommand = strCommand + (char)0x1b + "k" + (char)((iSteps & 0xff00) >> 8) + (char)(iSteps & 0xff);
+                strCommand = strCommand + ASCII_ESC + "k" + (char)((iSteps & 0xff00) >> 8) + (char)(iSteps & 0xff);
 
                 return DataToSend(strCommand, strCommand.Length, 0, 0, TIMEOUT_DEFAULT);
 			}
@@ -698,7 +698,7 @@ namespace VELSATO.Printer
 
 				_comPort.FlushBuffer();
 
-				strCommand = "" + (char)0x1b + "A0";
+				strCommand = "" + ASCII_ESC + "A0";
                 retVal = DataToSend(strCommand, strCommand.Length, 10, 0, TIMEOUT_DEFAULT);
 
 				if (retVal == 0)
@@ -722,7 +722,7 @@ namespace VELSATO.Printer
 			{
 				_comPort.FlushBuffer();
 
-				strCommand = "" + (char)0x1b + "A1";
+				strCommand = "" + ASCII_ESC + "A1";
                 retVal = DataToSend(strCommand, strCommand.Length, 10, 0, TIMEOUT_DEFAULT);
 				if (retVal == 0)
 					Response = StringUtils.ConvertDataToString(bRetData, 10, false);
@@ -751,7 +751,7 @@ namespace VELSATO.Printer
 				if (Value < 0)
 					Value = 0;
 
-				strCommand = "" + (char)0x1b + "ö1" + Value.ToString("D03");
+				strCommand = "" + ASCII_ESC + "ö1" + Value.ToString("D03");
                 retVal = DataToSend(strCommand, strCommand.Length, 0, 0, TIMEOUT_DEFAULT);
 
 				return retVal;
@@ -854,32 +854,32 @@ namespace VELSATO.Printer
 
 				if (Mode == 2)
 				{
-					strCommand = "" + (char)0x1b + "$§T";
-					strCommand = strCommand + (char)0x1b + "$§C";
+					strCommand = "" + ASCII_ESC + "$§T";
+					strCommand = strCommand + ASCII_ESC + "$§C";
                     retVal = DataToSend(strCommand, strCommand.Length, 12, 0, TIMEOUT_DEFAULT);
 					Data = StringUtils.ConvertDataToString(bRetData, 12, true);
 				}
 				else if (Mode == 1)
 				{
-					strCommand = "" + (char)0x1b + "$§T";
-					strCommand = strCommand + (char)0x1b + "$§N";
-					strCommand = strCommand + (char)0x1b + "$§B";
-					strCommand = strCommand + (char)0x1b + "$§X";
-					strCommand = strCommand + (char)0x1b + "$§H";
-					strCommand = strCommand + (char)0x1b + "$§K";
-					strCommand = strCommand + (char)0x1b + "$§C";
+					strCommand = "" + ASCII_ESC + "$§T";
+					strCommand = strCommand + ASCII_ESC + "$§N";
+					strCommand = strCommand + ASCII_ESC + "$§B";
+					strCommand = strCommand + ASCII_ESC + "$§X";
+					strCommand = strCommand + ASCII_ESC + "$§H";
+					strCommand = strCommand + ASCII_ESC + "$§K";
+					strCommand = strCommand + ASCII_ESC + "$§C";
 
                     retVal = DataToSend(strCommand, strCommand.Length, 59, 0, TIMEOUT_DEFAULT);
 					Data = StringUtils.ConvertDataToString(bRetData, 59, true);
 				}
 				else
 				{
-					strCommand = "" + (char)0x1b + "$§T";
-					strCommand = strCommand + (char)0x1b + "$§N";
-					strCommand = strCommand + (char)0x1b + "$§B";
-					strCommand = strCommand + (char)0x1b + "$§X";
-					strCommand = strCommand + (char)0x1b + "$§H";
-					strCommand = strCommand + (char)0x1b + "$§K";
+					strCommand = "" + ASCII_ESC + "$§T";
+					strCommand = strCommand + ASCII_ESC + "$§N";
+					strCommand = strCommand + ASCII_ESC + "$§B";
+					strCommand = strCommand + ASCII_ESC + "$§X";
+					strCommand = strCommand + ASCII_ESC + "$§H";
+					strCommand = strCommand + ASCII_ESC + "$§K";
 
                     retVal = DataToSend(strCommand, strCommand.Length, 50, 0, TIMEOUT_DEFAULT);
 					Data = StringUtils.ConvertDataToString(bRetData, 50, true);
@@ -902,7 +902,7 @@ namespace VELSATO.Printer
 			if (_comPort != null && _comPort.IsOpen)
 			{
 				_comPort.FlushBuffer();
-				strCommand = "" + (char)0x1b + "$$A";
+				strCommand = "" + ASCII_ESC + "$$A";
 				strCommand = strCommand + (char)BlockNumber;
 				strCommand = strCommand + (char)KeyType;
 				for (int i = 0; i < KeyData.Length; i++)
@@ -934,7 +934,7 @@ namespace VELSATO.Printer
 			if (_comPort != null && _comPort.IsOpen)
 			{
 				_comPort.FlushBuffer();
-				strCommand = "" + (char)0x1b + "$$R";
+				strCommand = "" + ASCII_ESC + "$$R";
 				strCommand = strCommand + (char)BlockNumber;
                 retVal = DataToSend(strCommand, strCommand.Length, 33, 0, TIMEOUT_DEFAULT);
 				if (retVal == 0)
@@ -959,7 +959,7 @@ namespace VELSATO.Printer
 			if (_comPort != null && _comPort.IsOpen)
 			{
 				_comPort.FlushBuffer();
-				strCommand = "" + (char)0x1b + "$$W";
+				strCommand = "" + ASCII_ESC + "$$W";
 				strCommand = strCommand + (char)BlockNumber;
 				for (int i = 0; i < BlockData.Length; i++)
 					strCommand = strCommand + (char)BlockData[i];
@@ -989,7 +989,7 @@ namespace VELSATO.Printer
 			if (_comPort != null && _comPort.IsOpen)
 			{
 				_comPort.FlushBuffer();
-				strCommand = "" + (char)0x1b + "$$U";
+				strCommand = "" + ASCII_ESC + "$$U";
                 retVal = DataToSend(strCommand, strCommand.Length, 17, 0, TIMEOUT_DEFAULT);
 				if (retVal == 0)
 				{
@@ -1042,11 +1042,11 @@ namespace VELSATO.Printer
 				switch (Mode)
 				{
 					case CollecterMode.STACK_CARD:
-						strCommand = "" + (char)0x1b + "%K1";
+						strCommand = "" + ASCII_ESC + "%K1";
 						break;
 
 					default:
-						strCommand = "" + (char)0x1b + "%K0";
+						strCommand = "" + ASCII_ESC + "%K0";
 						break;
 				}
 
@@ -1060,7 +1060,7 @@ namespace VELSATO.Printer
         {
             if (_comPort != null && _comPort.IsOpen)
             { 
-				strCommand = "" + (char)0x1b + "B";
+				strCommand = "" + ASCII_ESC + "B";
                 return DataToSend(strCommand, strCommand.Length, 0, 0, TIMEOUT_DEFAULT);
             }
             else
@@ -1077,7 +1077,7 @@ namespace VELSATO.Printer
             if (_comPort != null && _comPort.IsOpen)
             {
                 _comPort.FlushBuffer();
-                strCommand = "" + (char)0x1b + "%CG";
+                strCommand = "" + ASCII_ESC + "%CG";
 
                 retVal = DataToSend(strCommand, strCommand.Length, 11, 0, TIMEOUT_DEFAULT);
                 Data = StringUtils.ConvertDataToString(bRetData, 10, false);
@@ -1099,7 +1099,7 @@ namespace VELSATO.Printer
             if (_comPort != null && _comPort.IsOpen)
             {
                 _comPort.FlushBuffer();
-                strCommand = "" + (char)0x1b + "%Cp";
+                strCommand = "" + ASCII_ESC + "%Cp";
 
                 retVal = DataToSend(strCommand, strCommand.Length, 11, 0, TIMEOUT_DEFAULT);
                 Data = StringUtils.ConvertDataToString(bRetData, 10, false);
@@ -1121,7 +1121,7 @@ namespace VELSATO.Printer
             if (_comPort != null && _comPort.IsOpen)
             {
                 _comPort.FlushBuffer();
-                strCommand = "" + (char)0x1b + "%Ch";
+                strCommand = "" + ASCII_ESC + "%Ch";
 
                 retVal = DataToSend(strCommand, strCommand.Length, 11, 0, TIMEOUT_DEFAULT);
                 Data = StringUtils.ConvertDataToString(bRetData, 10, false);
@@ -1140,7 +1140,7 @@ namespace VELSATO.Printer
             if (_comPort != null && _comPort.IsOpen)
             {
                 _comPort.FlushBuffer();
-                strCommand = "" + (char)0x1b + "%CA";
+                strCommand = "" + ASCII_ESC + "%CA";
 
                 retVal = DataToSend(strCommand, strCommand.Length, 0, 0, TIMEOUT_DEFAULT);
                 return retVal;
@@ -1157,7 +1157,7 @@ namespace VELSATO.Printer
 			if (_comPort != null && _comPort.IsOpen)
 			{
 				_comPort.FlushBuffer();
-				strCommand = "" + (char)0x1b + "%CH";
+				strCommand = "" + ASCII_ESC + "%CH";
 
                 retVal = DataToSend(strCommand, strCommand.Length, 0, 0, TIMEOUT_DEFAULT);
                 return retVal;
@@ -1178,7 +1178,7 @@ namespace VELSATO.Printer
             if (_comPort != null && _comPort.IsOpen)
             {
                 _comPort.FlushBuffer();
-                strCommand = "" + (char)0x1b + "%SB";
+                strCommand = "" + ASCII_ESC + "%SB";
 
                 retVal = DataToSend(strCommand, strCommand.Length, 2000, 0, TIMEOUT_DEFAULT);
 
@@ -1224,7 +1224,7 @@ namespace VELSATO.Printer
             if (_comPort != null && _comPort.IsOpen)
             {
                 _comPort.FlushBuffer();
-                strCommand = "" + (char)0x1b + "%SB";
+                strCommand = "" + ASCII_ESC + "%SB";
 
                 retVal = DataToSend(strCommand, strCommand.Length, 2000, 0, TIMEOUT_DEFAULT);
             }
@@ -1243,7 +1243,7 @@ namespace VELSATO.Printer
             if (_comPort != null && _comPort.IsOpen)
             {
                 _comPort.FlushBuffer();
-                strCommand = "" + (char)0x1b + "%SA";
+                strCommand = "" + ASCII_ESC + "%SA";
 
                 retVal = DataToSend(strCommand, strCommand.Length, 5, 0, TIMEOUT_DEFAULT);
 
@@ -1279,7 +1279,7 @@ namespace VELSATO.Printer
             if (_comPort != null && _comPort.IsOpen)
             {
                 _comPort.FlushBuffer();
-                strCommand = "" + (char)0x1b + "%SA";
+                strCommand = "" + ASCII_ESC + "%SA";
 
                 retVal = DataToSend(strCommand, strCommand.Length, 5, 0, TIMEOUT_DEFAULT);
             }
@@ -1298,7 +1298,7 @@ namespace VELSATO.Printer
             if (_comPort != null && _comPort.IsOpen)
             {
                 _comPort.FlushBuffer();
-                strCommand = "" + (char)0x1b + "%SD";
+                strCommand = "" + ASCII_ESC + "%SD";
 
                 retVal = DataToSend(strCommand, strCommand.Length, 41, 0, TIMEOUT_DEFAULT);
 
@@ -1344,7 +1344,7 @@ namespace VELSATO.Printer
             if (_comPort != null && _comPort.IsOpen)
             {
                 _comPort.FlushBuffer();
-                strCommand = "" + (char)0x1b + "%SC";
+                strCommand = "" + ASCII_ESC + "%SC";
 
                 retVal = DataToSend(strCommand, strCommand.Length, 11, 0, TIMEOUT_DEFAULT);
 
@@ -1450,7 +1450,7 @@ namespace VELSATO.Printer
 			{
 				_comPort.FlushBuffer();
 
-				strCommand = "" + (char)0x1b + "#";
+				strCommand = "" + ASCII_ESC + "#";
                 retVal = DataToSend(strCommand, strCommand.Length, 9, 0, TIMEOUT_DEFAULT);
 				Data = StringUtils.ConvertDataToString(bRetData, 9, false);
 
@@ -1470,9 +1470,9 @@ namespace VELSATO.Printer
 			{
 				strCommand = "";
 				if (bOn)
-					strCommand += (char)0x1b + "%T";
+					strCommand += ASCII_ESC + "%T";
 				else
-					strCommand += (char)0x1b + "%EPS3_AUX_MODE_OFF";
+					strCommand += ASCII_ESC + "%EPS3_AUX_MODE_OFF";
 
                 return DataToSend(strCommand, strCommand.Length, 0, 0, TIMEOUT_DEFAULT);
 			}
@@ -1626,7 +1626,7 @@ namespace VELSATO.Printer
             }
             g.Dispose();
 
-            strCommand = strCommand + (char)0x1b + "%y" + uiMinY.ToString("D4");
+            strCommand = strCommand + ASCII_ESC + "%y" + uiMinY.ToString("D4");
             
             // Limits the crop to the surface width.
             if (uiMaxX > _PrintDC.Width - 1)
@@ -1659,7 +1659,7 @@ namespace VELSATO.Printer
             {
                 // The byte count goes out as one char, so a row wider than 255 bytes does not fit
                 // in it.
-                strLine = "" + (char)0x1b + "Q" + (char)(width / 8);
+                strLine = "" + ASCII_ESC + "Q" + (char)(width / 8);
                 for (int w = 0; w < width / 8; w++)
                     strLine += (char)~inputBuffer[value++];
 
@@ -1734,7 +1734,7 @@ namespace VELSATO.Printer
             }
             g.Dispose();
 
-            PrinterCmdEx = PrinterCmdEx + (char)0x1b + "%y" + uiMinY.ToString("D4");
+            PrinterCmdEx = PrinterCmdEx + ASCII_ESC + "%y" + uiMinY.ToString("D4");
 
             if (uiMaxX > _PrintDC.Width - 1)
                 uiMaxX = (uint)_PrintDC.Width;
@@ -1849,7 +1849,7 @@ namespace VELSATO.Printer
             {
                 _comPort.FlushBuffer();
 
-                strCommand = "" + (char)0x1b + "a";
+                strCommand = "" + ASCII_ESC + "a";
                 // Sends the fixed 2 bytes, ESC and 'a'.
                 retVal = DataToSend(strCommand, 2, 10, 0, TIMEOUT_DEFAULT);
                 Version = StringUtils.ConvertDataToString(bRetData, 10, false);
@@ -1991,23 +1991,23 @@ namespace VELSATO.Printer
 				uiMaxX = PH_VISIBLE_DOTS / 7;
 			}
 
-			strCommand = strCommand + (char)0x1b + "%d" + uiMinY.ToString("D4") + uiMaxY.ToString("D4");
+			strCommand = strCommand + ASCII_ESC + "%d" + uiMinY.ToString("D4") + uiMaxY.ToString("D4");
 
 			if (_PrintWithoutErase)
 			{
-				strCommand = strCommand + (char)0x1b + "P";
+				strCommand = strCommand + ASCII_ESC + "P";
 			}
 			else
 			{
 				if (_EdgeErase)
 				{
-					strCommand = strCommand + (char)0x1b + "L4" +
+					strCommand = strCommand + ASCII_ESC + "L4" +
 						uiMinX.ToString("D2") + uiMinY.ToString("D4") +
 						uiMaxX.ToString("D2") + uiMaxY.ToString("D4");
 				}
 				else
 				{
-					strCommand = strCommand + (char)0x1b + "L1" +
+					strCommand = strCommand + ASCII_ESC + "L1" +
 						uiMinX.ToString("D2") + uiMinY.ToString("D4") +
 						uiMaxX.ToString("D2") + uiMaxY.ToString("D4");
 				}
@@ -2030,80 +2030,80 @@ namespace VELSATO.Printer
                 EasyPrinterText Text = _ListPrinterText[i];
 
                 if (Text.Rotate180Degrees)
-                    strCommand = strCommand + (char)0x1b + "T";
+                    strCommand = strCommand + ASCII_ESC + "T";
                 else
-                    strCommand = strCommand + (char)0x1b + "U";
+                    strCommand = strCommand + ASCII_ESC + "U";
 
                 if (Text.Landscape)
-                    strCommand = strCommand + (char)0x1b + "N";
+                    strCommand = strCommand + ASCII_ESC + "N";
                 else
-                    strCommand = strCommand + (char)0x1b + "O";
+                    strCommand = strCommand + ASCII_ESC + "O";
 
                 switch (Text.FontSize)
                 {
                     case PrinterFonts.Small:
-                        strCommand = strCommand + (char)0x1b +
-                                    "C" + (char)0x1b + "b0" + (char)0x1b + "w0";
+                        strCommand = strCommand + ASCII_ESC +
+                                    "C" + ASCII_ESC + "b0" + ASCII_ESC + "w0";
                         break;
 
                     case PrinterFonts.SmallDoubleHeight:
-                        strCommand = strCommand + (char)0x1b +
-                                    "C" + (char)0x1b + "b0" + (char)0x1b + "w1";
+                        strCommand = strCommand + ASCII_ESC +
+                                    "C" + ASCII_ESC + "b0" + ASCII_ESC + "w1";
                         break;
 
                     case PrinterFonts.SmallDoubleWidth:
-                        strCommand = strCommand + (char)0x1b +
-                                    "C" + (char)0x1b + "b1" + (char)0x1b + "w0";
+                        strCommand = strCommand + ASCII_ESC +
+                                    "C" + ASCII_ESC + "b1" + ASCII_ESC + "w0";
                         break;
 
                     case PrinterFonts.SmallDoubleAll:
-                        strCommand = strCommand + (char)0x1b +
-                                    "C" + (char)0x1b + "b1" + (char)0x1b + "w1";
+                        strCommand = strCommand + ASCII_ESC +
+                                    "C" + ASCII_ESC + "b1" + ASCII_ESC + "w1";
                         break;
 
                     case PrinterFonts.Medium:
-                        strCommand = strCommand + (char)0x1b +
-                                    "D" + (char)0x1b + "b0" + (char)0x1b + "w0";
+                        strCommand = strCommand + ASCII_ESC +
+                                    "D" + ASCII_ESC + "b0" + ASCII_ESC + "w0";
                         break;
 
                     case PrinterFonts.MediumDoubleHeight:
-                        strCommand = strCommand + (char)0x1b +
-                                    "D" + (char)0x1b + "b0" + (char)0x1b + "w1";
+                        strCommand = strCommand + ASCII_ESC +
+                                    "D" + ASCII_ESC + "b0" + ASCII_ESC + "w1";
                         break;
 
                     case PrinterFonts.MediumDoubleWidth:
-                        strCommand = strCommand + (char)0x1b +
-                                    "D" + (char)0x1b + "b1" + (char)0x1b + "w0";
+                        strCommand = strCommand + ASCII_ESC +
+                                    "D" + ASCII_ESC + "b1" + ASCII_ESC + "w0";
                         break;
 
                     case PrinterFonts.MediumDoubleAll:
-                        strCommand = strCommand + (char)0x1b +
-                                    "D" + (char)0x1b + "b1" + (char)0x1b + "w1";
+                        strCommand = strCommand + ASCII_ESC +
+                                    "D" + ASCII_ESC + "b1" + ASCII_ESC + "w1";
                         break;
 
                     case PrinterFonts.Large:
-                        strCommand = strCommand + (char)0x1b +
-                                    "E" + (char)0x1b + "b0" + (char)0x1b + "w0";
+                        strCommand = strCommand + ASCII_ESC +
+                                    "E" + ASCII_ESC + "b0" + ASCII_ESC + "w0";
                         break;
 
                     case PrinterFonts.LargeDoubleHeight:
-                        strCommand = strCommand + (char)0x1b +
-                                    "E" + (char)0x1b + "b0" + (char)0x1b + "w1";
+                        strCommand = strCommand + ASCII_ESC +
+                                    "E" + ASCII_ESC + "b0" + ASCII_ESC + "w1";
                         break;
 
                     case PrinterFonts.LargeDoubleWidth:
-                        strCommand = strCommand + (char)0x1b +
-                                    "E" + (char)0x1b + "b1" + (char)0x1b + "w0";
+                        strCommand = strCommand + ASCII_ESC +
+                                    "E" + ASCII_ESC + "b1" + ASCII_ESC + "w0";
                         break;
 
                     case PrinterFonts.LargeDoubleAll:
-                        strCommand = strCommand + (char)0x1b +
-                                    "E" + (char)0x1b + "b1" + (char)0x1b + "w1";
+                        strCommand = strCommand + ASCII_ESC +
+                                    "E" + ASCII_ESC + "b1" + ASCII_ESC + "w1";
                         break;
                 }
 
-                strCommand = strCommand + (char)0x1b + "%x" + Text.PosX.ToString("D2");
-                strCommand = strCommand + (char)0x1b + "%y" + Text.PosY.ToString("D4");
+                strCommand = strCommand + ASCII_ESC + "%x" + Text.PosX.ToString("D2");
+                strCommand = strCommand + ASCII_ESC + "%y" + Text.PosY.ToString("D4");
                 strCommand += Text.Text;
             }
 
